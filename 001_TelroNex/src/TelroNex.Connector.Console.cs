@@ -395,7 +395,7 @@ internal static class Program
                 client = new TelroNexSdkClient(config);
                 client.Login();
                 CommandExecutor executor = new CommandExecutor(client, config);
-                IDictionary<string, object> result = executor.Execute(command);
+                IDictionary<string, object> result = executor.Execute((Dictionary<string, object>)command);
                 Console.WriteLine(JsonWriter.Write(result));
                 return 0;
             }

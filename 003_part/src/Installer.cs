@@ -193,7 +193,7 @@ WHERE TABLE_NAME IN ('Debtor', 'Creditor', 'Item', 'GLAccount', 'CompanyProfile'
         }
     }
 
-    private static string BuildConnectionString(string server, string sqlUser, string sqlPassword, string database)
+    internal static string BuildConnectionString(string server, string sqlUser, string sqlPassword, string database)
     {
         var b = new SqlConnectionStringBuilder();
         b.DataSource = server;

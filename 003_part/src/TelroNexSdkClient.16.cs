@@ -270,26 +270,6 @@ internal sealed partial class TelroNexSdkClient
     }
 
     /// <summary>
-    /// Yields only IDictionary&lt;string, object&gt; items from an IList value. Other items are
-    /// skipped silently, and a non-list value yields nothing. The key lookup is not
-    /// case-insensitive here.
-    /// </summary>
-    private static IEnumerable<IDictionary<string, object>> CommandObjectList(IDictionary<string, object> command, string key)
-    {
-        object value;
-        if (!command.TryGetValue(key, out value) || value == null) yield break;
-        IList list = value as IList;
-        if (list != null)
-        {
-            foreach (object item in list)
-            {
-                IDictionary<string, object> row = item as IDictionary<string, object>;
-                if (row != null) yield return row;
-            }
-        }
-    }
-
-    /// <summary>
     /// Unlike FirstArapCommandText, this returns the first non-null value even if it is empty, and
     /// does not fall through. For example, {"name": "", "contactName": "Ann"} gives "", and that
     /// contact is rejected.

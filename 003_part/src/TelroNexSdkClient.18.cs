@@ -282,7 +282,7 @@ internal sealed partial class TelroNexSdkClient
         }
         return table;
     }
-    private static string RequiredAny(IDictionary<string, object> command, string[] keys)
+    private static string RequiredAny(IDictionary<string, object> command, params string[] keys)
     {
         var value = OptionalAny(command, keys, "");
         if (string.IsNullOrEmpty(value))
@@ -318,6 +318,146 @@ internal sealed partial class TelroNexSdkClient
         value = null;
         return false;
     }
+    /// <summary>
+    /// Serves the read-*-detail-lines commands, which read every document of their module, or only
+    /// the one named in "document", and the read-*-lines commands, which read one document. Each
+    /// row holds the master DocNo, DocDate and party code, every detail column, and the Module,
+    /// Document, MasterTable and DetailTable of its source. limit caps the rows over all documents.
+    /// </summary>
+    public IDictionary<string, object> ReadDocumentDetailLines(string type, IDictionary<string, object> command)
+    {
+        var limit = InvoicingListingLimit(command);
+        var document = FirstCommandText(command, "document");
+        var sources = new List<DetailLineSource>();
+        foreach (var source in DetailLineSources())
+        {
+            if (type == "read-" + source.Module.ToLowerInvariant() + "-detail-lines" ? string.IsNullOrEmpty(document) || string.Equals(document, source.Document, StringComparison.OrdinalIgnoreCase) : type == "read-" + source.Document + "-lines")
+            {
+                sources.Add(source);
+            }
+        }
+        if (sources.Count == 0) throw new InvalidOperationException("No document detail line source for " + type + (string.IsNullOrEmpty(document) ? "" : " and document " + document) + ".");
+        var rows = new List<object>();
+        var skipped = new List<string>();
+        var truncated = false;
+        foreach (var source in sources)
+        {
+            var room = limit - rows.Count;
+            var args = new List<object>();
+            // One row more than there is room for is asked for, so a full page still tells
+            // whether rows were left out.
+            var sql = DetailLineSql(source, command, room + 1, args);
+            DataTable table;
+            try
+            {
+                table = QueryDataTable(sql, args.ToArray());
+            }
+            catch (Exception ex) when (sources.Count > 1)
+            {
+                // A read over several documents skips a document whose tables cannot be read. A
+                // read of one document throws instead.
+                skipped.Add(source.Document + " (" + ex.Message + ")");
+                continue;
+            }
+            foreach (IDictionary<string, object> row in TableRows(table, room))
+            {
+                row["Module"] = source.Module;
+                row["Document"] = source.Document;
+                row["MasterTable"] = source.MasterTable;
+                row["DetailTable"] = source.DetailTable;
+                rows.Add(row);
+            }
+            if (table != null && table.Rows.Count > room) truncated = true;
+        }
+        return new Dictionary<string, object>
+        {
+            { "ok", true },
+            { "name", "documentDetailLines" },
+            { "type", type },
+            { "rows", rows.Count },
+            { "truncated", truncated },
+            { "limit", limit },
+            { "data", rows.ToArray() },
+            { "skippedDocuments", string.Join("; ", skipped.ToArray()) }
+        };
+    }
+
+    /// <summary>
+    /// Newest documents come first. Every filter value is bound as a ? parameter; only the fixed
+    /// table and column names of the source are written into the text.
+    /// </summary>
+    private static string DetailLineSql(DetailLineSource source, IDictionary<string, object> command, int top, List<object> args)
+    {
+        var clauses = new List<string>();
+        AddDetailLineFilter(clauses, args, "M.DocNo = ?", FirstCommandText(command, "docNo"), false);
+        AddDetailLineFilter(clauses, args, "M.DocDate >= ?", FirstCommandText(command, "dateFrom", "fromDate"), true);
+        AddDetailLineFilter(clauses, args, "M.DocDate <= ?", FirstCommandText(command, "dateTo", "toDate"), true);
+        AddDetailLineFilter(clauses, args, "D.ItemCode = ?", FirstCommandText(command, "itemCode"), false);
+        AddDetailLineFilter(clauses, args, "D.AccNo = ?", FirstCommandText(command, "accountNo", "accNo"), false);
+        AddDetailLineFilter(clauses, args, "D.ProjNo = ?", FirstCommandText(command, "project", "projNo"), false);
+        AddDetailLineFilter(clauses, args, "D.DeptNo = ?", FirstCommandText(command, "department", "deptNo"), false);
+        AddDetailLineFilter(clauses, args, "D.Location = ?", FirstCommandText(command, "location"), false);
+        var party = "";
+        if (!string.IsNullOrEmpty(source.PartyColumn))
+        {
+            party = "M." + source.PartyColumn + ", ";
+            AddDetailLineFilter(clauses, args, "M." + source.PartyColumn + " = ?", FirstCommandText(command, source.PartyColumn == "DebtorCode" ? "debtorCode" : "creditorCode"), false);
+        }
+        return "SELECT TOP " + top.ToString(CultureInfo.InvariantCulture) + " M.DocNo, M.DocDate, " + party + "D.* FROM " + source.MasterTable + " M INNER JOIN " + source.DetailTable + " D ON D.DocKey = M.DocKey"
+            + (clauses.Count == 0 ? "" : " WHERE " + string.Join(" AND ", clauses.ToArray()))
+            + " ORDER BY M.DocDate DESC, M.DocNo DESC";
+    }
+
+    private static void AddDetailLineFilter(List<string> clauses, List<object> args, string clause, string value, bool date)
+    {
+        // A blank value adds no clause. Dates are bound as DateTime values.
+        if (string.IsNullOrWhiteSpace(value)) return;
+        clauses.Add(clause);
+        args.Add(date ? (object)ParseDate(value) : value);
+    }
+
+    /// <summary>
+    /// The Module and Document names build the command names: "read-" + module + "-detail-lines"
+    /// and "read-" + document + "-lines". Stock documents have no party column.
+    /// </summary>
+    private static DetailLineSource[] DetailLineSources()
+    {
+        return new[]
+        {
+            new DetailLineSource("Sales", "sales-invoice", "IV", "IVDTL", "DebtorCode"),
+            new DetailLineSource("Sales", "cash-sale", "CS", "CSDTL", "DebtorCode"),
+            new DetailLineSource("Sales", "delivery-order", "DO", "DODTL", "DebtorCode"),
+            new DetailLineSource("Sales", "sales-order", "SO", "SODTL", "DebtorCode"),
+            new DetailLineSource("Sales", "quotation", "QT", "QTDTL", "DebtorCode"),
+            new DetailLineSource("Sales", "advanced-quotation", "AQ", "AQDTL", "DebtorCode"),
+            new DetailLineSource("Sales", "sales-credit-note", "CN", "CNDTL", "DebtorCode"),
+            new DetailLineSource("Sales", "sales-debit-note", "DN", "DNDTL", "DebtorCode"),
+            new DetailLineSource("Purchase", "purchase-invoice", "PI", "PIDTL", "CreditorCode"),
+            new DetailLineSource("Purchase", "cash-purchase", "CP", "CPDTL", "CreditorCode"),
+            new DetailLineSource("Purchase", "goods-received-note", "GR", "GRDTL", "CreditorCode"),
+            new DetailLineSource("Purchase", "purchase-order", "PO", "PODTL", "CreditorCode"),
+            new DetailLineSource("Purchase", "purchase-return", "PR", "PRDTL", "CreditorCode"),
+            new DetailLineSource("Stock", "stock-adjustment", "StockAdjustment", "StockAdjustmentDTL", ""),
+            new DetailLineSource("Stock", "stock-receive", "StockReceive", "StockReceiveDTL", ""),
+            new DetailLineSource("Stock", "stock-issue", "StockIssue", "StockIssueDTL", ""),
+            new DetailLineSource("Stock", "stock-transfer", "StockTransfer", "StockTransferDTL", ""),
+            new DetailLineSource("Stock", "stock-uom-conversion", "StockUOMConversion", "StockUOMConversionDTL", ""),
+            new DetailLineSource("Stock", "stock-take", "StockTake", "StockTakeDTL", ""),
+            new DetailLineSource("Stock", "stock-write-off", "StockWriteOff", "StockWriteOffDTL", ""),
+            new DetailLineSource("Stock", "stock-update-cost", "StockUpdateCost", "StockUpdateCostDTL", ""),
+            new DetailLineSource("AR", "ar-invoice", "ARInvoice", "ARInvoiceDTL", "DebtorCode"),
+            new DetailLineSource("AR", "ar-payment", "ARPayment", "ARPaymentDTL", "DebtorCode"),
+            new DetailLineSource("AR", "ar-credit-note", "ARCN", "ARCNDTL", "DebtorCode"),
+            new DetailLineSource("AR", "ar-debit-note", "ARDN", "ARDNDTL", "DebtorCode"),
+            new DetailLineSource("AR", "ar-refund", "ARRefund", "ARRefundDTL", "DebtorCode"),
+            new DetailLineSource("AP", "ap-invoice", "APInvoice", "APInvoiceDTL", "CreditorCode"),
+            new DetailLineSource("AP", "ap-payment", "APPayment", "APPaymentDTL", "CreditorCode"),
+            new DetailLineSource("AP", "ap-credit-note", "APCN", "APCNDTL", "CreditorCode"),
+            new DetailLineSource("AP", "ap-debit-note", "APDN", "APDNDTL", "CreditorCode"),
+            new DetailLineSource("AP", "ap-refund", "APRefund", "APRefundDTL", "CreditorCode")
+        };
+    }
+
     public IDictionary<string, object> ReadOntologySdkInvoiceLines(string commandType, IDictionary<string, object> command)
     {
         var specification = OntologyInvoiceSpec.For(commandType);

@@ -329,17 +329,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
         var spec = InvoicingDocumentSpec.SalesCreditNote();
         // The limit comes from an empty command, so callers of these listings always get
         // InvoicingListingLimit's default and cannot change it.
-        return WithInvoicingProbeBlock(spec, () => TableResult(
-            "salesCreditNotes",
-            QueryElmedexAdvanceDataTable(spec.TableName, InvoicingSelectColumnList(spec), InvoicingListingLimit(new Dictionary<string, object>()), "")));
+        return WithInvoicingProbeBlock(spec, () => LoadInvoicingCommandListing("salesCreditNotes", spec.CommandTypeName, null));
     }
 
     public IDictionary<string, object> ListSalesDebitNotes()
     {
         var spec = InvoicingDocumentSpec.SalesDebitNote();
-        return WithInvoicingProbeBlock(spec, () => TableResult(
-            "salesDebitNotes",
-            QueryElmedexAdvanceDataTable(spec.TableName, InvoicingSelectColumnList(spec), InvoicingListingLimit(new Dictionary<string, object>()), "")));
+        return WithInvoicingProbeBlock(spec, () => LoadInvoicingCommandListing("salesDebitNotes", spec.CommandTypeName, null));
     }
 
     public IDictionary<string, object> ListPurchaseOrders(IDictionary<string, object> command)
@@ -369,17 +365,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> ListPurchaseReturns()
     {
         var spec = InvoicingDocumentSpec.PurchaseReturn();
-        return WithInvoicingProbeBlock(spec, () => TableResult(
-            "purchaseReturns",
-            QueryElmedexAdvanceDataTable(spec.TableName, InvoicingSelectColumnList(spec), InvoicingListingLimit(new Dictionary<string, object>()), "")));
+        return WithInvoicingProbeBlock(spec, () => LoadInvoicingCommandListing("purchaseReturns", spec.CommandTypeName, null));
     }
 
     public IDictionary<string, object> ListCashPurchases()
     {
         var spec = InvoicingDocumentSpec.CashPurchase();
-        return WithInvoicingProbeBlock(spec, () => TableResult(
-            "cashPurchases",
-            QueryElmedexAdvanceDataTable(spec.TableName, InvoicingSelectColumnList(spec), InvoicingListingLimit(new Dictionary<string, object>()), "")));
+        return WithInvoicingProbeBlock(spec, () => LoadInvoicingCommandListing("cashPurchases", spec.CommandTypeName, null));
     }
 
     public IDictionary<string, object> GetSalesInvoice(IDictionary<string, object> command)
@@ -435,13 +427,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
         var spec = InvoicingDocumentSpec.SalesCreditNote();
         // The view runs inside WithInvoicingProbeBlock, so the result depends on that wrapper's
         // handling of the spec.
-        return WithInvoicingProbeBlock(spec, () => ViewElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => ViewInvoicingDocument(spec.ResultName, spec.CommandTypeName, command));
     }
 
     public IDictionary<string, object> GetSalesDebitNote(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.SalesDebitNote();
-        return WithInvoicingProbeBlock(spec, () => ViewElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => ViewInvoicingDocument(spec.ResultName, spec.CommandTypeName, command));
     }
 
     public IDictionary<string, object> GetPurchaseOrder(IDictionary<string, object> command)
@@ -471,13 +463,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> GetPurchaseReturn(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.PurchaseReturn();
-        return WithInvoicingProbeBlock(spec, () => ViewElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => ViewInvoicingDocument(spec.ResultName, spec.CommandTypeName, command));
     }
 
     public IDictionary<string, object> GetCashPurchase(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.CashPurchase();
-        return WithInvoicingProbeBlock(spec, () => ViewElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => ViewInvoicingDocument(spec.ResultName, spec.CommandTypeName, command));
     }
 
     /// <summary>
@@ -557,13 +549,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> ValidateSalesCreditNote(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.SalesCreditNote();
-        return WithInvoicingProbeBlock(spec, () => ValidateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, false, spec));
     }
 
     public IDictionary<string, object> ValidateSalesDebitNote(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.SalesDebitNote();
-        return WithInvoicingProbeBlock(spec, () => ValidateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, false, spec));
     }
 
     public IDictionary<string, object> ValidatePurchaseOrder(IDictionary<string, object> command)
@@ -584,13 +576,13 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> ValidatePurchaseReturn(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.PurchaseReturn();
-        return WithInvoicingProbeBlock(spec, () => ValidateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, false, spec));
     }
 
     public IDictionary<string, object> ValidateCashPurchase(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.CashPurchase();
-        return WithInvoicingProbeBlock(spec, () => ValidateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, false, spec));
     }
 
     public IDictionary<string, object> CreateSalesOrder(IDictionary<string, object> command)
@@ -651,7 +643,7 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> CreateSalesCreditNote(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.SalesCreditNote();
-        return WithInvoicingProbeBlock(spec, () => CreateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, true, spec));
     }
 
     /// <summary>
@@ -666,7 +658,7 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> CreateSalesDebitNote(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.SalesDebitNote();
-        return WithInvoicingProbeBlock(spec, () => CreateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, true, spec));
     }
 
     public IDictionary<string, object> UpdateSalesDebitNote(IDictionary<string, object> command)
@@ -707,6 +699,6 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
     public IDictionary<string, object> CreatePurchaseReturn(IDictionary<string, object> command)
     {
         var spec = InvoicingDocumentSpec.PurchaseReturn();
-        return WithInvoicingProbeBlock(spec, () => CreateElmedexAdvanceDocument(spec.ListTypeName, command));
+        return WithInvoicingProbeBlock(spec, () => BuildInvoicingDocument(command, true, spec));
     }
 }

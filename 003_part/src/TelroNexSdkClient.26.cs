@@ -14,7 +14,7 @@ internal sealed partial class TelroNexSdkClient
         // Credit notes, debit notes, purchase returns and cash purchases run inside
         // WithInvoicingProbeBlock for create, cancel and delete, while the other document types
         // call straight through.
-        return WithInvoicingProbeBlock(spec, delegate { return CreateInvoicingHeaderDocumentAdapter(command, spec); });
+        return WithInvoicingProbeBlock(spec, delegate { return BuildInvoicingDocument(command, true, spec); });
     }
     public IDictionary<string, object> UpdateCashPurchase(IDictionary<string, object> command) { return UpdateInvoicingHeaderDocument(command, InvoicingDocumentSpec.CashPurchase()); }
     public IDictionary<string, object> CancelSalesInvoice(IDictionary<string, object> command) { return CancelInvoicingDocument(command, InvoicingDocumentSpec.SalesInvoice()); }

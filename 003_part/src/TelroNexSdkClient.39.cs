@@ -438,8 +438,6 @@ internal sealed partial class TelroNexSdkClient {
         /// </summary>
         public string Source { get { return String.IsNullOrEmpty(CommandTypeName) ? "TelroNex DBSetting.GetDataTable read-only lookup" : CommandTypeName; } }
 
-        private static readonly TaxMaintenanceSpec[] Specs;
-
         public static TaxMaintenanceSpec ForCommand(string commandType) {
             foreach (TaxMaintenanceSpec spec in Specs) {
                 // Same rules as the stock lookup: exact, case-sensitive, first match wins, null

@@ -122,7 +122,7 @@ internal sealed partial class TelroNexSdkClient {
     /// Returns the first non-empty value in the order the names are given, or "" when every one is
     /// empty.
     /// </summary>
-    private static string FirstTableValue(DataRow row, DataTable table, string[] columnNames) {
+    private static string FirstTableValue(DataRow row, DataTable table, params string[] columnNames) {
         foreach (var columnName in columnNames) {
             var value = TableValue(row, table, columnName);
             if (!string.IsNullOrEmpty(value)) {
@@ -183,6 +183,15 @@ internal sealed partial class TelroNexSdkClient {
         if (getDataTable == null) throw new MissingMethodException(dbSetting.GetType().FullName, "GetDataTable(string,bool,object[])");
         // The result is null when the SDK returns something other than a DataTable.
         return Invoke(getDataTable, dbSetting, new object[] { sql, false, new object[0] }) as DataTable;
+    }
+
+    /// <summary>
+    /// Same as QueryDataTable(sql), but binds args to the ? placeholders of sql in order.
+    /// </summary>
+    private DataTable QueryDataTable(string sql, object[] args) {
+        var getDataTable = dbSetting.GetType().GetMethod("GetDataTable", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(string), typeof(bool), typeof(object[]) }, null);
+        if (getDataTable == null) throw new MissingMethodException(dbSetting.GetType().FullName, "GetDataTable(string,bool,object[])");
+        return Invoke(getDataTable, dbSetting, new object[] { sql, false, args }) as DataTable;
     }
 
     /// <summary>

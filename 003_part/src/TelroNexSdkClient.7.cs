@@ -705,6 +705,94 @@ internal sealed partial class TelroNexSdkClient
         return fallback;
     }
 
+    /// <summary>
+    /// Row values stay text, so the parsed flag is written back as "true" or "false".
+    /// </summary>
+    private static string ParseBoolText(string value, bool fallback)
+    {
+        return ParseBool(value, fallback) ? "true" : "false";
+    }
+
+    /// <summary>
+    /// Reflection wraps whatever the SDK throws in a TargetInvocationException, so the inner
+    /// exception is rethrown with its own stack trace and callers see the SDK's own error.
+    /// </summary>
+    private static object Invoke(System.Reflection.MethodInfo method, object target, params object[] args)
+    {
+        try
+        {
+            return method.Invoke(target, args);
+        }
+        catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            throw;
+        }
+    }
+
+    private static object Invoke(System.Reflection.ConstructorInfo constructor, params object[] args)
+    {
+        try
+        {
+            return constructor.Invoke(args);
+        }
+        catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Calls the public parameterless instance method; a missing method throws
+    /// MissingMethodException.
+    /// </summary>
+    private static object InvokeNoArg(object target, string methodName)
+    {
+        System.Reflection.MethodInfo method = target.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+        if (method == null) throw new System.MissingMethodException(target.GetType().FullName, methodName + "()");
+        return Invoke(method, target);
+    }
+
+    /// <summary>
+    /// Same as InvokeNoArg, but a null target or a missing method is skipped and gives null.
+    /// </summary>
+    private static object InvokeNoArgIfExists(object target, string methodName)
+    {
+        if (target == null) return null;
+        System.Reflection.MethodInfo method = target.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+        return method == null ? null : Invoke(method, target);
+    }
+
+    /// <summary>
+    /// Strings, bools, numbers, dates, GUIDs and enums are simple; DataTables, SDK entities and
+    /// collections are not.
+    /// </summary>
+    private static bool IsSimpleJsonValue(object value)
+    {
+        return value is string || value is bool || value is char || value is decimal || value is System.DateTime || value is System.Guid || value is System.TimeSpan || value is System.Enum
+            || (value != null && value.GetType().IsPrimitive);
+    }
+
+    /// <summary>
+    /// DBNull becomes null, enums, GUIDs and other non-simple values their invariant text, and
+    /// dates ISO-8601 text; strings, bools and numbers pass through for JsonWriter.
+    /// </summary>
+    private static object JsonValue(object value)
+    {
+        if (value == null || value == System.DBNull.Value) return null;
+        if (value is System.DateTime) return ((System.DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        if (value is string || value is bool || value is decimal || (value.GetType().IsPrimitive && !(value is char))) return value;
+        return System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    private static int TotalRows(System.Data.DataSet dataSet)
+    {
+        int rows = 0;
+        foreach (System.Data.DataTable table in dataSet.Tables) rows += table.Rows.Count;
+        return rows;
+    }
+
     private static object ParseEnum(string typeName, string value)
     {
         System.Type type = TelroNexAssemblyLoader.RequireType(typeName);

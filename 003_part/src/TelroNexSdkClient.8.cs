@@ -427,4 +427,108 @@ internal sealed partial class TelroNexSdkClient
             { "suggestedAction", "Use read commands first. Enable this action only after a separate supervised proof on the customer's account book." }
         };
     }
+    /// <summary>
+    /// Readable public properties of an SDK object. Simple values are kept as JSON values; a
+    /// nested object is described one level deep, and anything deeper, or a collection, by its
+    /// type name.
+    /// </summary>
+    private static Dictionary<string, object> ObjectProperties(object target, int depth)
+    {
+        var result = new Dictionary<string, object>();
+        if (target == null) return result;
+        foreach (var property in target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+        {
+            if (!property.CanRead || property.GetIndexParameters().Length > 0) continue;
+            object value;
+            try { value = property.GetValue(target, null); }
+            catch { continue; }
+            if (value == null || value == DBNull.Value || IsSimpleJsonValue(value)) result[property.Name] = JsonValue(value);
+            else if (depth < 1 && !(value is IEnumerable)) result[property.Name] = ObjectProperties(value, depth + 1);
+            else result[property.Name] = value.GetType().FullName;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Calls a parameterless method for its text; a missing or failing method gives "".
+    /// </summary>
+    private static string SafeInvokeText(object target, string methodName)
+    {
+        try
+        {
+            return Convert.ToString(InvokeNoArgIfExists(target, methodName), CultureInfo.InvariantCulture) ?? "";
+        }
+        catch
+        {
+            return "";
+        }
+    }
+
+    /// <summary>
+    /// A blank filter matches everything; otherwise the value must equal it, ignoring case.
+    /// </summary>
+    private static bool MatchesOptional(string filter, string value)
+    {
+        return string.IsNullOrWhiteSpace(filter) || string.Equals(filter.Trim(), (value ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static IDictionary<string, object> ObjectRowsResult(string name, List<object> rows, int totalRows, DateTime fromDate, DateTime toDate)
+    {
+        return new Dictionary<string, object>
+        {
+            { "ok", true },
+            { "name", name },
+            { "rows", totalRows },
+            { "returnedRows", rows.Count },
+            { "data", rows.ToArray() },
+            { "fromDate", fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
+            { "toDate", toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }
+        };
+    }
+
+    /// <summary>
+    /// Reads the first of the candidate tables that this account book has, keeping only the listed
+    /// columns it holds. A book without any of the tables gives ok true with no rows. A positive
+    /// maxRows caps the rows read.
+    /// </summary>
+    private IDictionary<string, object> ReadFirstExistingEInvoiceTable(string name, string[] tableNames, string[] columns, IDictionary<string, object> command)
+    {
+        var source = FirstExistingTableName(tableNames);
+        if (string.IsNullOrEmpty(source))
+        {
+            var empty = TableResult(name, null);
+            empty["source"] = "";
+            empty["message"] = "None of these e-Invoice tables exists: " + string.Join(", ", tableNames);
+            return empty;
+        }
+        var maxRows = ParseOptionalInt(Optional(command, "maxRows", "0"), -1);
+        var table = QueryDataTable("SELECT " + (maxRows > 0 ? "TOP " + maxRows.ToString(CultureInfo.InvariantCulture) + " " : "") + "* FROM " + QuoteSqlIdentifier(source));
+        if (table != null)
+        {
+            for (int i = table.Columns.Count - 1; i >= 0; i--)
+            {
+                var column = table.Columns[i].ColumnName;
+                if (Array.FindIndex(columns, c => string.Equals(c, column, StringComparison.OrdinalIgnoreCase)) < 0) table.Columns.RemoveAt(i);
+            }
+        }
+        var result = TableResult(name, table);
+        result["source"] = source;
+        return result;
+    }
+
+    /// <summary>
+    /// "all" or a blank value leaves the criteria's own default; any other value is written to the
+    /// criteria's document-type property when it has one.
+    /// </summary>
+    private static void ApplyEInvoiceDocumentCriteria(object criteria, string document)
+    {
+        if (string.IsNullOrWhiteSpace(document) || string.Equals(document.Trim(), "all", StringComparison.OrdinalIgnoreCase)) return;
+        SetPropertyIfExists(criteria, "DocType", document.Trim());
+    }
+
+    private static void ApplyEInvoiceStatusCriteria(object criteria, string status)
+    {
+        if (string.IsNullOrWhiteSpace(status) || string.Equals(status.Trim(), "all", StringComparison.OrdinalIgnoreCase)) return;
+        SetPropertyIfExists(criteria, "Status", status.Trim());
+    }
 }

@@ -102,6 +102,110 @@ internal sealed partial class TelroNexSdkClient
         return TableResult("glCashFlowAccounts", GetProperty(data, "GLMastTable") as DataTable);
     }
 
+    /// <summary>
+    /// The first of limit or maxRows caps the returned rows. Without either, every account is
+    /// returned.
+    /// </summary>
+    public IDictionary<string, object> ReadChartAccounts(IDictionary<string, object> command)
+    {
+        object data = CreateDbDataAccess("TelroNex.GL.AccountBalanceInquiry.AccountInquiry");
+        return TableResult("chartAccounts", GetProperty(data, "GLMastTable") as DataTable, OptionalInt(command, new String[] { "limit", "maxRows" }));
+    }
+
+    public IDictionary<string, object> GetGLAccount(IDictionary<string, object> command)
+    {
+        string accNo = RequiredAny(command, "accNo", "accountNo", "code");
+        object data = CreateDbDataAccess("TelroNex.GL.AccountBalanceInquiry.AccountInquiry");
+        DataTable table = GetProperty(data, "GLMastTable") as DataTable;
+        DataRow row = FindRowByText(table, new String[] { "AccNo" }, accNo);
+        if (row == null) throw new InvalidOperationException("GL account was not found: " + accNo);
+        IDictionary<string, object> result = TableResult("glAccount", SingleRowTable(table, row));
+        result["accNo"] = accNo;
+        result["source"] = "TelroNex.GL.AccountBalanceInquiry.AccountInquiry.GLMastTable";
+        return result;
+    }
+
+    /// <summary>
+    /// The balance is the sum of DR less the sum of CR over every GL posting of the account. An
+    /// account without postings has a balance of 0.
+    /// </summary>
+    public IDictionary<string, object> ReadGLAccountBalance(IDictionary<string, object> command)
+    {
+        string accNo = RequiredAny(command, "accNo", "accountNo", "code");
+        // The account number is bound as a positional parameter, not concatenated.
+        DataTable table = QueryDataTable(
+            "SELECT M.AccNo, M.Description, M.AccType, ISNULL(SUM(D.DR), 0) AS DR, ISNULL(SUM(D.CR), 0) AS CR, ISNULL(SUM(D.DR), 0) - ISNULL(SUM(D.CR), 0) AS Balance" +
+            " FROM GLMast M LEFT JOIN GLDTL D ON D.AccNo = M.AccNo WHERE M.AccNo = ? GROUP BY M.AccNo, M.Description, M.AccType",
+            new object[] { accNo });
+        if (table == null || table.Rows.Count == 0) throw new InvalidOperationException("GL account was not found: " + accNo);
+        IDictionary<string, object> result = TableResult("glAccountBalance", table);
+        result["accNo"] = accNo;
+        result["balance"] = JsonValue(table.Rows[0]["Balance"]);
+        return result;
+    }
+
+    public IDictionary<string, object> CreateGLAccount(IDictionary<string, object> command)
+    {
+        return SaveGLAccount(
+            "glAccount",
+            RequiredAny(command, "accNo", "accountNo"),
+            RequiredAny(command, "description"),
+            RequiredAny(command, "accType", "accountType"),
+            OptionalAny(command, new String[] { "parentAccNo", "parentAccountNo" }, ""),
+            OptionalAny(command, new String[] { "specialAccType", "specialAccountType" }, ""));
+    }
+
+    /// <summary>
+    /// Both accounts take the same account type and parent. Every value is read before the first
+    /// save, so a missing one saves neither account.
+    /// </summary>
+    public IDictionary<string, object> CreateFixedAssetGLAccounts(IDictionary<string, object> command)
+    {
+        string fixedAssetAccNo = RequiredAny(command, "fixedAssetAccNo", "accNo");
+        string fixedAssetDescription = RequiredAny(command, "fixedAssetDescription", "description");
+        string depreciationAccNo = RequiredAny(command, "accumulatedDepreciationAccNo", "depreciationAccNo");
+        string depreciationDescription = RequiredAny(command, "accumulatedDepreciationDescription", "depreciationDescription");
+        string accType = RequiredAny(command, "accType", "accountType");
+        string parentAccNo = OptionalAny(command, new String[] { "parentAccNo", "parentAccountNo" }, "");
+        return new Dictionary<string, object>
+        {
+            { "ok", true },
+            { "name", "fixedAssetGLAccounts" },
+            { "fixedAssetAccount", SaveGLAccount("fixedAssetGLAccount", fixedAssetAccNo, fixedAssetDescription, accType, parentAccNo, "FixedAsset") },
+            { "accumulatedDepreciationAccount", SaveGLAccount("accumulatedDepreciationGLAccount", depreciationAccNo, depreciationDescription, accType, parentAccNo, "AccumulatedDepreciation") }
+        };
+    }
+
+    /// <summary>
+    /// A blank parent or special type leaves the value the new account starts with. A special type
+    /// given as a code or loose spelling, such as SFA, is written as its SpecialAccTypeName name.
+    /// </summary>
+    private IDictionary<string, object> SaveGLAccount(string name, string accNo, string description, string accType, string parentAccNo, string specialAccType)
+    {
+        Type commandType = TelroNexAssemblyLoader.RequireType("TelroNex.GL.AccountMaintenance.AccountCommand");
+        object commandInstance = CreateTelroNexCommand(commandType);
+        object account = InvokeNoArg(commandInstance, "NewAccount");
+        SetProperty(account, "AccNo", accNo);
+        SetProperty(account, "Description", description);
+        SetProperty(account, "AccType", accType);
+        if (!String.IsNullOrEmpty(parentAccNo)) SetProperty(account, "ParentAccNo", parentAccNo);
+        if (!String.IsNullOrEmpty(specialAccType)) SetProperty(account, "SpecialAccType", SpecialAccTypeName(specialAccType));
+        InvokeNoArg(account, "Save");
+        // The fields are read back after the save, so the caller sees what TelroNex stored.
+        return new Dictionary<string, object>
+        {
+            { "ok", true },
+            { "name", name },
+            { "saved", true },
+            { "accNo", GetPropertyText(account, "AccNo") },
+            { "description", GetPropertyText(account, "Description") },
+            { "accType", GetPropertyText(account, "AccType") },
+            { "parentAccNo", GetPropertyText(account, "ParentAccNo") },
+            { "specialAccType", GetPropertyText(account, "SpecialAccType") },
+            { "source", "TelroNex.GL.AccountMaintenance.AccountCommand.NewAccount" }
+        };
+    }
+
     public IDictionary<string, object> ListGLCheques(IDictionary<string, object> command)
     {
         Type commandType = TelroNexAssemblyLoader.RequireType("TelroNex.GL.ChequeListing.ChequeListing");

@@ -76,7 +76,7 @@ internal sealed partial class TelroNexSdkClient
     /// </summary>
     private static long itemTemporaryKeySeed = -DateTime.UtcNow.Ticks;
     private static readonly IDictionary<string, OntologySourceDefinition> OntologySources = BuildOntologySources();
-    private static readonly IDictionary<string, OntologyTargetCapability> OntologyTargetCapabilities = BuildOntologyTargetCapabilities();
+    private static readonly IDictionary<string, OntologyTargetCapability> OntologyTargetCapabilities;
 
     public IDictionary<string, object> CreateAccountBook(IDictionary<string, object> command)
     {

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+// The console, the config path variable and the policy folder are process-wide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs a program's Main as a user would start it, with its own scratch config file, and keeps
+/// what it printed.
+/// </summary>
+internal sealed class ProgramRunner : IDisposable
+{
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "telronex-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly string previousConfigPath = Environment.GetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH");
+
+    public ProgramRunner()
+    {
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH", ConfigPath);
+        Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", Path.Combine(Folder, "no-install"));
+    }
+
+    public string ConfigPath { get { return Path.Combine(Folder, "connector-config.json"); } }
+    public string Out { get; private set; }
+    public string Error { get; private set; }
+
+    public string File(string name, string text)
+    {
+        string path = Path.Combine(Folder, name);
+        System.IO.File.WriteAllText(path, text);
+        return path;
+    }
+
+    public int Run(Type program, params string[] args)
+    {
+        TextWriter oldOut = Console.Out, oldError = Console.Error;
+        var output = new StringWriter();
+        var error = new StringWriter();
+        Console.SetOut(output);
+        Console.SetError(error);
+        try
+        {
+            MethodInfo main = program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+            return (int)main.Invoke(null, new object[] { args });
+        }
+        finally
+        {
+            Console.SetOut(oldOut);
+            Console.SetError(oldError);
+            Out = output.ToString();
+            Error = error.ToString();
+        }
+    }
+
+    public int RunConsole(params string[] args)
+    {
+        return Run(typeof(Program), args);
+    }
+
+    public Dictionary<string, object> OutJson()
+    {
+        return SimpleJsonParser.ParseObjectValues(Out.Trim());
+    }
+
+    public void Configure(string company)
+    {
+        Assert.Equal(0, RunConsole("configure", "--company", company, "--server", "sql01", "--database", "DB_" + company, "--user", "ADMIN", "--password", "secret"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH", previousConfigPath);
+        Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", null);
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
