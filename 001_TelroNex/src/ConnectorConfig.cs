@@ -415,7 +415,7 @@ internal sealed class ConnectorConfig
         WriteString(builder, value, true);
     }
 
-    private static void WriteString(StringBuilder builder, string value, bool escapeUppercase)
+    internal static void WriteString(StringBuilder builder, string value, bool escapeUppercase)
     {
         builder.Append('"');
         foreach (var c in value)

@@ -6,7 +6,7 @@ using System.Text;
 /// <summary>
 /// Writes values as compact JSON on one line. Dictionaries keep their own key order, so a
 /// SortedDictionary always gives the same text for the same content; the ontology code hashes
-/// that text.
+/// that text. Strings are escaped as ConnectorConfig escapes its own JSON.
 /// </summary>
 internal static class JsonWriter
 {
@@ -25,7 +25,7 @@ internal static class JsonWriter
         }
         else if (value is string || value is char || value is Enum || value is Guid)
         {
-            WriteString(builder, Convert.ToString(value, CultureInfo.InvariantCulture));
+            ConnectorConfig.WriteString(builder, Convert.ToString(value, CultureInfo.InvariantCulture), false);
         }
         else if (value is bool)
         {
@@ -33,7 +33,7 @@ internal static class JsonWriter
         }
         else if (value is DateTime)
         {
-            WriteString(builder, ((DateTime)value).ToString("o", CultureInfo.InvariantCulture));
+            ConnectorConfig.WriteString(builder, ((DateTime)value).ToString("o", CultureInfo.InvariantCulture), false);
         }
         else if (value is double || value is float)
         {
@@ -54,7 +54,7 @@ internal static class JsonWriter
                 if (!first)
                     builder.Append(',');
                 first = false;
-                WriteString(builder, Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
+                ConnectorConfig.WriteString(builder, Convert.ToString(entry.Key, CultureInfo.InvariantCulture), false);
                 builder.Append(':');
                 WriteValue(builder, entry.Value);
             }
@@ -75,40 +75,7 @@ internal static class JsonWriter
         }
         else
         {
-            WriteString(builder, Convert.ToString(value, CultureInfo.InvariantCulture));
+            ConnectorConfig.WriteString(builder, Convert.ToString(value, CultureInfo.InvariantCulture), false);
         }
-    }
-
-    private static void WriteString(StringBuilder builder, string value)
-    {
-        builder.Append('"');
-        foreach (char c in value)
-        {
-            switch (c)
-            {
-                case '\\':
-                    builder.Append("\\\\");
-                    break;
-                case '"':
-                    builder.Append("\\\"");
-                    break;
-                case '\r':
-                    builder.Append("\\r");
-                    break;
-                case '\n':
-                    builder.Append("\\n");
-                    break;
-                case '\t':
-                    builder.Append("\\t");
-                    break;
-                default:
-                    if (c < 32)
-                        builder.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-                    else
-                        builder.Append(c);
-                    break;
-            }
-        }
-        builder.Append('"');
     }
 }

@@ -134,7 +134,8 @@ public sealed class ConsoleJobTests : IDisposable
         Assert.Equal(0, runner.RunConsole("export-companies", "--out", csv));
         Assert.Equal(2m, runner.OutJson()["exported"]);
         string text = File.ReadAllText(csv);
-        Assert.Contains("beta,DB_beta,sql01,,,,,false,false", text);
+        Assert.Contains("acme,DB_acme,sql01,,,,,true,false", text);
+        Assert.Contains("beta,DB_beta,sql01,,,,,false,true", text);
         Assert.DoesNotContain("secret", text);
 
         runner.RunConsole("remove-company", "--company", "acme");
@@ -143,7 +144,7 @@ public sealed class ConsoleJobTests : IDisposable
         runner.RunConsole("companies");
         var json = runner.OutJson();
         Assert.Equal(2m, json["count"]);
-        Assert.Equal("acme", json["defaultCompanyId"]);
+        Assert.Equal("beta", json["defaultCompanyId"]);
         Assert.False(ConnectorConfig.Load(runner.ConfigPath, "beta").Active);
     }
 
