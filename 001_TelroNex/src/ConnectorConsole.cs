@@ -202,6 +202,16 @@ internal sealed class OntologySourceWatermarkRecord {
     public string SourceName;
     public string WatermarkValue;
     public DateTime ObservedUtc;
+    public string TimestampSource;
+};
+
+/// <summary>
+/// Where a watermark's ObservedUtc came from: the page read during the refresh, or the moment the
+/// refresh completed and promoted the cursor.
+/// </summary>
+internal static class OntologyWatermarkTimestampSources {
+    public const string ObservedPage = "observed-page";
+    public const string RefreshCompletion = "refresh-completion";
 };
 
 internal sealed class OntologyRefreshRunRecord {

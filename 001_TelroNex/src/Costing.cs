@@ -331,7 +331,7 @@ internal sealed class OpenAmountAuthorityResult {
     public string Reason;
     public IDictionary<string, decimal> Amounts = new SortedDictionary<string, decimal>(StringComparer.Ordinal);
     public IList<OntologyFinanceFact> EvidenceFacts = new List<OntologyFinanceFact>();
-    public IList<OntologyFinanceFact> ConflictFacts = new List<OntologyFinanceFact>();
+    public List<OntologyFinanceFact> ConflictFacts = new List<OntologyFinanceFact>();
     public IList<string> ConflictingEconomicEffectIds = new List<string>();
     public IDictionary<string, string> OpenAmountBasisAuthority = new SortedDictionary<string, string>(StringComparer.Ordinal);
 }

@@ -342,3 +342,16 @@ internal sealed class OntologyActionEngine {
         throw new ArgumentException(key + " object is required.");
     }
 }
+
+/// <summary>
+/// What the action engine works with: the company's store and clock, and the connector's policy
+/// check, validation and execution of a controlled command. Without the three delegates actions
+/// can be prepared and approved but not executed.
+/// </summary>
+internal sealed class OntologyActionContext {
+    public OntologyStore Store;
+    public Func<DateTime> Clock;
+    public Action<string> EnsureAllowed;
+    public Func<IDictionary<string, object>, IDictionary<string, object>> ValidateCommand;
+    public Func<IDictionary<string, object>, IDictionary<string, object>> ExecuteCommand;
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using TelroNex;
 /// <summary>
 /// Static catalogue and calculator for commercial metrics. It holds no state: definitions are
 /// rebuilt on every call, and each metric's identity is its code plus the domain version constant.

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using TelroNex.Connector;
 
 /// <summary>
 /// Deterministic forecast and baseline algorithms.

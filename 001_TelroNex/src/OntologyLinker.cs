@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using TelroNex.ConnectorSetup;
 
 /// <summary>
 /// Company-local ontology linking and deterministic event resolution.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
+using TelroNex.ConnectorSetup;
 
 /// <summary>
 /// Runs a one-shot timer re-armed after each run, refreshing every active company once a day at a

@@ -1,30 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using Newtonsoft.Json;
-using TelroNex.Data;
-using TelroNex.Inventory.Stock;
-
-using SD = System.Data;
-using System.Data.SQLite;
-using System.Net.Http;
-using TelroNex.Contacts.Customer;
-using TelroNex.Contacts.Supplier;
-
-using ArchonExtractionBase;
-
-using DataExtractionBase.Abstractions;
-using DataExtractionBase.Analyze;
-using DataExtractionBase.Identity;
-using DataExtractionBase.Incremental;
-using DataExtractionBase.Normalization;
-using DataExtractionBase.Domains.Sales;
-using DataExtractionBase.Domains.Purchase;
-using DataExtractionBase.Domains.Inventory;
-using DataExtractionBase.Domains.Manufacturing;
-using DataExtractionBase.Domains.StockMovement;
-using DataExtractionBase.Domains.StockAdjustment;
 
 
 namespace TelroNex
