@@ -19,8 +19,13 @@ internal sealed class ProgramRunner : IDisposable
     public ProgramRunner()
     {
         Directory.CreateDirectory(Folder);
+        // Policies and stored results sit beside the test assembly, so each test starts without them.
+        foreach (string shared in new[] { CommandPolicy.DefaultRoot, IdempotencyStore.DefaultRoot })
+            if (Directory.Exists(shared)) Directory.Delete(shared, true);
         Environment.SetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH", ConfigPath);
         Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", Path.Combine(Folder, "no-install"));
+        Environment.SetEnvironmentVariable("TELRONEX_ONTOLOGY_TEST_ROOT", Path.Combine(Folder, "ontology"));
+        Environment.SetEnvironmentVariable("TELRONEX_LOCAL_API_CONFIG_PATH", Path.Combine(Folder, "local-api-config.json"));
     }
 
     public string ConfigPath { get { return Path.Combine(Folder, "connector-config.json"); } }
@@ -74,6 +79,8 @@ internal sealed class ProgramRunner : IDisposable
     {
         Environment.SetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH", previousConfigPath);
         Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", null);
+        Environment.SetEnvironmentVariable("TELRONEX_ONTOLOGY_TEST_ROOT", null);
+        Environment.SetEnvironmentVariable("TELRONEX_LOCAL_API_CONFIG_PATH", null);
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
