@@ -67,7 +67,12 @@ internal sealed class ProgramRunner : IDisposable
 
     public Dictionary<string, object> OutJson()
     {
-        return SimpleJsonParser.ParseObjectValues(Out.Trim());
+        return OutJsonOf(Out);
+    }
+
+    public Dictionary<string, object> OutJsonOf(string printed)
+    {
+        return SimpleJsonParser.ParseObjectValues(printed.Trim());
     }
 
     public void Configure(string company)
