@@ -287,7 +287,7 @@ internal sealed partial class TelroNexSdkClient
         string search = FirstCommandText(command, "search", "q", "keyword", "text");
         string itemCode = FirstCommandText(command, "itemCode", "stockItemCode", "code");
         string itemGroup = FirstCommandText(command, "itemGroup", "group");
-        string itemType = FirstCommandText(command, "itemType", "type");
+        string itemType = FirstCommandText(command, "itemType");
         if (!string.IsNullOrWhiteSpace(search))
         {
             string like = SqlLike(search);

@@ -80,12 +80,35 @@ internal sealed class ProgramRunner : IDisposable
         Assert.Equal(0, RunConsole("configure", "--company", company, "--server", "sql01", "--database", "DB_" + company, "--user", "ADMIN", "--password", "secret"));
     }
 
+    /// <summary>
+    /// Points the connector at the SDK stand-in that the build puts in bin/&lt;Configuration&gt;/telronex-standin,
+    /// with its account books in this runner's folder, and configures company acme on book ACME.
+    /// </summary>
+    public void UseStandIn()
+    {
+        string testFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", Path.GetFullPath(Path.Combine(testFolder, "..", "..", "..", "..", "..", "bin", Path.GetFileName(Path.GetDirectoryName(testFolder)), "telronex-standin")));
+        Environment.SetEnvironmentVariable("TELRONEX_STANDIN_DATA_PATH", Path.Combine(Folder, "books"));
+        Assert.Equal(0, RunConsole("configure", "--company", "acme", "--server", "local", "--database", "ACME", "--user", "ADMIN", "--password", "admin"));
+    }
+
+    /// <summary>
+    /// Runs one command through the console's execute and returns what it printed, from stdout
+    /// when it exits 0 and from stderr otherwise.
+    /// </summary>
+    public Dictionary<string, object> Execute(string json, int exitCode = 0)
+    {
+        Assert.Equal(exitCode, RunConsole("execute", "--file", File("command-" + Guid.NewGuid().ToString("N") + ".json", json)));
+        return OutJsonOf(exitCode == 0 ? Out : Error);
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("TELRONEX_CONNECTOR_CONFIG_PATH", previousConfigPath);
         Environment.SetEnvironmentVariable("TELRONEX_ACCOUNTING_PATH", null);
         Environment.SetEnvironmentVariable("TELRONEX_ONTOLOGY_TEST_ROOT", null);
         Environment.SetEnvironmentVariable("TELRONEX_LOCAL_API_CONFIG_PATH", null);
+        Environment.SetEnvironmentVariable("TELRONEX_STANDIN_DATA_PATH", null);
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in helper for the accounting product's entities: a record held in one DataRow of its
-// table, so that saving writes the row back to the account book's store.
+// Stand-in helper for the accounting product's entities and their lines: a record held in one
+// DataRow of its table, so that saving writes the row back to the account book's store.
 using System;
 using System.Data;
 using System.Globalization;
@@ -12,6 +12,11 @@ namespace TelroNex.Data
         {
             if (table.Rows.Count == 0) table.Rows.Add(table.NewRow());
             Row = table.Rows[0];
+        }
+
+        protected StandInRecord(DataRow row)
+        {
+            Row = row;
         }
 
         public DataRow Row { get; private set; }
