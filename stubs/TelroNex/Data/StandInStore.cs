@@ -151,14 +151,34 @@ namespace TelroNex.Data
         }
 
         /// <summary>
+        /// The next document number of a table: the prefix and six digits, one past the largest
+        /// number stored with that prefix, e.g. IV-000003 after IV-000002.
+        /// </summary>
+        public string NextDocNo(string table, string prefix)
+        {
+            long next = Convert.ToInt64(Scalar("SELECT IFNULL(MAX(CAST(SUBSTR(DocNo, ?) AS INTEGER)), 0) + 1 FROM [" + table + "] WHERE DocNo LIKE ?", prefix.Length + 2, prefix + "-%"), CultureInfo.InvariantCulture);
+            return prefix + "-" + next.ToString("000000", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
         /// Writes every row of the table into the stored table of that name, replacing rows with
-        /// the same primary key; rows deleted from the table are left to the caller.
+        /// the same primary key; rows deleted from the table are left to the caller. A column the
+        /// stored table lacks, such as a new UDF_ field, is added to it first.
         /// </summary>
         public void Save(DataTable table)
         {
             using (SQLiteConnection connection = Connect())
             using (SQLiteTransaction transaction = connection.BeginTransaction())
             {
+                var stored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (var columns = new SQLiteCommand("PRAGMA table_info([" + table.TableName + "])", connection, transaction))
+                using (SQLiteDataReader reader = columns.ExecuteReader())
+                    while (reader.Read()) stored.Add(reader.GetString(1));
+                foreach (DataColumn column in table.Columns)
+                {
+                    if (stored.Contains(column.ColumnName)) continue;
+                    using (var alter = new SQLiteCommand("ALTER TABLE [" + table.TableName + "] ADD COLUMN [" + column.ColumnName + "] TEXT", connection, transaction)) alter.ExecuteNonQuery();
+                }
                 foreach (DataRow row in table.Rows)
                 {
                     if (row.RowState == DataRowState.Deleted) continue;
