@@ -1,10 +1,8 @@
 // Stand-in for what the accounting product's debtor and creditor maintenance share: a master
 // record kept in one row of <table>, with its branch rows in <table>Branch, its contact rows in
-// <table>Contact and its user-defined values in <table>UDF.
+// <table>Contact and its user-defined values in the UDF_ columns of its row.
 using System;
 using System.Data;
-using System.Globalization;
-using System.Linq;
 using TelroNex.Data;
 
 namespace TelroNex.ARAP
@@ -27,11 +25,11 @@ namespace TelroNex.ARAP
         }
 
         /// <summary>
-        /// Master, branch, contact and UDF tables with no rows, for a new record.
+        /// Master, branch and contact tables with no rows, for a new record.
         /// </summary>
         protected DataTable[] EmptyTables()
         {
-            return new[] { Store.EmptyTable(table), Store.EmptyTable(table + "Branch"), Store.EmptyTable(table + "Contact"), Store.EmptyTable(table + "UDF") };
+            return new[] { Store.EmptyTable(table), Store.EmptyTable(table + "Branch"), Store.EmptyTable(table + "Contact") };
         }
 
         /// <summary>
@@ -41,7 +39,7 @@ namespace TelroNex.ARAP
         {
             DataTable master = Store.Rows(table, "AccNo", accNo ?? "");
             if (master.Rows.Count == 0) return null;
-            return new[] { master, Store.Rows(table + "Branch", "AccNo", accNo), Store.Rows(table + "Contact", "AccNo", accNo), Store.Rows(table + "UDF", "AccNo", accNo) };
+            return new[] { master, Store.Rows(table + "Branch", "AccNo", accNo), Store.Rows(table + "Contact", "AccNo", accNo) };
         }
 
         /// <summary>
@@ -60,8 +58,7 @@ namespace TelroNex.ARAP
 
         /// <summary>
         /// Refuses a blank AccNo and a new record whose AccNo is taken. The branch and contact rows
-        /// and UDF values held by the entity replace the stored ones; rows without a key get the next
-        /// AutoKey.
+        /// held by the entity replace the stored ones; rows without a key get the next AutoKey.
         /// </summary>
         protected void SaveEntity(ArapMasterEntity entity, string userId)
         {
@@ -73,7 +70,6 @@ namespace TelroNex.ARAP
             Store.Save(entity.Row.Table);
             SaveChildRows(entity.BranchTable, accNo);
             SaveChildRows(entity.ContactTable, accNo);
-            SaveChildRows(entity.UDF.Rows, accNo);
             entity.IsNew = false;
         }
 
@@ -98,13 +94,13 @@ namespace TelroNex.ARAP
         {
             BranchTable = tables[1];
             ContactTable = tables[2];
-            UDF = new ArapMasterUDF(tables[3]);
+            UDF = new StandInUdf(Row);
         }
 
         internal bool IsNew { get; set; }
         public DataTable BranchTable { get; private set; }
         public DataTable ContactTable { get; private set; }
-        public ArapMasterUDF UDF { get; private set; }
+        public StandInUdf UDF { get; private set; }
 
         public string AccNo { get { return Text("AccNo"); } set { Set("AccNo", value); } }
         public string CompanyName { get { return Text("CompanyName"); } set { Set("CompanyName", value); } }
@@ -142,41 +138,6 @@ namespace TelroNex.ARAP
         {
             Set("LastModified", DateTime.Now);
             Set("LastModifiedUserID", userId);
-        }
-    }
-
-    /// <summary>
-    /// The user-defined values of one record, one row per field; any field name holds any value,
-    /// kept as text.
-    /// </summary>
-    public class ArapMasterUDF
-    {
-        internal ArapMasterUDF(DataTable rows)
-        {
-            Rows = rows;
-        }
-
-        internal DataTable Rows { get; private set; }
-
-        public object this[string field]
-        {
-            get { DataRow row = Find(field); return row == null ? null : row["Value"]; }
-            set
-            {
-                DataRow row = Find(field);
-                if (row == null)
-                {
-                    row = Rows.NewRow();
-                    row["Field"] = field;
-                    Rows.Rows.Add(row);
-                }
-                row["Value"] = value == null ? DBNull.Value : (object)Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-        }
-
-        private DataRow Find(string field)
-        {
-            return Rows.Rows.Cast<DataRow>().FirstOrDefault(row => string.Equals(Convert.ToString(row["Field"]), field, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

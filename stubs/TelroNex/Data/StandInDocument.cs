@@ -36,10 +36,18 @@ namespace TelroNex.Data
         /// </summary>
         protected DataRow NewDetailRow()
         {
-            DataRow line = Detail.NewRow();
+            return NewLineRow(Detail);
+        }
+
+        /// <summary>
+        /// A new row of one of the document's line tables, such as its payment rows.
+        /// </summary>
+        protected DataRow NewLineRow(DataTable lines)
+        {
+            DataRow line = lines.NewRow();
             line["DtlKey"] = nextTemporaryKey--;
-            line["Seq"] = Detail.Rows.Count + 1;
-            Detail.Rows.Add(line);
+            line["Seq"] = lines.Rows.Count + 1;
+            lines.Rows.Add(line);
             return line;
         }
 
@@ -70,15 +78,23 @@ namespace TelroNex.Data
             if (string.IsNullOrWhiteSpace(DocNo)) DocNo = Store.NextDocNo(Row.Table.TableName, DocNoPrefix);
             if (Row.IsNull("DocDate")) DocDate = DateTime.Today;
             Set("LastModified", DateTime.Now);
-            long nextKey = Store.NextKey(Detail.TableName, "DtlKey");
-            foreach (DataRow line in Detail.Rows)
+            Store.Save(Row.Table);
+            SaveLines(Detail);
+        }
+
+        /// <summary>
+        /// Replaces the stored rows of one line table with the document's; new rows get their DtlKey.
+        /// </summary>
+        protected void SaveLines(DataTable lines)
+        {
+            long nextKey = Store.NextKey(lines.TableName, "DtlKey");
+            foreach (DataRow line in lines.Rows)
             {
                 line["DocKey"] = DocKey;
                 if (Convert.ToInt64(line["DtlKey"]) <= 0) line["DtlKey"] = nextKey++;
             }
-            Store.Save(Row.Table);
-            Store.Execute("DELETE FROM [" + Detail.TableName + "] WHERE DocKey = ?", DocKey);
-            Store.Save(Detail);
+            Store.Execute("DELETE FROM [" + lines.TableName + "] WHERE DocKey = ?", DocKey);
+            Store.Save(lines);
         }
     }
 }

@@ -59,6 +59,3 @@ CREATE TABLE APInvoiceSetting (DefaultAPInvoiceJournalType TEXT, LastSavedAPInvo
 INSERT INTO APInvoiceSetting VALUES ('PURCHASE', '');
 CREATE TABLE JournalEntrySetting (DefaultJournalEntryJournalType TEXT, LastSavedJournalEntryJournalType TEXT);
 INSERT INTO JournalEntrySetting VALUES ('GENERAL', '');
-
-CREATE TABLE DebtorUDF (AccNo TEXT COLLATE NOCASE, Field TEXT COLLATE NOCASE, Value TEXT, PRIMARY KEY (AccNo, Field));
-CREATE TABLE CreditorUDF (AccNo TEXT COLLATE NOCASE, Field TEXT COLLATE NOCASE, Value TEXT, PRIMARY KEY (AccNo, Field));

@@ -1,5 +1,5 @@
 -- Stand-in account book, part 3: stock items with their UOMs, batches, prices, sub-codes,
--- replacements, opening balances, user-defined values and bills of materials, with seed rows.
+-- replacements, opening balances and bills of materials, with seed rows.
 -- Flags are 'T'/'F'; GUID columns hold System.Guid values.
 CREATE TABLE Item (ItemCode TEXT PRIMARY KEY COLLATE NOCASE, Description TEXT, Desc2 TEXT, FurtherDescription TEXT, ItemGroup TEXT, ItemType TEXT,
   StockControl TEXT DEFAULT 'T', SalesUOM TEXT, PurchaseUOM TEXT, ReportUOM TEXT, BaseUOM TEXT, TaxCode TEXT, PurchaseTaxCode TEXT,
@@ -37,8 +37,6 @@ CREATE TABLE ItemOpeningBalance (ItemOpeningKey INTEGER PRIMARY KEY, ItemCode TE
 INSERT INTO ItemOpeningBalance (ItemOpeningKey, ItemCode, Seq, Location, UOM, Qty, Cost, DocDate, LastUpdate) VALUES
   (1, '00001', 1, 'HQ', 'PCS', 500, 0.20, '2026-01-01 00:00:00', 0), (2, '00001', 2, 'STORE', 'BOX', 3, 18, '2026-01-01 00:00:00', 0),
   (3, '00002', 1, 'HQ', 'PCS', 800, 0.10, '2026-01-01 00:00:00', 0), (4, '00003', 1, 'HQ', 'SET', 20, 0.35, '2026-01-01 00:00:00', 0);
-
-CREATE TABLE ItemUDF (ItemCode TEXT, Field TEXT, Value TEXT, PRIMARY KEY (ItemCode, Field));
 
 -- A bill of materials: its header in ItemBOM, its lines (also the item's ItemBOMTable) in ItemBOMDTL.
 CREATE TABLE ItemBOM (ItemCode TEXT PRIMARY KEY COLLATE NOCASE, Description TEXT, AssemblyCost DECIMAL(18,4), FinishGoodCost DECIMAL(18,4), ItemBomAutoUpdateMethod TEXT,

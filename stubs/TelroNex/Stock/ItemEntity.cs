@@ -1,6 +1,6 @@
 // Stand-in for the accounting product's stock item entity (what ItemDataAccess hands out): the
-// Item row, its child tables (UOMs, batches, prices, sub-codes, replacements, opening balances,
-// BOM lines) and its user-defined values, saved back as they were filled in.
+// Item row with its user-defined values as UDF_ columns, and its child tables (UOMs, batches,
+// prices, sub-codes, replacements, opening balances, BOM lines), saved back as they were filled in.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -35,8 +35,7 @@ namespace TelroNex.Stock.Item
             ItemOpeningBalance = store.Rows("ItemOpeningBalance", "ItemCode", code);
             ItemBOMTable = store.Query("SELECT * FROM ItemBOMDTL WHERE ItemCode = ? ORDER BY Seq", new object[] { code });
             ItemBOMTable.TableName = "ItemBOMDTL";
-            UDF = new ItemUDF();
-            foreach (DataRow row in store.Rows("ItemUDF", "ItemCode", code).Rows) UDF[Convert.ToString(row["Field"])] = row["Value"];
+            UDF = new StandInUdf(Row);
         }
 
         internal bool IsNew { get; private set; }
@@ -74,7 +73,7 @@ namespace TelroNex.Stock.Item
         public DataTable ItemReplacementTable { get; private set; }
         public DataTable ItemOpeningBalance { get; private set; }
         public DataTable ItemBOMTable { get; private set; }
-        public ItemUDF UDF { get; private set; }
+        public StandInUdf UDF { get; private set; }
 
         private DataTable[] Children
         {
@@ -96,7 +95,8 @@ namespace TelroNex.Stock.Item
         public ItemEntity CopyToNewItem(bool copyDetails)
         {
             var copy = new ItemEntity(store, store.EmptyTable("Item"), true);
-            copy.Row.ItemArray = Row.ItemArray;
+            foreach (DataColumn column in copy.Row.Table.Columns)
+                if (!column.ColumnName.StartsWith("UDF_", StringComparison.OrdinalIgnoreCase)) copy.Row[column] = Row[column.ColumnName];
             copy.ItemCode = null;
             if (copyDetails)
             {
@@ -143,8 +143,8 @@ namespace TelroNex.Stock.Item
         }
 
         /// <summary>
-        /// Writes the Item row and replaces the item's stored child rows and user-defined values
-        /// with the entity's; child rows without a key get the next free key.
+        /// Writes the Item row and replaces the item's stored child rows with the entity's; child
+        /// rows without a key get the next free key.
         /// </summary>
         internal void Save(string userId)
         {
@@ -156,13 +156,9 @@ namespace TelroNex.Stock.Item
             Set("LastModified", DateTime.Now);
             Set("LastModifiedUserID", userId);
             store.Save(Row.Table);
-            foreach (string table in new[] { "ItemUOM", "ItemBatch", "ItemPrice", "ItemSubCode", "ItemReplacement", "ItemOpeningBalance", "ItemBOMDTL", "ItemUDF" })
+            foreach (string table in new[] { "ItemUOM", "ItemBatch", "ItemPrice", "ItemSubCode", "ItemReplacement", "ItemOpeningBalance", "ItemBOMDTL" })
                 store.Execute("DELETE FROM [" + table + "] WHERE ItemCode = ?", code);
             foreach (DataTable table in Children) SaveRows(table, code);
-            DataTable udf = store.EmptyTable("ItemUDF");
-            foreach (KeyValuePair<string, object> value in UDF.Values)
-                udf.Rows.Add(code, value.Key, value.Value == null ? null : Convert.ToString(value.Value, CultureInfo.InvariantCulture));
-            store.Save(udf);
             IsNew = false;
         }
 
@@ -184,22 +180,6 @@ namespace TelroNex.Stock.Item
             }
             store.Save(table);
         }
-    }
-
-    /// <summary>
-    /// Stand-in for the item's user-defined values: any field name holds any value.
-    /// </summary>
-    public class ItemUDF
-    {
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-        public object this[string field]
-        {
-            get { object value; return values.TryGetValue(field, out value) ? value : null; }
-            set { values[field] = value; }
-        }
-
-        internal IDictionary<string, object> Values { get { return values; } }
     }
 
     /// <summary>

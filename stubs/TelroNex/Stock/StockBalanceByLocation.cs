@@ -1,6 +1,7 @@
 // Stand-in for the accounting product's stock-balance-by-location inquiry
-// (TelroNex.Stock.StockBalanceByLocation.StockBalanceByLocation and its criteria). With no stock
-// documents in the stand-in yet, a balance is the sum of the items' opening balance quantities.
+// (TelroNex.Stock.StockBalanceByLocation.StockBalanceByLocation and its criteria): a balance is the
+// sum of the quantities in the StockTransaction view, the items' opening balances and the stock
+// documents' lines, with no costing.
 using System.Collections.Generic;
 using System.Data;
 using TelroNex.Data;
@@ -50,7 +51,7 @@ namespace TelroNex.Stock.StockBalanceByLocation
         /// <summary>
         /// One row per item (and location, UOM, batch when those are visible); without UOMs the
         /// quantity is in the base UOM through the UOM rates. Ranges are inclusive and ignore case;
-        /// items without opening rows come with a zero quantity when asked for and no location is set.
+        /// items that never moved come with a zero quantity when asked for and no location is set.
         /// </summary>
         public void Inquire(StockBalanceByLocationCriteria criteria)
         {
@@ -67,13 +68,13 @@ namespace TelroNex.Stock.StockBalanceByLocation
             string qty = criteria.UOMVisible ? "o.Qty" : "o.Qty * IFNULL(u.Rate, 1)";
             string batch = criteria.BatchVisible ? "IFNULL(o.BatchNo, '')" : "''";
             string sql = "SELECT i.ItemCode, i.Description, " + location + " AS Location, " + uom + " AS UOM, " + batch + " AS BatchNo, SUM(" + qty + ") AS Qty "
-                + "FROM ItemOpeningBalance o JOIN Item i ON i.ItemCode = o.ItemCode LEFT JOIN ItemUOM u ON u.ItemCode = o.ItemCode AND u.UOM = o.UOM"
+                + "FROM StockTransaction o JOIN Item i ON i.ItemCode = o.ItemCode LEFT JOIN ItemUOM u ON u.ItemCode = o.ItemCode AND u.UOM = o.UOM"
                 + (where.Count == 0 ? "" : " WHERE " + string.Join(" AND ", where))
                 + " GROUP BY i.ItemCode, i.Description, " + location + ", " + uom + ", " + batch
                 + (criteria.IncludeZeroBalance ? "" : " HAVING SUM(" + qty + ") <> 0");
             if (criteria.IncludeNonTransactionItem && string.IsNullOrEmpty(criteria.FromLocation) && string.IsNullOrEmpty(criteria.ToLocation))
             {
-                itemWhere.Add("NOT EXISTS (SELECT 1 FROM ItemOpeningBalance b WHERE b.ItemCode = i.ItemCode)");
+                itemWhere.Add("NOT EXISTS (SELECT 1 FROM StockTransaction b WHERE b.ItemCode = i.ItemCode)");
                 sql += " UNION ALL SELECT i.ItemCode, i.Description, '', i.BaseUOM, '', 0 FROM Item i WHERE " + string.Join(" AND ", itemWhere);
                 args.AddRange(itemArgs);
             }

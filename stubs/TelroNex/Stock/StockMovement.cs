@@ -1,6 +1,6 @@
 // Stand-in for the accounting product's stock movement inquiry
-// (TelroNex.Stock.StockMovement.StockMovementFormHelper and StockMovementCriteria). With no stock
-// documents in the stand-in yet, the movements are the items' opening balance rows.
+// (TelroNex.Stock.StockMovement.StockMovementFormHelper and StockMovementCriteria): the rows of the
+// StockTransaction view, the items' opening balances and the stock documents' lines.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -35,8 +35,8 @@ namespace TelroNex.Stock.StockMovement
         public DataSet dsStockMovement { get; private set; }
 
         /// <summary>
-        /// The opening rows dated up to toDate (undated ones included), as document type OB, by
-        /// item, date and location.
+        /// The movements dated up to toDate (undated opening rows included), by item, date and
+        /// location; opening rows have document type OB.
         /// </summary>
         public void Inquire(DateTime fromDate, DateTime toDate)
         {
@@ -44,8 +44,8 @@ namespace TelroNex.Stock.StockMovement
             var where = new List<string> { "(o.DocDate IS NULL OR o.DocDate < ?)" };
             if (!criteria.PrintActiveItem) where.Add("IFNULL(i.IsActive, 'T') <> 'T'");
             if (!criteria.PrintInactiveItem) where.Add("IFNULL(i.IsActive, 'T') = 'T'");
-            DataTable movement = userSession.DBSetting.Store.Query("SELECT o.ItemCode, i.Description, o.DocDate, 'OB' AS DocType, 'Opening Balance' AS DocDescription, o.Location, o.UOM, "
-                + "o.BatchNo, o.Qty, o.Cost FROM ItemOpeningBalance o JOIN Item i ON i.ItemCode = o.ItemCode WHERE " + string.Join(" AND ", where)
+            DataTable movement = userSession.DBSetting.Store.Query("SELECT o.ItemCode, i.Description, o.DocDate, o.DocType, o.DocNo, o.DocDescription, o.Location, o.UOM, "
+                + "o.BatchNo, o.Qty, o.Cost FROM StockTransaction o JOIN Item i ON i.ItemCode = o.ItemCode WHERE " + string.Join(" AND ", where)
                 + " ORDER BY o.ItemCode, o.DocDate, o.Location, o.Seq", new object[] { toDate.Date.AddDays(1) });
             movement.TableName = "StockMovement";
             dsStockMovement = new DataSet("StockMovement");
