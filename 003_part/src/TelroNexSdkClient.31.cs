@@ -352,6 +352,7 @@ internal sealed partial class TelroNexSdkClient
         MethodInfo viewMethod = commandType.GetMethod("View", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(string) }, null);
         if (viewMethod == null) throw new MissingMethodException(commandType.FullName, "View(string)");
         object packageData = Invoke(viewMethod, telroNexCommand, Required(command, "packageCode"));
+        if (packageData == null) throw new InvalidOperationException("TelroNex item package was not found: " + Required(command, "packageCode"));
         return ItemPackageResult("itemPackage", packageData, true);
     }
 

@@ -94,7 +94,7 @@ namespace TelroNex.Data
         {
             if (value == null) return DBNull.Value;
             if (value is bool) return (bool)value ? "T" : "F";
-            if (value is DateTime) return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            if (value is DateTime) return ((DateTime)value).ToString(((DateTime)value).TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             if (value is Enum) return value.ToString();
             return value;
         }

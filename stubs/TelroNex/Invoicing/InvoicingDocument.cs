@@ -119,6 +119,14 @@ namespace TelroNex.Invoicing
         public override void Save()
         {
             if (string.IsNullOrWhiteSpace(Text(Party + "Code"))) throw new InvalidOperationException(Party + "Code is required.");
+            if (Store.Scalar("SELECT CompanyName FROM [" + Party + "] WHERE AccNo = ?", Text(Party + "Code")) == null)
+                throw new ArgumentException(Party + " code was not found: " + Text(Party + "Code"));
+            foreach (DataRow line in Detail.Rows)
+            {
+                string itemCode = line["ItemCode"] == DBNull.Value ? "" : Convert.ToString(line["ItemCode"]);
+                if (itemCode.Length > 0 && Convert.ToInt64(Store.Scalar("SELECT COUNT(*) FROM Item WHERE ItemCode = ?", itemCode)) == 0)
+                    throw new ArgumentException("Item code was not found: " + itemCode);
+            }
             if (!string.IsNullOrWhiteSpace(DocNo) && Convert.ToInt64(Store.Scalar("SELECT COUNT(*) FROM [" + Command.Table + "] WHERE DocNo = ? AND DocKey <> ?", DocNo, DocKey)) > 0)
                 throw new InvalidOperationException("Document number " + DocNo + " already exists.");
             CalcNetTotal();
@@ -142,15 +150,14 @@ namespace TelroNex.Invoicing
         }
 
         /// <summary>
-        /// Sets the debtor or creditor code after checking it is in that master table, and takes
-        /// the party's company name as DebtorName or CreditorName when the document has none.
+        /// Sets the debtor or creditor code and takes the party's company name as DebtorName or
+        /// CreditorName when the document has none; Save refuses a code the book does not have.
         /// </summary>
         private protected void SetParty(string code)
         {
             object name = Store.Scalar("SELECT CompanyName FROM [" + Party + "] WHERE AccNo = ?", code ?? "");
-            if (name == null) throw new ArgumentException(Party + " code was not found: " + code);
             Set(Party + "Code", code);
-            if (string.IsNullOrEmpty(Text(Party + "Name"))) Set(Party + "Name", name);
+            if (name != null && string.IsNullOrEmpty(Text(Party + "Name"))) Set(Party + "Name", name);
         }
 
         /// <summary>
@@ -324,14 +331,14 @@ namespace TelroNex.Invoicing
         }
 
         /// <summary>
-        /// Refuses an item the book does not have; a line without a description or UOM takes the
-        /// item's description and its sales or purchase UOM.
+        /// A line without a description or UOM takes the item's description and its sales or
+        /// purchase UOM; the document's Save refuses an item the book does not have.
         /// </summary>
         private void SetItem(string itemCode)
         {
             DataTable item = document.Store.Query("SELECT Description, " + document.ItemUomColumn + " AS UOM FROM Item WHERE ItemCode = ?", new object[] { itemCode ?? "" });
-            if (item.Rows.Count == 0) throw new ArgumentException("Item code was not found: " + itemCode);
             Set("ItemCode", itemCode);
+            if (item.Rows.Count == 0) return;
             if (string.IsNullOrEmpty(Description)) Description = Convert.ToString(item.Rows[0]["Description"]);
             if (string.IsNullOrEmpty(UOM)) UOM = Convert.ToString(item.Rows[0]["UOM"]);
         }
