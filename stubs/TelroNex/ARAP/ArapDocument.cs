@@ -381,14 +381,7 @@ namespace TelroNex.ARAP
 
         public TLine GetDetailByDtlKey(long dtlKey)
         {
-            DataRow row = DetailRow(dtlKey);
-            if (row == null) throw new ArgumentException("Document line was not found: " + dtlKey);
-            return line(row);
-        }
-
-        public void DeleteDetail(int index)
-        {
-            Detail.Rows.RemoveAt(index);
+            return line(RequiredDetailRow(dtlKey));
         }
     }
 

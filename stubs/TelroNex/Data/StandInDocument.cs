@@ -61,11 +61,27 @@ namespace TelroNex.Data
             Detail.Rows.Clear();
         }
 
-        public void DeleteDetail(long dtlKey)
+        /// <summary>
+        /// The line with that DtlKey; a key the document does not have is refused.
+        /// </summary>
+        protected DataRow RequiredDetailRow(long dtlKey)
         {
             DataRow line = DetailRow(dtlKey);
             if (line == null) throw new ArgumentException("Document line was not found: " + dtlKey);
-            Detail.Rows.Remove(line);
+            return line;
+        }
+
+        public void DeleteDetail(long dtlKey)
+        {
+            Detail.Rows.Remove(RequiredDetailRow(dtlKey));
+        }
+
+        /// <summary>
+        /// Removes the line at that 0-based position.
+        /// </summary>
+        public void DeleteDetail(int index)
+        {
+            Detail.Rows.RemoveAt(index);
         }
 
         /// <summary>

@@ -35,11 +35,6 @@ namespace TelroNex.GL
         public decimal CurrencyRate { get { return Number("CurrencyRate"); } set { Set("CurrencyRate", value); } }
         public string Note { get { return Text("Note"); } set { Set("Note", value); } }
 
-        public void DeleteDetail(int index)
-        {
-            Detail.Rows.RemoveAt(index);
-        }
-
         public void EndEdit()
         {
         }

@@ -91,14 +91,7 @@ namespace TelroNex.Invoicing
 
         public InvoicingDetail GetDetailByDtlKey(long dtlKey)
         {
-            DataRow line = DetailRow(dtlKey);
-            if (line == null) throw new ArgumentException("Document line was not found: " + dtlKey);
-            return new InvoicingDetail(this, line);
-        }
-
-        public void DeleteDetail(int index)
-        {
-            Detail.Rows.RemoveAt(index);
+            return new InvoicingDetail(this, RequiredDetailRow(dtlKey));
         }
 
         /// <summary>

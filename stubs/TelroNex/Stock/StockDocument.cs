@@ -100,14 +100,7 @@ namespace TelroNex.Stock
 
         public StockDocumentDetail GetDetailByDtlKey(long dtlKey)
         {
-            DataRow line = DetailRow(dtlKey);
-            if (line == null) throw new ArgumentException("Document line was not found: " + dtlKey);
-            return new StockDocumentDetail(Store, line);
-        }
-
-        public void DeleteDetail(int index)
-        {
-            Detail.Rows.RemoveAt(index);
+            return new StockDocumentDetail(Store, RequiredDetailRow(dtlKey));
         }
 
         public override void Save()
