@@ -1,14 +1,15 @@
 // Stand-in for the accounting product's TelroNex.ARAP.APInvoice.APInvoiceDataAccess and its entity:
 // supplier invoices of account lines, kept in APInvoice and APInvoiceDTL, also found by the
-// supplier's invoice number, with the creditor defaults a new invoice takes.
+// supplier's invoice number, with the creditor defaults a new invoice takes; also read line by line.
 using System;
 using System.Data;
 using TelroNex.Authentication;
 using TelroNex.Data;
+using TelroNex.SearchFilter;
 
 namespace TelroNex.ARAP.APInvoice
 {
-    public class APInvoiceDataAccess : ArapDocumentDataAccess<APInvoiceEntity>
+    public class APInvoiceDataAccess : ArapInvoiceDataAccess<APInvoiceEntity>
     {
         private APInvoiceDataAccess(DBSetting dbSetting) : base(dbSetting, "APInvoice", "APInvoiceDTL", (store, master, detail) => new APInvoiceEntity(store, master, detail))
         {
@@ -29,6 +30,7 @@ namespace TelroNex.ARAP.APInvoice
         public void DeleteAPInvoice(long docKey, string userId) { Delete(docKey); }
         public void DeleteAPInvoice(string docNo, string userId) { Delete(docNo); }
         public void DeleteAPInvoice(string supplierInvoiceNo, string creditorCode, string userId) { Delete(BySupplierInvoice(supplierInvoiceNo, creditorCode)); }
+        public DataTable LoadAPInvoiceMasterDetailData(string[] fields, string masterAlias, string detailAlias, SearchCriteria criteria) { return LoadMasterDetail(fields, masterAlias, detailAlias, criteria); }
 
         /// <summary>
         /// Null when the creditor has no invoice with that number that is not void.

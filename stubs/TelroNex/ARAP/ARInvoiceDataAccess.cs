@@ -1,12 +1,13 @@
 // Stand-in for the accounting product's TelroNex.ARAP.ARInvoice.ARInvoiceDataAccess and its entity:
-// customer invoices of account lines, kept in ARInvoice and ARInvoiceDTL.
+// customer invoices of account lines, kept in ARInvoice and ARInvoiceDTL, also read line by line.
 using System.Data;
 using TelroNex.Authentication;
 using TelroNex.Data;
+using TelroNex.SearchFilter;
 
 namespace TelroNex.ARAP.ARInvoice
 {
-    public class ARInvoiceDataAccess : ArapDocumentDataAccess<ARInvoiceEntity>
+    public class ARInvoiceDataAccess : ArapInvoiceDataAccess<ARInvoiceEntity>
     {
         private ARInvoiceDataAccess(DBSetting dbSetting) : base(dbSetting, "ARInvoice", "ARInvoiceDTL", (store, master, detail) => new ARInvoiceEntity(store, master, detail))
         {
@@ -25,6 +26,7 @@ namespace TelroNex.ARAP.ARInvoice
         public void CancelARInvoice(string docNo, string userId) { Cancel(docNo, userId); }
         public void DeleteARInvoice(long docKey, string userId) { Delete(docKey); }
         public void DeleteARInvoice(string docNo, string userId) { Delete(docNo); }
+        public DataTable LoadARInvoiceMasterDetailData(string[] fields, string masterAlias, string detailAlias, SearchCriteria criteria) { return LoadMasterDetail(fields, masterAlias, detailAlias, criteria); }
     }
 
     public class ARInvoiceEntity : ArapAccountDocument

@@ -37,8 +37,10 @@ namespace TelroNex.Data
         }
 
         /// <summary>
-        /// TOP n becomes LIMIT n, ISNULL IFNULL, CONVERT(type, x) CAST(x AS TEXT), string + string
-        /// ||, and the INFORMATION_SCHEMA table list sqlite_master.
+        /// TOP n becomes LIMIT n, ISNULL IFNULL, CONVERT(type, x) CAST(x AS TEXT), CAST(x AS
+        /// decimal(p, s)) CAST(x AS REAL) (SQLite's decimal would turn 18.0 into the integer 18 and
+        /// type a result column by it), string + string ||, and the INFORMATION_SCHEMA table list
+        /// sqlite_master.
         /// </summary>
         internal static string ToSqlite(string sql)
         {
@@ -47,6 +49,7 @@ namespace TelroNex.Data
             if (top.Success) text = "SELECT " + text.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             text = Regex.Replace(text, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\bCONVERT\s*\(\s*n?varchar\s*\(\s*\d+\s*\)\s*,\s*([^()]+?)\s*\)", "CAST($1 AS TEXT)", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"\bAS\s+decimal\s*\(\s*\d+\s*,\s*\d+\s*\)", "AS REAL", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"'\s*\+\s*|\s*\+\s*'", match => match.Value.Replace("+", "||"));
             text = Regex.Replace(text, @"\bFROM\s+INFORMATION_SCHEMA\.TABLES\s+WHERE\s+TABLE_NAME\s*=", "FROM (SELECT name AS TABLE_NAME FROM sqlite_master WHERE type = 'table') WHERE TABLE_NAME =", RegexOptions.IgnoreCase);
             return text;

@@ -1,12 +1,13 @@
 // Stand-in for what the accounting product's stock document commands share (stock adjustment,
 // receive, issue, transfer, UOM conversion, take, write-off and update cost, the manufacturing
 // documents, and item packages): a document is a header row in <table> with its lines in
-// <table>DTL, made new, opened by its number, listed, voided and deleted.
+// <table>DTL, made new, opened by its number, listed, voided, deleted and handed to its report.
 using System;
 using System.Data;
 using System.Linq;
 using TelroNex.Authentication;
 using TelroNex.Data;
+using TelroNex.Report;
 
 namespace TelroNex.Stock
 {
@@ -86,6 +87,14 @@ namespace TelroNex.Stock
         public StockDocument Edit(string docNo)
         {
             return Find("DocNo", docNo);
+        }
+
+        /// <summary>
+        /// The document with that key as its report prints it (see DocumentReport).
+        /// </summary>
+        public DataSet GetReportDataSource(long docKey)
+        {
+            return DocumentReport.Data(Store, MasterTable, new[] { docKey }, DetailTable);
         }
 
         /// <summary>
