@@ -209,6 +209,9 @@ internal sealed class LocalApiAuthorizer
     public LocalApiAuthorizationDecision Authorize(LocalApiRequestContext context)
     {
         var decision = new LocalApiAuthorizationDecision { ClientId = "local", Role = "operator" };
+        // A forwarded address counts, for the rate limit and the audit, only behind the trusted proxy
+        // checked below; anyone else could vary the header to escape the limit.
+        if (!config.RequireTrustedHttpsProxy) context.ForwardedForIp = "";
         if (context.BodyBytes > config.MaxRequestBytes) return Refuse(decision, 413, "request_too_large");
         if (config.RequireAuth)
         {
@@ -220,8 +223,11 @@ internal sealed class LocalApiAuthorizer
             if (client == null) return Refuse(decision, 401, "invalid_bearer_token");
             decision.ClientId = client.ClientId;
             decision.Role = client.Role;
-            // A request naming a company must name one of the client's; one naming none reaches
-            // only what the handler filters, such as /companies.
+            // A request naming a company must name one of the client's. One naming none runs for the
+            // default company and is checked as it, except where the route reads no company's data
+            // or filters by client: /companies, /capabilities and /openapi.json.
+            if (String.IsNullOrWhiteSpace(context.CompanyId) && context.Path != "/companies" && context.Path != "/capabilities" && context.Path != "/openapi.json")
+                context.CompanyId = ConnectorConfig.DefaultCompanyId(ConnectorConfig.DefaultPath);
             if (!String.IsNullOrWhiteSpace(context.CompanyId)
                 && !client.AllowedCompanyIds.Any(id => String.Equals(id, context.CompanyId, StringComparison.OrdinalIgnoreCase)))
                 return Refuse(decision, 403, "company_not_allowed");
@@ -235,8 +241,11 @@ internal sealed class LocalApiAuthorizer
                 || !String.Equals(proto, "https", StringComparison.OrdinalIgnoreCase))
                 return Refuse(decision, 403, "trusted_https_proxy_required");
         }
+        // Any other role runs reads and the read-only preset's commands, all but the refresh, which
+        // rewrites the company's ontology store.
         if (decision.Role != "operator" && !String.IsNullOrWhiteSpace(context.CommandType)
-            && OntologyActionEngine.Classify(context.CommandType) != "read_only")
+            && OntologyActionEngine.Classify(context.CommandType) != "read_only"
+            && (context.CommandType == "refresh-company-ontology" || !CommandPolicy.CommandsForPublicPreset("read-only").Split(',').Contains(context.CommandType)))
             return Refuse(decision, 403, "operator_role_required");
         string rateKey = decision.ClientId + "|" + (context.ForwardedForIp.Length == 0 ? context.RemoteIp : context.ForwardedForIp);
         if (!rateLimiter.TryAcquire(rateKey, config.RequestsPerMinute, DateTime.UtcNow)) return Refuse(decision, 429, "rate_limited");

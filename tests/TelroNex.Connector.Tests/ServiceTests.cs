@@ -196,6 +196,11 @@ public sealed class ServiceTests : IDisposable
         Dictionary<string, object> refused;
         Assert.Equal(403, Call("POST", "/ontology/refresh", "{\"companyId\":\"acme\"}", out refused, ReaderToken));
         Assert.Equal("operator_role_required", refused["message"]);
+        // The reader's read commands run, though not named read-; with no company named, the
+        // default company beta is checked.
+        Assert.Contains("install path not found", (string)Execute("{\"type\":\"list-tax-codes\",\"commandId\":\"a-2\",\"companyId\":\"acme\"}", 500, ReaderToken)["message"]);
+        Assert.Equal("company_not_allowed", Get("/ontology/status", 403, ReaderToken)["message"]);
+        Assert.Equal("company_not_allowed", Execute("{\"type\":\"read-debtors\",\"commandId\":\"a-3\"}", 403, ReaderToken)["message"]);
         Assert.Contains("\"reason\":\"invalid_bearer_token\"", File.ReadAllText(LocalApiConfig.AuditPath));
     }
 
@@ -209,6 +214,14 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal("rate_limited", Get("/companies", 429, OperatorToken)["message"]);
         // The limit is counted per client.
         Get("/companies", 200, ReaderToken);
+        // Without a trusted proxy, a made-up X-Forwarded-For neither starts a fresh count nor is audited.
+        var config = LocalApiConfig.Loopback();
+        config.RequestsPerMinute = 1;
+        var authorizer = new LocalApiAuthorizer(config, new LocalApiRateLimiter(), new LocalApiReplayGuard());
+        var first = new LocalApiRequestContext { Method = "GET", Path = "/companies", RemoteIp = "127.0.0.1", ForwardedForIp = "10.0.0.1" };
+        Assert.True(authorizer.Authorize(first).Allowed);
+        Assert.Equal("", first.ForwardedForIp);
+        Assert.Equal("rate_limited", authorizer.Authorize(new LocalApiRequestContext { Method = "GET", Path = "/companies", RemoteIp = "127.0.0.1", ForwardedForIp = "10.0.0.2" }).Reason);
     }
 
     [Fact]
