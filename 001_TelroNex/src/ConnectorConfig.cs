@@ -546,7 +546,7 @@ internal sealed class ConnectorConfig
     /// Example: "C:\cfg\connector-config.json" maps to "C:\cfg\connector-config.d". A bare file
     /// name maps to ".\connector-config.d".
     /// </summary>
-    private static string CompanyDirectory(string configPath)
+    internal static string CompanyDirectory(string configPath)
     {
         var directory = Path.GetDirectoryName(configPath);
         if (string.IsNullOrEmpty(directory))

@@ -690,7 +690,7 @@ internal static class Program
             { "companies", companyValues },
             { "policies", policies },
             { "queue", QueueCounts() },
-            { "serviceStatus", ReadServiceStatus() },
+            { "serviceStatus", LocalApiConfig.ReadServiceStatus() },
             { "auditTail", ReadAuditTail(20) }
         };
     }
@@ -761,7 +761,7 @@ internal static class Program
         // When install resolution failed, telroNexPath stays empty and this is false.
         bool installExists = Directory.Exists(telroNexPath);
         bool hasCompanies = companies.Count > 0;
-        object serviceStatus = ReadServiceStatus();
+        object serviceStatus = LocalApiConfig.ReadServiceStatus();
         return new Dictionary<string, object>
         {
             { "ok", installExists && configExists && hasCompanies && (!checkLogin || allLoginOk) },
@@ -963,39 +963,6 @@ internal static class Program
     {
         // A missing folder counts as zero, and only *.json files are counted.
         return Directory.Exists(path) ? Directory.GetFiles(path, "*.json").Length : 0;
-    }
-
-    private static object ReadServiceStatus()
-    {
-        string path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "outputs", "telronex-service", "service-status.json"));
-        if (!File.Exists(path))
-        {
-            return new Dictionary<string, object> { { "exists", false } };
-        }
-        // Only the listed keys are copied into the report. Any other field in the status file is
-        // dropped.
-        IDictionary<string, object> json = SimpleJsonParser.ParseObjectValues(File.ReadAllText(path));
-        Dictionary<string, object> values = new Dictionary<string, object>();
-        values["exists"] = true;
-        CopyIfPresent(json, values, "ok");
-        CopyIfPresent(json, values, "timestampUtc");
-        CopyIfPresent(json, values, "serviceHost");
-        CopyIfPresent(json, values, "phase");
-        CopyIfPresent(json, values, "errorType");
-        CopyIfPresent(json, values, "message");
-        CopyIfPresent(json, values, "companyId");
-        CopyIfPresent(json, values, "database");
-        CopyIfPresent(json, values, "configuredCompanyCount");
-        return values;
-    }
-
-    private static void CopyIfPresent(IDictionary<string, object> source, IDictionary<string, object> target, string key)
-    {
-        object value;
-        if (source.TryGetValue(key, out value))
-        {
-            target[key] = value;
-        }
     }
 
     private static IList<object> ReadAuditTail(int maxLines)

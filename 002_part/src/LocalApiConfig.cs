@@ -44,6 +44,43 @@ internal sealed class LocalApiConfig
         get { return Path.Combine(ServiceFolder, "local-api-audit.jsonl"); }
     }
 
+    /// <summary>
+    /// What the service wrote to service-status.json at its start, as the console's doctor and
+    /// support-bundle and the setup window's full check show it.
+    /// </summary>
+    public static IDictionary<string, object> ReadServiceStatus()
+    {
+        string path = Path.Combine(ServiceFolder, "service-status.json");
+        if (!File.Exists(path))
+        {
+            return new Dictionary<string, object> { { "exists", false } };
+        }
+        // Only the listed keys are copied into the report. Any other field in the status file is
+        // dropped.
+        IDictionary<string, object> json = SimpleJsonParser.ParseObjectValues(File.ReadAllText(path));
+        Dictionary<string, object> values = new Dictionary<string, object>();
+        values["exists"] = true;
+        CopyIfPresent(json, values, "ok");
+        CopyIfPresent(json, values, "timestampUtc");
+        CopyIfPresent(json, values, "serviceHost");
+        CopyIfPresent(json, values, "phase");
+        CopyIfPresent(json, values, "errorType");
+        CopyIfPresent(json, values, "message");
+        CopyIfPresent(json, values, "companyId");
+        CopyIfPresent(json, values, "database");
+        CopyIfPresent(json, values, "configuredCompanyCount");
+        return values;
+    }
+
+    private static void CopyIfPresent(IDictionary<string, object> source, IDictionary<string, object> target, string key)
+    {
+        object value;
+        if (source.TryGetValue(key, out value))
+        {
+            target[key] = value;
+        }
+    }
+
     public static LocalApiConfig Loopback()
     {
         return new LocalApiConfig();

@@ -346,7 +346,7 @@ internal sealed partial class TelroNexSdkClient {
                 Field("BalanceStockCode", "balanceStockCode", "stockAccNo"),
                 Field("RoundingMethod", "roundingMethod"),
                 Field("RoundingAmount", "roundingAmount")),
-            Sdk("list-stock-item-types", "get-stock-item-type", "create-stock-item-type", "update-stock-item-type", "stockItemTypes", "TelroNex.Stock.ItemType.ItemTypeCommand", "NewItemType", "GetItemType", "SaveItemType", "ItemTypeTable", "ItemType", new[] { "code", "itemType", "type" }, "", CommonStockSetupFields()),
+            Sdk("list-stock-item-types", "get-stock-item-type", "create-stock-item-type", "update-stock-item-type", "stockItemTypes", "TelroNex.Stock.ItemType.ItemTypeCommand", "NewItemType", "GetItemType", "SaveItemType", "ItemTypeTable", "ItemType", new[] { "code", "itemType" }, "", CommonStockSetupFields()),
             Sdk("list-stock-item-brands", "get-stock-item-brand", "create-stock-item-brand", "update-stock-item-brand", "stockItemBrands", "TelroNex.Stock.ItemBrand.ItemBrandCommand", "NewItemBrand", "GetItemBrand", "SaveItemBrand", "ItemBrandTable", "ItemBrand", new[] { "code", "itemBrand", "brand" }, "", CommonStockSetupFields()),
             Sdk("list-stock-item-categories", "get-stock-item-category", "create-stock-item-category", "update-stock-item-category", "stockItemCategories", "TelroNex.Stock.ItemCategory.ItemCategoryCommand", "NewItemCategory", "GetItemCategory", "SaveItemCategory", "ItemCategoryTable", "ItemCategory", new[] { "code", "itemCategory", "category" }, "", CommonStockSetupFields())
         };

@@ -213,7 +213,8 @@ internal static class SetupWizardProgram
     internal static IDictionary<string, object> TestConnection(string companyId, string server, string database, string user, string password, string sqlUser, string sqlPassword, string telroNexInstallPath)
     {
         // The test writes credentials to a uniquely named temporary file next to the executable,
-        // not to the shared config. The finally block removes it even when login throws.
+        // not to the shared config. The finally block removes it and its profile folder even when
+        // login throws.
         string tempPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup-test-config-" + Guid.NewGuid().ToString("N") + ".json");
         TelroNexSdkClient client = null;
         try
@@ -233,6 +234,10 @@ internal static class SetupWizardProgram
             if (File.Exists(tempPath))
             {
                 File.Delete(tempPath);
+            }
+            if (Directory.Exists(ConnectorConfig.CompanyDirectory(tempPath)))
+            {
+                Directory.Delete(ConnectorConfig.CompanyDirectory(tempPath), true);
             }
         }
     }
@@ -254,6 +259,16 @@ internal static class SetupWizardProgram
                 client.Logout();
             }
         }
+    }
+
+    /// <summary>
+    /// The window's service check passes when service-status.json, read as the console's doctor
+    /// reads it, exists and says phase running and ok true.
+    /// </summary>
+    internal static bool ServiceRunning(IDictionary<string, object> status)
+    {
+        object phase, ok;
+        return status.TryGetValue("phase", out phase) && "running".Equals(phase) && status.TryGetValue("ok", out ok) && true.Equals(ok);
     }
 
     internal static List<DatabaseDiscoveryRow> DiscoverDatabases(string server, string sqlUser, string sqlPassword)

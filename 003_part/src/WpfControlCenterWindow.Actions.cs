@@ -458,8 +458,9 @@ internal sealed partial class WpfControlCenterWindow : Window
     }
 
     /// <summary>
-    /// Logs in to every active account book as the --health mode does. The wizard has nothing to
-    /// reach the cloud API, poll commands or ask the service with, so those checks say so.
+    /// Logs in to every active account book as the --health mode does and shows the service status
+    /// file the console's doctor reads. The wizard has nothing to reach the cloud API or poll
+    /// commands with, so those checks say so.
     /// </summary>
     private void RunFullCheckClicked(object sender, RoutedEventArgs e)
     {
@@ -470,7 +471,10 @@ internal sealed partial class WpfControlCenterWindow : Window
             cloudHeaderText.Text = cloud ? "Cloud relay enabled" : "Cloud relay not set up";
             int passed = SetCheck(rows, checkCloudText, cloudChip, cloudChipText, cloud, cloud ? "Set up" : "Not set",
                 cloud ? "Relay config " + CloudRelayConfig.DefaultPath + " is enabled. The wizard has no cloud client to reach the API with." : "Import the cloud config from the portal.");
-            passed += SetCheck(rows, checkServiceText, serviceChip, serviceChipText, false, "Unknown", "The setup wizard has no service status check.");
+            IDictionary<string, object> service = LocalApiConfig.ReadServiceStatus();
+            bool running = SetupWizardProgram.ServiceRunning(service);
+            passed += SetCheck(rows, checkServiceText, serviceChip, serviceChipText, running, running ? "Running" : true.Equals(service["exists"]) ? "Not running" : "Not found",
+                "service-status.json in " + LocalApiConfig.ServiceFolder + ": " + JsonWriter.Write(service));
 
             int tested = 0;
             List<string> failed = new List<string>();

@@ -127,12 +127,25 @@ public sealed class SetupTests : IDisposable
     {
         Assert.Equal(1, Wizard("--test", "--server", "sql01", "--database", "DB1", "--user", "ADMIN", "--password", "pw"));
         Assert.Contains("install path not found", runner.Error);
-        Assert.Empty(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "setup-test-config-*"));
+        Assert.Empty(Directory.GetFileSystemEntries(AppDomain.CurrentDomain.BaseDirectory, "setup-test-config-*"));
         Save("acme");
         Assert.Equal(1, Wizard("--health", "--company", "acme"));
         Assert.Equal("System.IO.DirectoryNotFoundException", runner.OutJsonOf(runner.Error)["errorType"]);
         Assert.Equal(1, Wizard("--bogus"));
         Assert.Contains("Unknown mode", runner.Error);
+    }
+
+    [Fact]
+    public void FullCheckPassesTheServiceOnlyWhenItsStatusFileSaysRunningAndOk()
+    {
+        string path = Path.Combine(LocalApiConfig.ServiceFolder, "service-status.json");
+        Directory.CreateDirectory(LocalApiConfig.ServiceFolder);
+        File.WriteAllText(path, "{\"ok\":false,\"phase\":\"running\"}");
+        Assert.False(SetupWizardProgram.ServiceRunning(LocalApiConfig.ReadServiceStatus()));
+        File.WriteAllText(path, "{\"ok\":true,\"phase\":\"running\"}");
+        Assert.True(SetupWizardProgram.ServiceRunning(LocalApiConfig.ReadServiceStatus()));
+        File.Delete(path);
+        Assert.False(SetupWizardProgram.ServiceRunning(LocalApiConfig.ReadServiceStatus()));
     }
 
     [Fact]

@@ -182,6 +182,14 @@ public sealed class StockStandInTests : IDisposable
         Assert.Contains("not found: X2", (string)Run("{'type':'update-" + noun + "','" + codeKey + "':'X2','" + field + "':'" + value + "'}", 2)["message"]);
     }
 
+    [Theory]
+    [InlineData("create-stock-item-type")]
+    [InlineData("get-stock-item-type")]
+    public void StockItemTypesDoNotTakeTheCommandTypeAsTheirCode(string command)
+    {
+        Assert.Contains("Missing command value: code", (string)Run("{'type':'" + command + "'}", 2)["message"]);
+    }
+
     [Fact]
     public void AccountTypesAreReadOnlyProjectsNeedTheirParentAndTaxEntitiesAreNumbered()
     {
