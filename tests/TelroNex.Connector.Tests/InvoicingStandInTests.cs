@@ -171,6 +171,8 @@ public sealed class InvoicingStandInTests : IDisposable
         Assert.Contains("Debtor code was not found: 300-NOPE", (string)Run("create-sales-invoice", "'debtorCode':'300-NOPE'," + TwoLines, 2)["message"]);
         Assert.Contains("Creditor code was not found: 300-A001", (string)Run("create-purchase-order", "'creditorCode':'300-A001'," + TwoLines, 2)["message"]);
         Assert.Contains("Item code was not found: NOPE", (string)Run("create-delivery-order", "'debtorCode':'300-A001','lines':[{'itemCode':'NOPE'}]", 2)["message"]);
+        Assert.Contains("Debtor code was not found: 300-NOBODY", (string)Run("validate-sales-order", "'debtorCode':'300-NOBODY'," + TwoLines, 2)["message"]);
+        Assert.Contains("Item code was not found: NO-SUCH", (string)Run("validate-sales-invoice", "'debtorCode':'300-A001','lines':[{'itemCode':'NO-SUCH'}]", 2)["message"]);
         Assert.Contains("Missing command value: debtorCode", (string)Run("create-quotation", TwoLines, 2)["message"]);
         Assert.Contains("Sales/Purchase lines must be an array.", (string)Run("create-sales-order", "'debtorCode':'300-A001','lines':'00001'", 2)["message"]);
         Assert.Contains("payment detail API is not exposed", (string)Run("create-sales-order", "'debtorCode':'300-A001'," + TwoLines + ",'payments':[{'amount':1}]", 2)["message"]);

@@ -137,7 +137,7 @@ public sealed class StandInTests : IDisposable
         Assert.Equal(2m, runner.Execute("{\"type\":\"read-locations\",\"commandId\":\"s-1\"}")["rows"]);
         var balance = runner.Execute("{\"type\":\"stock-balance\",\"commandId\":\"s-2\",\"itemCode\":\"00001\"}");
         Assert.Contains("HQ", JsonWriter.Write(balance));
-        var movement = runner.Execute("{\"type\":\"read-stock-movement\",\"commandId\":\"s-3\"}");
+        var movement = runner.Execute("{\"type\":\"read-stock-movement\",\"commandId\":\"s-3\",\"fromDate\":\"2026-01-01\"}");
         Assert.Equal(1m, movement["tables"]);
         Assert.True((decimal)movement["rows"] >= 4);
     }

@@ -51,6 +51,7 @@ public sealed class StockStandInTests : IDisposable
         Assert.Equal(510m, Balance("00001", "HQ", "PCS"));
         Assert.Equal("GRN-77", Run("{'type':'create-stock-receive','docNo':'GRN-77','location':'STORE','lines':[{'itemCode':'00002','qty':'5'}]}")["docNo"]);
         Assert.Equal(2m, Run("{'type':'list-stock-receives'}")["rows"]);
+        Assert.Equal(3m, Run("{'type':'read-stock-movement'}")["rows"]);
         var got = Run("{'type':'get-stock-receive','docNo':'sr-000001'}");
         Assert.Equal("General Stock Item", Rows(got, "lines")[1]["Description"]);
         Assert.Equal("UNIT", Rows(got, "lines")[1]["UOM"]);
@@ -63,6 +64,8 @@ public sealed class StockStandInTests : IDisposable
         var updated = Run("{'type':'update-stock-receive','docNo':'SR-000001','note':'Counted','lines':[{'lineNo':1,'qty':'12'}]}");
         Assert.Equal("update", ((IDictionary<string, object>)updated["detailEdit"])["mode"]);
         Assert.Equal(512m, Balance("00001", "HQ", "PCS"));
+        Run("{'type':'update-stock-receive','docNo':'SR-000001','detailMode':'append','lines':[{'itemCode':'00002','qty':'5','unitCost':'0.1'}]}");
+        Assert.Equal(2.9m, decimal.Parse((string)Run("{'type':'get-stock-receive','docNo':'SR-000001'}")["total"], CultureInfo.InvariantCulture));
         Assert.Equal(true, Run("{'type':'update-stock-receive','docNo':'SR-000001'}")["editBlocked"]);
         Assert.Equal(true, Run("{'type':'void-stock-receive','docNo':'SR-000001'}")["ok"]);
         Assert.Equal(500m, Balance("00001", "HQ", "PCS"));
@@ -108,8 +111,9 @@ public sealed class StockStandInTests : IDisposable
     [Fact]
     public void ManufacturingDocumentsAssembleAndDisassembleTheirItems()
     {
-        var assembly = Run("{'type':'create-stock-assembly','itemCode':'00003','location':'HQ','qty':'4','lines':[{'detailItemCode':'00001','qty':'4'},{'detailItemCode':'00002','qty':'4'}]}");
+        var assembly = Run("{'type':'create-stock-assembly','itemCode':'00003','location':'HQ','qty':'4','lines':[{'detailItemCode':'00001','qty':'4','itemCost':'0.2'},{'detailItemCode':'00002','qty':'4','itemCost':'0.1'}]}");
         Assert.Equal("AS-000001", assembly["docNo"]);
+        Assert.Equal(1.2m, decimal.Parse((string)assembly["total"], CultureInfo.InvariantCulture));
         Assert.Equal(24m, Balance("00003", "HQ", "SET"));
         Assert.Equal(496m, Balance("00001", "HQ", "PCS"));
         Run("{'type':'create-stock-assembly-order','itemCode':'00003','location':'HQ','qty':'9'}");

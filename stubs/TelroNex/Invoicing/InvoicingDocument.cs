@@ -95,10 +95,12 @@ namespace TelroNex.Invoicing
         }
 
         /// <summary>
-        /// Total, NetTotal and FinalTotal become the sum of the lines' SubTotal.
+        /// Total, NetTotal and FinalTotal become the sum of the lines' SubTotal, once the party and
+        /// items are checked; validation ends here, so it refuses what Save refuses.
         /// </summary>
         public void CalcNetTotal()
         {
+            CheckPartyAndItems();
             decimal total = Detail.Rows.Cast<DataRow>().Sum(line => new InvoicingDetail(this, line).SubTotal);
             Set("Total", total);
             Set("NetTotal", total);
@@ -106,10 +108,10 @@ namespace TelroNex.Invoicing
         }
 
         /// <summary>
-        /// Refuses a document without its debtor or creditor and a number another document of the
-        /// same kind has; totals are summed again before the header, lines and payments are written.
+        /// Refuses a document without its debtor or creditor, or with a party or item the book does
+        /// not have.
         /// </summary>
-        public override void Save()
+        private void CheckPartyAndItems()
         {
             if (string.IsNullOrWhiteSpace(Text(Party + "Code"))) throw new InvalidOperationException(Party + "Code is required.");
             if (Store.Scalar("SELECT CompanyName FROM [" + Party + "] WHERE AccNo = ?", Text(Party + "Code")) == null)
@@ -120,9 +122,17 @@ namespace TelroNex.Invoicing
                 if (itemCode.Length > 0 && Convert.ToInt64(Store.Scalar("SELECT COUNT(*) FROM Item WHERE ItemCode = ?", itemCode)) == 0)
                     throw new ArgumentException("Item code was not found: " + itemCode);
             }
+        }
+
+        /// <summary>
+        /// Totals are summed again (with the checks of CalcNetTotal), a number another document of
+        /// the same kind has is refused, and the header, lines and payments are written.
+        /// </summary>
+        public override void Save()
+        {
+            CalcNetTotal();
             if (!string.IsNullOrWhiteSpace(DocNo) && Convert.ToInt64(Store.Scalar("SELECT COUNT(*) FROM [" + Command.Table + "] WHERE DocNo = ? AND DocKey <> ?", DocNo, DocKey)) > 0)
                 throw new InvalidOperationException("Document number " + DocNo + " already exists.");
-            CalcNetTotal();
             Set("LastModifiedUserID", Command.UserId);
             base.Save();
             if (Payment != null) SaveLines(Payment.PaymentDTLTable);

@@ -37,6 +37,7 @@ namespace TelroNex.Manufacturing
         public decimal DisassemblyCost { get { return Number("DisassemblyCost"); } set { Set("DisassemblyCost", value); } }
         public decimal ItemCost { get { return Number("ItemCost"); } set { Set("ItemCost", value); } }
         public string CostOptions { get { return Text("CostOptions"); } set { Set("CostOptions", value); } }
+        public override decimal Total { get { return SumOfLines("SubTotalCost"); } }
 
         /// <summary>
         /// Refuses a finished item that is not known, as for the lines.

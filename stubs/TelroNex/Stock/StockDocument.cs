@@ -83,7 +83,7 @@ namespace TelroNex.Stock
         public string FromDocNo { get { return Text("FromDocNo"); } set { Set("FromDocNo", value); } }
         public string FromDocType { get { return Text("FromDocType"); } set { Set("FromDocType", value); } }
         public bool UpdateRealCost { get { return Flag("UpdateRealCost"); } set { Set("UpdateRealCost", value); } }
-        public decimal Total { get { return SumOfLines("SubTotal"); } }
+        public virtual decimal Total { get { return SumOfLines("SubTotal"); } }
 
         public StockDocumentDetail AddDetail()
         {
@@ -103,8 +103,12 @@ namespace TelroNex.Stock
             return new StockDocumentDetail(Store, RequiredDetailRow(dtlKey));
         }
 
+        /// <summary>
+        /// The lines are ended first, so Total sums their SubTotal as worked out.
+        /// </summary>
         public override void Save()
         {
+            foreach (DataRow line in Detail.Rows) new StockLine(Store, line).EndEdit();
             Set("Total", Total);
             base.Save();
         }
@@ -135,7 +139,8 @@ namespace TelroNex.Stock
 
         /// <summary>
         /// Ends the editing of the line: its item must be known; a blank description and UOM take
-        /// the item's description and base UOM.
+        /// the item's description and base UOM; a line with a quantity and a unit cost gets their
+        /// product as SubTotal.
         /// </summary>
         public void EndEdit()
         {
@@ -143,6 +148,7 @@ namespace TelroNex.Stock
             ItemCode = Convert.ToString(item["ItemCode"]);
             if (Description == "") Description = Convert.ToString(item["Description"]);
             if (UOM == "") UOM = Convert.ToString(item["BaseUOM"]);
+            if (Row.Table.Columns.Contains("UnitCost") && !Row.IsNull("Qty") && !Row.IsNull("UnitCost")) SubTotal = Qty * Number("UnitCost");
         }
 
         internal static DataRow ItemRow(StandInStore store, string itemCode)

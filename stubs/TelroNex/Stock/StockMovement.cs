@@ -35,18 +35,18 @@ namespace TelroNex.Stock.StockMovement
         public DataSet dsStockMovement { get; private set; }
 
         /// <summary>
-        /// The movements dated up to toDate (undated opening rows included), by item, date and
-        /// location; opening rows have document type OB.
+        /// The movements dated fromDate to toDate (undated opening rows included), by item, date
+        /// and location; opening rows have document type OB.
         /// </summary>
         public void Inquire(DateTime fromDate, DateTime toDate)
         {
             StockMovementCriteria criteria = Criteria ?? new StockMovementCriteria(userSession.DBSetting);
-            var where = new List<string> { "(o.DocDate IS NULL OR o.DocDate < ?)" };
+            var where = new List<string> { "(o.DocDate IS NULL OR (o.DocDate >= ? AND o.DocDate < ?))" };
             if (!criteria.PrintActiveItem) where.Add("IFNULL(i.IsActive, 'T') <> 'T'");
             if (!criteria.PrintInactiveItem) where.Add("IFNULL(i.IsActive, 'T') = 'T'");
             DataTable movement = userSession.DBSetting.Store.Query("SELECT o.ItemCode, i.Description, o.DocDate, o.DocType, o.DocNo, o.DocDescription, o.Location, o.UOM, "
                 + "o.BatchNo, o.Qty, o.Cost FROM StockTransaction o JOIN Item i ON i.ItemCode = o.ItemCode WHERE " + string.Join(" AND ", where)
-                + " ORDER BY o.ItemCode, o.DocDate, o.Location, o.Seq", new object[] { toDate.Date.AddDays(1) });
+                + " ORDER BY o.ItemCode, o.DocDate, o.Location, o.Seq", new object[] { fromDate.Date, toDate.Date.AddDays(1) });
             movement.TableName = "StockMovement";
             dsStockMovement = new DataSet("StockMovement");
             dsStockMovement.Tables.Add(movement);
