@@ -17,4 +17,6 @@ internal sealed class OntologyMaterializationEvent {
     public decimal? Quantity; public decimal? UnitPrice;
     public decimal? UnitCost; public decimal? Amount;
     public decimal? TaxAmount; public bool Cancelled;
+    public string DocumentType; public string FromDocumentType;
+    public string FromDocumentNo;
 }

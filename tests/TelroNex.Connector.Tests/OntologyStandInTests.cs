@@ -293,6 +293,49 @@ public sealed class OntologyStandInTests : IDisposable
             Assert.Equal(125m, store.Query("relationships", new Dictionary<string, object> { { "predicate", "purchased-item" } }).Sum(edge => Convert.ToDecimal(edge["amount_total"], CultureInfo.InvariantCulture)));
     }
 
+    [Fact]
+    public void ProjectLinesCountAsProjectRevenueAndPurchasesOnceTheBookKeepsProjects()
+    {
+        Execute("{'type':'create-general-project','projectNo':'P1','description':'Fit-out'}");
+        Execute("{'type':'create-sales-invoice','debtorCode':'300-A001','docDate':'" + Day(5) + "','lines':[{'itemCode':'00001','qty':3,'unitPrice':2,'projNo':'P1'}]}");
+        Execute("{'type':'create-purchase-invoice','creditorCode':'400-A001','docDate':'" + Day(4) + "','lines':[{'itemCode':'00001','qty':4,'unitPrice':1.5,'projNo':'P1'}]}");
+        Refresh("{'refreshType':'initial'}");
+        Func<string, object> current = code => Rows(Execute("{'type':'read-project-intelligence','metricCode':'" + code + "','fromUtc':'" + Day(300) + "'}")).Single()["value"];
+        Assert.Equal(new object[] { 6m, 6m }, new[] { current("project.revenue"), current("project.purchases") });
+    }
+
+    [Fact]
+    public void ADeliveryOrderTransferredToAnInvoiceFormsAnOrderToCashCaseWithItsLinkAndReconciliation()
+    {
+        Execute("{'type':'create-delivery-order','debtorCode':'300-A001','docDate':'" + Day(10) + "','lines':[{'itemCode':'00001','qty':3,'unitPrice':2}]}");
+        Execute("{'type':'transfer-delivery-order-to-sales-invoice','fromDocNo':'DO-000001','docDate':'" + Day(9) + "'}");
+        Refresh("{'refreshType':'initial','source':'sales-invoice-lines'}");
+        var model = Execute("{'type':'read-company-workflow-model'}");
+        IDictionary<string, object> order = Assert.Single(Rows(model));
+        Assert.Equal(new object[] { "order-to-cash", "incomplete", "[\"DO-000001\",\"IV-000001\"]", "[\"customer_payment\",\"sales_order\"]" },
+            new[] { order["workflow_type"], order["state"], order["document_ids_json"], order["missing_stages_json"] });
+        IDictionary<string, object> link = Assert.Single(Rows(model, "documentLinks"));
+        Assert.Equal(new object[] { "DO-000001", "IV-000001", "fulfils" }, new[] { link["source_document_id"], link["target_document_id"], link["link_type"] });
+        // The delivery order's own lines are not a source, so its side cannot be reconciled.
+        IDictionary<string, object> reconciliation = Assert.Single(Rows(Execute("{'type':'read-ontology-coverage'}")));
+        Assert.Equal(new object[] { "DO-000001->IV-000001", "unavailable" }, new[] { reconciliation["entity_scope"], reconciliation["status"] });
+        // A later sale of the company leaves the stored case as it was.
+        Sale(0, 5m);
+        Refresh("{'refreshType':'daily'}");
+        Assert.Equal("incomplete", Rows(Execute("{'type':'read-company-workflow-model'}")).Single(row => ((string)row["document_ids_json"]).Contains("DO-000001"))["state"]);
+    }
+
+    [Fact]
+    public void AFindingFollowsOnFromTheOneAnEarlierRefreshStored()
+    {
+        GrowingSalesRefreshed();
+        Func<string> revenueFinding = () => (string)Rows(Execute("{'type':'list-business-findings','limit':500}")).Single(f => (string)f["finding_type"] == "metric_change:sales.net_revenue")["status"];
+        Assert.Equal("new", revenueFinding());
+        Sale(0, 500m);
+        Refresh("{'refreshType':'daily'}");
+        Assert.Equal("worsening", revenueFinding());
+    }
+
     /// <summary>
     /// A year of sales that grew from 50 a year before to 300 in six lines, refreshed through the
     /// service; the id of the revenue finding's recommendation.

@@ -14,6 +14,18 @@ namespace TelroNex.ConnectorSetup
     internal sealed class OntologyIntelligenceMaterializer
     {
         private readonly OntologyStore store;
+        /// <summary>
+        /// The workflow definitions' names for the connector's document names and for the document
+        /// codes that FromDocType holds. Any other document keeps its own name with underscores, so
+        /// sales-order, stock-transfer and stock-receive need no entry.
+        /// </summary>
+        private static readonly IDictionary<string, string> WorkflowTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "QT", "quotation" }, { "AQ", "quotation" }, { "advanced-quotation", "quotation" }, { "SO", "sales_order" },
+            { "DO", "delivery" }, { "delivery-order", "delivery" }, { "IV", "sales_invoice" }, { "CS", "sales_invoice" }, { "cash-sale", "sales_invoice" },
+            { "CN", "sales_credit" }, { "sales-credit-note", "sales_credit" }, { "PO", "purchase_order" }, { "GR", "receipt" }, { "goods-received-note", "receipt" },
+            { "PI", "purchase_invoice" }, { "CP", "purchase_invoice" }, { "cash-purchase", "purchase_invoice" }, { "PR", "purchase_return" }
+        };
 
         public OntologyIntelligenceMaterializer(OntologyStore store)
         {
@@ -23,7 +35,7 @@ namespace TelroNex.ConnectorSetup
 
         /// <summary>
         /// Inputs must be UTC, and the end must not precede the start. Relationships and derived
-        /// entities are committed first. Metrics follow, then baselines, findings and
+        /// entities are committed first, then workflow cases with their links. Metrics follow, then baselines, findings and
         /// recommendations, because each step reads the output of the one before it.
         /// </summary>
         public IDictionary<string, object> Materialize(DateTime periodStartUtc, DateTime periodEndUtc, DateTime asOfUtc, string refreshRunId)
@@ -56,15 +68,37 @@ namespace TelroNex.ConnectorSetup
                     transaction.UpsertRelationship(relationship);
             });
 
+            // Workflow cases and document links come from the documents that the lines name. The
+            // engine takes its as-of time from the documents it is given, so each case is built
+            // again from its own: the stored case then changes only when they do, not with every
+            // later document of the company.
+            var documents = new List<OntologyWorkflowDocument>();
+            var allocations = new List<OntologyWorkflowAllocation>();
+            WorkflowInputs(events, documents, allocations);
+            var workflow = new OntologyWorkflowEngine();
+            IList<OntologyWorkflowCase> cases = workflow.BuildCases(documents, allocations).Select(value => workflow.BuildCases(
+                documents.Where(document => value.DocumentIds.Contains(document.DocumentId)).ToList(),
+                allocations.Where(allocation => value.DocumentIds.Contains(allocation.SourceDocumentId) && value.DocumentIds.Contains(allocation.TargetDocumentId)).ToList())
+                .FirstOrDefault(again => again.CaseId == value.CaseId) ?? value).ToList();
+            IList<OntologyDocumentLinkRecord> links = workflow.BuildDocumentLinks(allocations);
+            store.ExecuteTransaction(transaction =>
+            {
+                foreach (OntologyWorkflowCase value in cases) transaction.SaveWorkflowCase(value);
+                foreach (OntologyDocumentLinkRecord link in links) transaction.SaveDocumentLink(link);
+                foreach (OntologyReconciliationResult result in cases.SelectMany(value => value.Reconciliations)) transaction.SaveDataQualityResult(result.QualityResult);
+            });
+
             // Definitions must be registered before either Calculate call below.
             OntologyCommercialMetrics.RegisterDefinitions();
             OntologyFinanceMetrics.RegisterDefinitions();
             IList<OntologyCommercialFact> commercialFacts = CommercialFacts(events, entities.Values);
             IList<OntologyFinanceFact> financeFacts = FinanceFacts(events);
+            // Project metrics count once the company keeps projects.
+            bool projectAccounting = entities.Values.Any(entity => entity.EntityType == "projects");
             // The prior window uses its own end as the as-of time, and a "-baseline" run ID keeps
             // its metric records apart from the current run's.
-            IList<OntologyMetricValue> prior = Calculate(priorStart, priorEnd, priorEnd, refreshRunId + "-baseline", commercialFacts, financeFacts);
-            IList<OntologyMetricValue> current = Calculate(periodStartUtc, periodEndUtc, asOfUtc, refreshRunId, commercialFacts, financeFacts);
+            IList<OntologyMetricValue> prior = Calculate(priorStart, priorEnd, priorEnd, refreshRunId + "-baseline", commercialFacts, financeFacts, projectAccounting);
+            IList<OntologyMetricValue> current = Calculate(periodStartUtc, periodEndUtc, asOfUtc, refreshRunId, commercialFacts, financeFacts, projectAccounting);
             store.ExecuteTransaction(transaction =>
             {
                 foreach (OntologyMetricValue metric in prior) transaction.SaveMetric(metric);
@@ -82,6 +116,8 @@ namespace TelroNex.ConnectorSetup
                 AsOfUtc = asOfUtc,
                 Current = BuildSnapshots(current),
                 Baselines = baselines,
+                // Findings stored before this as-of time are the ones this run follows on from.
+                PreviousFindings = store.ReadFindings().Where(finding => finding.DetectedUtc < asOfUtc).ToList(),
                 MinimumSampleSize = 6,
                 MinimumRelativeChange = 0.05m,
                 MinimumExposure = 100m
@@ -112,7 +148,7 @@ namespace TelroNex.ConnectorSetup
             };
         }
 
-        private IList<OntologyMetricValue> Calculate(DateTime start, DateTime end, DateTime asOf, string refreshRunId, IList<OntologyCommercialFact> commercialFacts, IList<OntologyFinanceFact> financeFacts)
+        private IList<OntologyMetricValue> Calculate(DateTime start, DateTime end, DateTime asOf, string refreshRunId, IList<OntologyCommercialFact> commercialFacts, IList<OntologyFinanceFact> financeFacts, bool projectAccounting)
         {
             // Only commercial facts dated inside the window are counted. Master facts carry no
             // date, so Date returns MinValue for them and they are excluded. The floor of 1 keeps
@@ -144,6 +180,7 @@ namespace TelroNex.ConnectorSetup
                 RefreshRunId = refreshRunId,
                 ExpectedSampleSize = Math.Max(1, financeFacts.Count),
                 Facts = financeFacts,
+                ProjectAccountingEnabled = projectAccounting,
                 SourceAuthorities = new List<OntologySourceAuthority>()
             });
             // Ordinal ordering by metric code keeps the saved and returned order stable across
@@ -218,7 +255,7 @@ namespace TelroNex.ConnectorSetup
             return facts;
         }
 
-        private static IList<OntologyFinanceFact> FinanceFacts(IList<OntologyMaterializationEvent> events)
+        private IList<OntologyFinanceFact> FinanceFacts(IList<OntologyMaterializationEvent> events)
         {
             var facts = new List<OntologyFinanceFact>();
             foreach (OntologyMaterializationEvent item in events)
@@ -230,6 +267,7 @@ namespace TelroNex.ConnectorSetup
                     facts.Add(new OntologyFinanceFact
                     {
                         FactId = item.EventId,
+                        CompanyId = store.CompanyId,
                         Type = "einvoice-status",
                         DocumentId = item.DocumentNo,
                         EinvoiceStatus = item.EinvoiceStatus.Length == 0 ? item.Status : item.EinvoiceStatus,
@@ -246,6 +284,7 @@ namespace TelroNex.ConnectorSetup
                     facts.Add(new OntologyFinanceFact
                     {
                         FactId = item.EventId,
+                        CompanyId = store.CompanyId,
                         Type = item.EventType == "sales-invoice-lines" ? "project-revenue" : "project-purchase",
                         EntityId = item.CustomerCode.Length > 0 ? item.CustomerCode : item.SupplierCode,
                         ItemId = item.ItemCode,
@@ -267,6 +306,72 @@ namespace TelroNex.ConnectorSetup
                 }
             }
             return facts;
+        }
+
+        /// <summary>
+        /// One workflow document for each document number that the lines name: the document whose
+        /// lines were read, with their summed quantity and amount, and each source document that a
+        /// line names by FromDocType and FromDocNo, known by its type and its first naming line's
+        /// date. Each such line is an allocation from its source document to its own.
+        /// </summary>
+        private void WorkflowInputs(IList<OntologyMaterializationEvent> events, IList<OntologyWorkflowDocument> documents, IList<OntologyWorkflowAllocation> allocations)
+        {
+            var lines = events.Where(item => item.EventType.EndsWith("-lines", StringComparison.Ordinal) && item.DocumentNo.Length > 0).ToList();
+            var byNumber = new Dictionary<string, OntologyWorkflowDocument>(StringComparer.Ordinal);
+            foreach (IGrouping<string, OntologyMaterializationEvent> group in lines.GroupBy(item => item.DocumentNo, StringComparer.Ordinal))
+            {
+                OntologyMaterializationEvent first = group.First();
+                // A line without its document's type counts as its source's kind, e.g. stock-movement.
+                string type = first.DocumentType.Length > 0 ? first.DocumentType : first.EventType.Substring(0, first.EventType.Length - "-lines".Length);
+                byNumber[group.Key] = new OntologyWorkflowDocument
+                {
+                    CompanyId = store.CompanyId,
+                    DocumentId = group.Key,
+                    DocumentType = WorkflowType(type),
+                    Status = first.Cancelled || Cancelled(first.Status) ? "cancelled" : first.Status,
+                    Currency = first.Currency,
+                    // Quantities in several units have no one total.
+                    Uom = group.Select(item => item.Uom).Distinct().Count() == 1 ? first.Uom : "",
+                    DocumentDateUtc = first.EventTimeUtc,
+                    ObservedUtc = group.Max(item => item.EventTimeUtc),
+                    Quantity = group.Sum(item => item.Quantity),
+                    Amount = group.Sum(item => item.Amount),
+                    EvidenceIds = group.Select(item => item.EventId).ToList()
+                };
+            }
+            foreach (OntologyMaterializationEvent item in lines.Where(line => line.FromDocumentType.Length > 0 && line.FromDocumentNo.Length > 0))
+            {
+                OntologyWorkflowDocument source;
+                if (!byNumber.TryGetValue(item.FromDocumentNo, out source))
+                {
+                    source = new OntologyWorkflowDocument { CompanyId = store.CompanyId, DocumentId = item.FromDocumentNo, DocumentType = WorkflowType(item.FromDocumentType), Status = "", Currency = "", Uom = "", DocumentDateUtc = item.EventTimeUtc, ObservedUtc = item.EventTimeUtc, EvidenceIds = new List<string>() };
+                    byNumber[item.FromDocumentNo] = source;
+                }
+                string target = byNumber[item.DocumentNo].DocumentType;
+                allocations.Add(new OntologyWorkflowAllocation
+                {
+                    CompanyId = store.CompanyId,
+                    AllocationId = item.EventId,
+                    SourceDocumentId = item.FromDocumentNo,
+                    TargetDocumentId = item.DocumentNo,
+                    LinkType = target == "sales_credit" || target == "sales_return" || target == "purchase_return" ? "returned_against" : "fulfils",
+                    Currency = item.Currency,
+                    Uom = item.Uom,
+                    Effect = item.Cancelled || Cancelled(item.Status) ? "cancel" : "apply",
+                    Quantity = item.Quantity,
+                    Amount = item.Amount,
+                    EffectiveUtc = item.EventTimeUtc,
+                    ObservedUtc = item.EventTimeUtc,
+                    EvidenceIds = new List<string> { item.EventId }
+                });
+            }
+            foreach (OntologyWorkflowDocument document in byNumber.Values) documents.Add(document);
+        }
+
+        private static string WorkflowType(string document)
+        {
+            string type;
+            return WorkflowTypes.TryGetValue(document, out type) ? type : document.Trim().ToLowerInvariant().Replace('-', '_');
         }
 
         /// <summary>
