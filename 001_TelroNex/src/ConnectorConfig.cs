@@ -323,6 +323,43 @@ internal sealed class ConnectorConfig
     }
 
     /// <summary>
+    /// The head of a support bundle, as the console's support-bundle command and the setup window
+    /// write it: the companies without secrets and each company's command policy.
+    /// </summary>
+    internal static Dictionary<string, object> SupportBundle(string version)
+    {
+        IList<CompanySummary> companies = ListCompanies(DefaultPath);
+        List<object> companyValues = new List<object>();
+        List<object> policies = new List<object>();
+        foreach (CompanySummary company in companies)
+        {
+            companyValues.Add(new Dictionary<string, object>
+            {
+                { "companyId", company.CompanyId },
+                { "server", company.Server },
+                { "database", company.Database },
+                { "sqlAuth", company.SqlAuth },
+                { "isDefault", company.IsDefault },
+                { "active", company.Active },
+                { "writeApiLicenseStatus", "unknown" },
+                { "writeApiLicenseMessage", "TelroNex API/Control API license not tested. Read commands may work while create, edit, void, and delete are blocked." }
+            });
+            policies.Add(new Dictionary<string, object>
+            {
+                { "companyId", company.CompanyId },
+                { "allowedCommands", CommandPolicy.GetAllowedCommands(company.CompanyId) }
+            });
+        }
+        return new Dictionary<string, object>
+        {
+            { "createdUtc", DateTime.UtcNow.ToString("o") },
+            { "version", version },
+            { "companies", companyValues },
+            { "policies", policies }
+        };
+    }
+
+    /// <summary>
     /// Decryption only succeeds on the same machine (LocalMachine) or for the same Windows user
     /// (CurrentUser) that encrypted the value. No extra entropy is used on either side.
     /// </summary>

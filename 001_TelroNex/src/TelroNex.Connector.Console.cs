@@ -661,38 +661,11 @@ internal static class Program
 
     private static IDictionary<string, object> BuildSupportBundle()
     {
-        IList<ConnectorConfig.CompanySummary> companies = ConnectorConfig.ListCompanies(ConnectorConfig.DefaultPath);
-        List<object> companyValues = new List<object>();
-        List<object> policies = new List<object>();
-        foreach (ConnectorConfig.CompanySummary company in companies)
-        {
-            companyValues.Add(new Dictionary<string, object>
-            {
-                { "companyId", company.CompanyId },
-                { "server", company.Server },
-                { "database", company.Database },
-                { "sqlAuth", company.SqlAuth },
-                { "isDefault", company.IsDefault },
-                { "active", company.Active },
-                { "writeApiLicenseStatus", "unknown" },
-                { "writeApiLicenseMessage", "TelroNex API/Control API license not tested. Read commands may work while create, edit, void, and delete are blocked." }
-            });
-            policies.Add(new Dictionary<string, object>
-            {
-                { "companyId", company.CompanyId },
-                { "allowedCommands", CommandPolicy.GetAllowedCommands(company.CompanyId) }
-            });
-        }
-        return new Dictionary<string, object>
-        {
-            { "createdUtc", DateTime.UtcNow.ToString("o") },
-            { "version", VersionText },
-            { "companies", companyValues },
-            { "policies", policies },
-            { "queue", QueueCounts() },
-            { "serviceStatus", LocalApiConfig.ReadServiceStatus() },
-            { "auditTail", ReadAuditTail(20) }
-        };
+        IDictionary<string, object> bundle = ConnectorConfig.SupportBundle(VersionText);
+        bundle["queue"] = QueueCounts();
+        bundle["serviceStatus"] = LocalApiConfig.ReadServiceStatus();
+        bundle["auditTail"] = ReadAuditTail(20);
+        return bundle;
     }
 
     private static IDictionary<string, object> BuildDoctorReport(bool checkLogin)

@@ -549,34 +549,7 @@ internal sealed partial class WpfControlCenterWindow : Window
         }
         RunAction("Support bundle", delegate
         {
-            List<object> companies = new List<object>();
-            List<object> policies = new List<object>();
-            foreach (ConnectorConfig.CompanySummary company in ConnectorConfig.ListCompanies(ConnectorConfig.DefaultPath))
-            {
-                companies.Add(new Dictionary<string, object>
-                {
-                    { "companyId", company.CompanyId },
-                    { "server", company.Server },
-                    { "database", company.Database },
-                    { "sqlAuth", company.SqlAuth },
-                    { "isDefault", company.IsDefault },
-                    { "active", company.Active },
-                    { "writeApiLicenseStatus", "unknown" },
-                    { "writeApiLicenseMessage", "TelroNex API/Control API license not tested. Read commands may work while create, edit, void, and delete are blocked." }
-                });
-                policies.Add(new Dictionary<string, object>
-                {
-                    { "companyId", company.CompanyId },
-                    { "allowedCommands", CommandPolicy.GetAllowedCommands(company.CompanyId) }
-                });
-            }
-            File.WriteAllText(path, JsonWriter.Write(new Dictionary<string, object>
-            {
-                { "createdUtc", DateTime.UtcNow.ToString("o") },
-                { "version", SetupWizardProgram.LocalConnectorVersion },
-                { "companies", companies },
-                { "policies", policies }
-            }));
+            File.WriteAllText(path, JsonWriter.Write(ConnectorConfig.SupportBundle(SetupWizardProgram.LocalConnectorVersion)));
             ShowStatus("Support bundle written to " + path, true);
         });
     }
