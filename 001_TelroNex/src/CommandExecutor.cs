@@ -1020,7 +1020,16 @@ internal sealed class CommandExecutor
             else if (builder.Length == 0 || builder[builder.Length - 1] != '-')
                 builder.Append('-');
         }
-        return builder.Length == 0 ? "key" : builder.ToString().Trim('-');
+        if (builder.Length == 0)
+            return "key";
+        string sanitized = builder.ToString().Trim('-');
+        if (sanitized.Length > 0)
+            return sanitized;
+        // Keys with no kept characters are spelled out as hex code units so distinct keys stay distinct.
+        StringBuilder hex = new StringBuilder("x");
+        foreach (char c in value)
+            hex.Append(((int)c).ToString("x4"));
+        return hex.ToString();
     }
 
     /// <summary>

@@ -164,6 +164,8 @@ public sealed class StandInTests : IDisposable
         Assert.Equal(false, bulk["ok"]);
         Assert.Equal(2m, bulk["success"]);
         Assert.Equal("Missing command value: accNo", ((IDictionary<string, object>)((List<object>)bulk["rows"])[1])["message"]);
+        runner.Execute("{\"type\":\"bulk-create-debtors\",\"commandId\":\"r-3a\",\"records\":[{\"accNo\":\"300-E001\",\"companyName\":\"Satu\",\"externalId\":\"#\"},{\"accNo\":\"300-E002\",\"companyName\":\"Lima\",\"externalId\":\"/\"}]}");
+        Assert.Equal("Lima", runner.Execute("{\"type\":\"get-debtor-credit-control\",\"commandId\":\"r-3b\",\"debtorCode\":\"300-E002\"}")["companyName"]);
 
         var first = runner.Execute("{\"type\":\"read-debtors\",\"commandId\":\"r-4\"}");
         Assert.Equal(true, runner.Execute("{\"type\":\"create-debtor\",\"commandId\":\"r-5\",\"accNo\":\"300-D003\",\"companyName\":\"Empat\"}")["ok"]);
