@@ -264,15 +264,17 @@ internal sealed class ConnectorConfig
     }
 
     /// <summary>
-    /// The id must already be listed, because the load throws otherwise. Only the company file is
-    /// rewritten; the index stays as it is.
+    /// The id must already be listed, because the load throws otherwise. Only the company file, or
+    /// a legacy flat file itself, is rewritten; the index stays as it is.
     /// </summary>
     public static ConnectorConfig SetCompanyActive(string path, string companyId, bool active)
     {
         companyId = NormalizeCompanyId(companyId);
         var config = Load(path, companyId);
         config.Active = active;
-        File.WriteAllText(CompanyPath(path, companyId), WriteCompanyJson(config), Encoding.UTF8);
+        var values = SimpleJsonParser.ParseObject(File.ReadAllText(path, Encoding.UTF8));
+        var targetPath = values.ContainsKey("defaultCompanyId") || values.ContainsKey("companyIds") ? CompanyPath(path, companyId) : path;
+        File.WriteAllText(targetPath, WriteCompanyJson(config), Encoding.UTF8);
         return config;
     }
 
