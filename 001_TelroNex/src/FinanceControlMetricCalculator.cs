@@ -419,9 +419,9 @@ internal static class FinanceControlMetricCalculator
         if (!FinanceMetricCalculator.ValidMoney(revenue, input.BaseCurrency, false, out failure)) return FinanceMetricCalculator.Unavailable(failure, revenue);
         if (cost.Count == 0 || cost.Any(value => !value.CostVerified || !value.CoverageAuthority || !value.Linked)) return FinanceMetricCalculator.Unavailable("Verified detail-linked project direct cost authority is unavailable; project profitability was not guessed.", revenue.Concat(cost).ToList());
         if (!FinanceMetricCalculator.ValidMoney(cost, input.BaseCurrency, false, out failure)) return FinanceMetricCalculator.Unavailable(failure, cost);
-        // Revenue lines lacking a document or detail ID cannot be covered. ToDictionary throws if
-        // two revenue facts share the same project, document and detail.
-        var revenueByLine = revenue.Where(value => !string.IsNullOrWhiteSpace(value.DocumentId) && !string.IsNullOrWhiteSpace(value.DetailId)).ToDictionary(value => RevenueKey(value.ProjectId, value.DocumentId, value.DetailId), StringComparer.Ordinal);
+        // Revenue lines lacking a document or detail ID cannot be covered. Revenue facts sharing
+        // the same project, document and detail map to one line key.
+        var revenueByLine = revenue.Where(value => !string.IsNullOrWhiteSpace(value.DocumentId) && !string.IsNullOrWhiteSpace(value.DetailId)).GroupBy(value => RevenueKey(value.ProjectId, value.DocumentId, value.DetailId), StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         var coveredKeys = new HashSet<string>(StringComparer.Ordinal);
         foreach (var value in cost)
         {
@@ -565,7 +565,7 @@ internal static class FinanceControlMetricCalculator
 
     private static FinanceMetricResult GlReview(FinanceMetricResult result, bool review)
     {
-        result.EvidenceStatus = review ? "requires_review" : "reconciled";
+        if (review || result.Value.HasValue) result.EvidenceStatus = review ? "requires_review" : "reconciled";
         // Status changes only when a value exists, so an unavailable status is kept. A non-blank
         // status set earlier survives when no review is needed.
         if (result.Value.HasValue) result.Status = review ? "requires_review" : string.IsNullOrWhiteSpace(result.Status) ? "calculated" : result.Status;
