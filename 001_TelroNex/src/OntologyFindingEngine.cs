@@ -40,11 +40,12 @@ internal sealed class OntologyFindingEngine
             var beyond = Math.Abs(relative) >= request.MinimumRelativeChange && metric.BusinessExposure >= request.MinimumExposure;
             // The order of checks matters. Below threshold, a still-open previous finding becomes
             // "resolved"; otherwise the change is "one_off". A matching comparable-season baseline
-            // overrides every trend label. A missing or resolved previous finding restarts as
-            // "new". "worsening" needs the same sign and a larger magnitude than the stored
-            // relativeChange, and "improving" needs a smaller magnitude. Equal magnitude, or a
-            // sign flip that grows, falls to "persistent".
-            var status = !beyond ? ((previous != null && previous.Status != "resolved") ? "resolved" : "one_off") : SeasonalBaselineExplains(request.Baselines, metric, request.MinimumRelativeChange) ? "seasonal" : previous == null || previous.Status == "resolved" ? "new" : Math.Sign(change) == PreviousDirection(previous) && Math.Abs(relative) > PreviousRelative(previous) ? "worsening" : Math.Abs(relative) < PreviousRelative(previous) ? "improving" : "persistent";
+            // overrides every trend label. A missing, resolved, one-off or insufficient-history
+            // previous finding restarts as "new". "worsening" needs the same sign and a larger
+            // magnitude than the stored relativeChange, and "improving" needs a smaller magnitude.
+            // Equal magnitude, or a sign flip that grows, falls to "persistent".
+            var previousOpen = previous != null && previous.Status != "resolved" && previous.Status != "one_off" && previous.Status != "insufficient_history";
+            var status = !beyond ? (previousOpen ? "resolved" : "one_off") : SeasonalBaselineExplains(request.Baselines, metric, request.MinimumRelativeChange) ? "seasonal" : !previousOpen ? "new" : Math.Sign(change) == PreviousDirection(previous) && Math.Abs(relative) > PreviousRelative(previous) ? "worsening" : Math.Abs(relative) < PreviousRelative(previous) ? "improving" : "persistent";
             var severity = Severity(materiality, metric.Confidence);
             var rootStatus = ConfirmedRootCause(request.RootCauseCandidates, metric) ? "confirmed" : CandidateRootStatus(request.RootCauseCandidates, metric);
             var finding = BuildFinding(request, metric, baseline, previous, status, severity, relative, rootStatus);
