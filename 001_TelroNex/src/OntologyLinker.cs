@@ -139,7 +139,7 @@ internal sealed class OntologyLinker
         // Ambiguity is checked before the threshold, so two close low scores report
         // ambiguous_candidates rather than below_auto_link_threshold.
         bool ambiguous = result.Candidates.Count > 1 &&
-            (top.Score - result.Candidates[1].Score) < AmbiguityMargin;
+            Math.Round(top.Score - result.Candidates[1].Score, 6, MidpointRounding.AwayFromZero) < AmbiguityMargin;
         if (ambiguous)
         {
             result.VerificationStatus = "requires_review";
