@@ -595,7 +595,7 @@ internal sealed class OntologyRefreshEngine
         string text = CanonicalText(row, name);
         // Only exact yyyy-MM-dd text parses; anything else takes the fallback.
         return DateTime.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal, out value)
+            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value)
             ? DateTime.SpecifyKind(value.Date, DateTimeKind.Utc) : fallback;
     }
 
