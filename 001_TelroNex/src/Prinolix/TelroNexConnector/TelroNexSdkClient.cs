@@ -83,7 +83,11 @@ namespace Prinolix.TelroNexConnector
                 // NewRow() returns a Detached row, while a row found in the table is attached.
                 // Adding an attached row again would throw, so Rows.Add runs only for new rows.
                 var isNewRow = dataRow.RowState == DataRowState.Detached;
-                SetTableValue(dataRow, "ItemBOMKey", NewItemTemporaryKey());
+                if (isNewRow)
+                {
+                    SetTableValue(dataRow, "ItemBOMKey", NewItemTemporaryKey());
+                }
+
                 SetTableValue(dataRow, "ItemCode", itemCode);
                 SetTableValue(dataRow, "SubItemCode", subItemCode);
                 SetRowValueIfPresent(dataRow, row, "Qty", "qty");
