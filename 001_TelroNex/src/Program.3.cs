@@ -267,8 +267,8 @@ internal sealed partial class TelroNexSdkClient {
 		if (!string.IsNullOrWhiteSpace(itemCode)) parts.Add("ItemCode LIKE " + SqlLike(itemCode));
 		if (!string.IsNullOrWhiteSpace(group)) parts.Add("ItemGroup = " + SqlString(group));
 		if (!string.IsNullOrWhiteSpace(type)) parts.Add("ItemType = " + SqlString(type));
-		// IsActive is compared against 'T', 'True' and 1 to match any of these stored forms.
-		if (ParseBool(FirstCommandText(command, "activeOnly"), false)) parts.Add("(IsActive = 'T' OR IsActive = 'True' OR IsActive = 1)");
+		// IsActive is compared against 'T', 'True' and '1' to match any of these stored forms.
+		if (ParseBool(FirstCommandText(command, "activeOnly"), false)) parts.Add("(IsActive = 'T' OR IsActive = 'True' OR IsActive = '1')");
 		// All filters are combined with AND. With no filters, the query has no WHERE clause.
 		return parts.Count == 0 ? "" : " WHERE " + string.Join(" AND ", parts.ToArray());
 	}
