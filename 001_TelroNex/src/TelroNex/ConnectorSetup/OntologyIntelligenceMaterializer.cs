@@ -178,7 +178,7 @@ namespace TelroNex.ConnectorSetup
                 AsOfUtc = Utc(asOf),
                 ObservedUtc = Utc(asOf),
                 RefreshRunId = refreshRunId,
-                ExpectedSampleSize = Math.Max(1, financeFacts.Count),
+                ExpectedSampleSize = Math.Max(1, financeFacts.Count(fact => Date(fact.DateUtc) >= start && Date(fact.DateUtc) <= end)),
                 Facts = financeFacts,
                 ProjectAccountingEnabled = projectAccounting,
                 SourceAuthorities = new List<OntologySourceAuthority>()
