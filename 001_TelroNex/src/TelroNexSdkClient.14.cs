@@ -87,9 +87,10 @@ internal sealed partial class TelroNexSdkClient
       ApplyArapMasterField(obj, command, requestedWrites, "overdueLimit", "OverdueLimit");
       ApplyArapMasterField(obj, command, requestedWrites, "statementType", "StatementType");
       ApplyArapMasterField(obj, command, requestedWrites, "allowExceedCreditLimit", "AllowExceedCreditLimit");
-      // ControlAccount is set on every create and update but never added to requestedWrites, so
-      // read-back verification never checks it.
-      SetProperty(obj, "ControlAccount", (object) Optional(command, "controlAccount", defaultControlAccount));
+      // ControlAccount is set on every create, and on update only when the command carries it, but
+      // never added to requestedWrites, so read-back verification never checks it.
+      if (!update || Has(command, "controlAccount"))
+        SetProperty(obj, "ControlAccount", (object) Optional(command, "controlAccount", defaultControlAccount));
       ApplyArapMasterField(obj, command, requestedWrites, "isActive", "IsActive");
       NativeFieldWriteReport nativeFieldWriteReport = ApplyNativeMasterFields(obj, command);
       System.Collections.Generic.IList<TelroNexSdkClient.ArapMasterChildWrite> requestedChildRows = ApplyArapMasterChildRows(obj, command, accNo);
