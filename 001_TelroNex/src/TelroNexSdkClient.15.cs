@@ -18,9 +18,8 @@ internal sealed partial class TelroNexSdkClient
             var code = Optional(command, $"uom{i}", "");
             if (string.IsNullOrEmpty(code)) continue;
 
-            // A missing rate{i} defaults to the index itself, so uom3 without rate3 gets rate 3,
-            // not 1.
-            var rate = ParseDecimal(Optional(command, $"rate{i}", i.ToString(CultureInfo.InvariantCulture)));
+            // A missing rate{i} defaults to 1, so uom3 without rate3 gets rate 1.
+            var rate = ParseDecimal(Optional(command, $"rate{i}", "1"));
             var getUom = item.GetType().GetMethod("GetUomByName", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(string) }, null);
             var uom = getUom == null ? null : Invoke(getUom, item, code);
             // An existing UOM is left as it is, and its rate is never updated from the command. If
@@ -298,13 +297,19 @@ internal sealed partial class TelroNexSdkClient
                 // A blank ref becomes commandKey plus the current UTC ticks, for example
                 // "priceBooks-<ticks>". A generated ref never matches an existing row, so the
                 // entry is always added as new.
-                @ref = commandKey + "-" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+                var ticks = DateTime.UtcNow.Ticks;
+                do
+                {
+                    @ref = commandKey + "-" + ticks.ToString(CultureInfo.InvariantCulture);
+                    ticks++;
+                }
+                while (FindRowByText(table, new[] { "Ref" }, @ref) != null);
             }
 
             var priceRow = FindRowByText(table, new[] { "Ref" }, @ref) ?? table.NewRow();
             var isNew = priceRow.RowState == DataRowState.Detached;
-            // A new temporary key is written on every pass, for updated rows as well as new ones.
-            SetTableValue(priceRow, "ItemPriceKey", NewItemTemporaryKey());
+            // A new temporary key is written only for new rows. Existing rows keep their keys.
+            if (isNew) SetTableValue(priceRow, "ItemPriceKey", NewItemTemporaryKey());
             SetTableValue(priceRow, "ItemCode", itemCode);
             SetTableValue(priceRow, "UOM", ObjectText(row, "uom", "UOM"));
             SetRowValueIfPresent(priceRow, row, "PriceCategory", "priceCategory");
