@@ -142,7 +142,8 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (detailMode == "delete" || detailMode == "remove")
         {
-            foreach (IDictionary<string, object> line in detailLines)
+            // Highest positions are deleted first so earlier deletions do not shift later ones.
+            foreach (IDictionary<string, object> line in detailLines.OrderByDescending(StockDetailLinePosition))
             {
                 DeleteStockDetail(document, line);
                 changed++;
@@ -208,6 +209,13 @@ internal sealed partial class TelroNexSdkClient
             throw new MissingMethodException(document.GetType().FullName, "EditDetail(int)");
         }
         return Invoke(edit, document, new object[] { lineNo - 1 });
+    }
+
+    private decimal StockDetailLinePosition(IDictionary<string, object> line)
+    {
+        decimal lineNo;
+        decimal.TryParse(LineOptional(line, "0", "lineNo", "line"), NumberStyles.Number, CultureInfo.InvariantCulture, out lineNo);
+        return lineNo;
     }
 
     private void DeleteStockDetail(object document, IDictionary<string, object> line)
