@@ -175,9 +175,9 @@ internal sealed partial class TelroNexSdkClient
         Type udfTableType = TelroNexAssemblyLoader.RequireType("TelroNex.UDF.UDFTable");
         Type udfTypeType = TelroNexAssemblyLoader.RequireType("TelroNex.UDF.UDFType");
         object udfTable = Activator.CreateInstance(udfTableType, tableName, dbSetting);
-        // An unrecognised typeName does not fail. It falls through to the first fixed candidate
-        // the enum accepts. The result still echoes the requested typeName, not the type actually
-        // used.
+        // An unrecognised typeName fails. Only a blank typeName or the default Text falls through
+        // to the first fixed candidate the enum accepts. The result still echoes the requested
+        // typeName, not the type actually used.
         object fieldType = ParseUdfType(udfTypeType, typeName);
         // The field is looked up before Add. On create, an existing field is not added again: its
         // caption, description and size are overwritten and saved, and alreadyExists reports true.
@@ -288,6 +288,8 @@ internal sealed partial class TelroNexSdkClient
             }
             catch
             {
+                // Only a blank typeName or the default Text may fall back to the fixed candidates.
+                if (!string.IsNullOrWhiteSpace(typeName) && !string.Equals(typeName, "Text", StringComparison.OrdinalIgnoreCase)) break;
             }
         }
 
