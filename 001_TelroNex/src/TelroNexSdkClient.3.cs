@@ -44,16 +44,18 @@ internal sealed partial class TelroNexSdkClient
         List<IDictionary<string, object>> lines = ArapObjectArray(command, new[] { "paymentLines", "payments", "details" });
         // The default mode is "replace" when lines were sent and "none" otherwise. An explicit
         // detailMode always takes precedence.
+        bool explicitMode = Has(command, "detailMode");
         string mode = Optional(command, "detailMode", lines == null ? "none" : "replace").Trim().ToLowerInvariant();
         if (mode == "none" || lines == null || lines.Count == 0)
         {
             // With no payment array, payment fields on the command itself become one payment line
-            // in replace mode. This also happens when detailMode is "none". For example,
+            // in replace mode, unless detailMode was given; an explicit mode is kept and an
+            // explicit "none" applies nothing. For example, without detailMode,
             // {paymentMethod, paymentAmount: 100} clears the details and adds a single line.
-            if (Has(command, "paymentMethod") || Has(command, "paymentAmount") || Has(command, "paymentAmt") || Has(command, "amount"))
+            if (!(explicitMode && mode == "none") && (Has(command, "paymentMethod") || Has(command, "paymentAmount") || Has(command, "paymentAmt") || Has(command, "amount")))
             {
                 lines = new List<IDictionary<string, object>> { new Dictionary<string, object>(command, StringComparer.OrdinalIgnoreCase) };
-                mode = "replace";
+                if (!explicitMode) mode = "replace";
             }
             else
             {
@@ -112,9 +114,10 @@ internal sealed partial class TelroNexSdkClient
 
     private void ApplyArapPaymentDetailValues(object detail, IDictionary<string, object> payment)
     {
-        // The method falls back to the first payment method whenever the line gives none. This
-        // applies in update mode too, so an edited line without a method has it overwritten.
-        SetPropertyIfExists(detail, "PaymentMethod", LineOptional(payment, GetFirstPaymentMethod(), new[] { "paymentMethod", "method", "code" }));
+        // When the line gives no method, the detail keeps its current method, or takes the first
+        // payment method if it has none.
+        string currentMethod = GetPropertyText(detail, "PaymentMethod");
+        SetPropertyIfExists(detail, "PaymentMethod", LineOptional(payment, string.IsNullOrWhiteSpace(currentMethod) ? GetFirstPaymentMethod() : currentMethod, new[] { "paymentMethod", "method", "code" }));
         SetPropertyIfLineValueIfExists(detail, "PaymentBy", payment, new[] { "paymentBy" });
         SetPropertyIfLineValueIfExists(detail, "ChequeNo", payment, new[] { "chequeNo", "chequeNumber" });
         SetPropertyIfLineValueIfExists(detail, "BankCharge", payment, new[] { "bankCharge" });
