@@ -141,7 +141,7 @@ internal sealed partial class TelroNexSdkClient
         // Any one of these keys is enough to build the fallback branch. That includes "branchCode"
         // on its own, with no address.
         if (!hasBranches && HasArapCommandAny(command,
-            "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr2",
+            "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr1", "deliverAddr2",
             "deliveryAddress2", "deliveryAddr3", "deliveryAddress3", "deliveryAddr4",
             "deliveryAddress4", "deliveryPostCode", "deliverPostCode", "deliveryContact",
             "deliverContact", "branchCode"))
