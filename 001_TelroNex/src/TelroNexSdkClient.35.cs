@@ -59,7 +59,7 @@ internal sealed partial class TelroNexSdkClient
     {
         // Strings are rejected here because a string is itself IEnumerable and would otherwise be
         // walked as characters.
-        if (!command!.TryGetValue(key, out object? value) || value is null || value is string)
+        if (command is null || !command.TryGetValue(key, out object? value) || value is null || value is string)
         {
             yield break;
         }
