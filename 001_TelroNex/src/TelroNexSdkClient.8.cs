@@ -58,8 +58,8 @@ internal sealed partial class TelroNexSdkClient
         if (actual.IsInstanceOfType(value)) return value;
         // Decimals and dates go through invariant-culture text, so "12.50" is 12.5 whatever the
         // machine culture.
-        if (actual == typeof(decimal)) return ParseDecimal(Convert.ToString(value));
-        if (actual == typeof(DateTime)) return ParseDate(Convert.ToString(value));
+        if (actual == typeof(decimal)) return ParseDecimal(Convert.ToString(value, CultureInfo.InvariantCulture));
+        if (actual == typeof(DateTime)) return ParseDate(Convert.ToString(value, CultureInfo.InvariantCulture));
         if (actual == typeof(bool)) return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
         return Convert.ChangeType(value, actual, CultureInfo.InvariantCulture);
     }
