@@ -43,9 +43,11 @@ sealed partial class TelroNexSdkClient
         }
         try
         {
-            // Writes the code even on update. The matched value differs only in case or spacing,
-            // so the key itself does not change.
-            SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+            // Writes the code only on a new row. On update the stored key keeps its case and spacing.
+            if (isNew)
+            {
+                SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+            }
             // Only fields the command supplies with non-empty text are written. On update, omitted
             // fields keep their stored values, and an empty string cannot clear a field.
             foreach (GeneralMaintenanceFieldSpec field in spec.Fields)
@@ -56,6 +58,7 @@ sealed partial class TelroNexSdkClient
                     SetGeneralMaintenanceColumn(row, field.ColumnName, value);
                 }
             }
+            ApplyGeneralMaintenanceDefaults(spec, row, update);
             // A new row whose LastUpdate is still empty gets 0 here, so it never reaches Add or
             // Save blank.
             if (isNew && table.Columns.Contains("LastUpdate") && IsMissingColumnValue(row["LastUpdate"]))
