@@ -259,8 +259,9 @@ sealed partial class TelroNexSdkClient
         {
             selectedColumns.Add("M.SupplierInvoiceNo AS SupplierInvoiceNo");
         }
-        // "M" and "D" are the master and detail aliases used in the column list above.
-        DataTable raw = Invoke(load, access, selectedColumns.ToArray(), "M", "D") as DataTable;
+        // "M" and "D" are the master and detail aliases used in the column list above. No search
+        // criteria are passed, so every row is loaded and filtered below.
+        DataTable raw = Invoke(load, access, selectedColumns.ToArray(), "M", "D", null) as DataTable;
         if (raw == null)
         {
             throw new InvalidOperationException(spec.SourceMethod + " returned no SDK master-detail table.");
