@@ -388,8 +388,9 @@ private static Dictionary<string, object> ParseRequestCommand(LocalHttpRequest r
 private static LocalApiRequestContext SecurityContext(LocalHttpRequest request)
 {
     // A type or companyId in the body takes precedence over the route default and the query
-    // string. For example, POST /execute?companyId=A with body companyId B is checked as B.
-    string type = Optional(request.Command, "type", request.Path == "/ontology/refresh" ? "refresh-company-ontology" : (request.Path == "/ontology/status" ? "read-ontology-status" : ""));
+    // string, except that /ontology/refresh is always checked as the refresh command. For
+    // example, POST /execute?companyId=A with body companyId B is checked as B.
+    string type = request.Path == "/ontology/refresh" ? "refresh-company-ontology" : Optional(request.Command, "type", request.Path == "/ontology/status" ? "read-ontology-status" : "");
     string companyId = Optional(request.Command, "companyId", QueryValue(request, "companyId") ?? "");
     return new LocalApiRequestContext
     {

@@ -196,6 +196,7 @@ public sealed class ServiceTests : IDisposable
         Dictionary<string, object> refused;
         Assert.Equal(403, Call("POST", "/ontology/refresh", "{\"companyId\":\"acme\"}", out refused, ReaderToken));
         Assert.Equal("operator_role_required", refused["message"]);
+        Assert.Equal(403, Call("POST", "/ontology/refresh", "{\"type\":\"read-ontology-status\",\"companyId\":\"acme\"}", out refused, ReaderToken));
         // The reader's read commands run, though not named read-; with no company named, the
         // default company beta is checked.
         Assert.Contains("install path not found", (string)Execute("{\"type\":\"list-tax-codes\",\"commandId\":\"a-2\",\"companyId\":\"acme\"}", 500, ReaderToken)["message"]);
