@@ -304,17 +304,23 @@ internal sealed partial class TelroNexSdkClient
             if (String.IsNullOrWhiteSpace(reference))
             {
                 // Without a ref, the row gets one built from the key and the current UTC ticks,
-                // such as "priceBooks-" followed by the tick count, so it does not match any
-                // existing row.
-                reference = commandKey + "-" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+                // such as "priceBooks-" followed by the tick count, stepped on until it does not
+                // match any existing row.
+                long ticks = DateTime.UtcNow.Ticks;
+                reference = commandKey + "-" + ticks.ToString(CultureInfo.InvariantCulture);
+                while (FindRowByText(table, new[] { "Ref" }, reference) != null)
+                {
+                    ticks++;
+                    reference = commandKey + "-" + ticks.ToString(CultureInfo.InvariantCulture);
+                }
             }
 
             DataRow row = FindRowByText(table, new[] { "Ref" }, reference) ?? table.NewRow();
             bool isNewRow = row.RowState == DataRowState.Detached;
 
-            // Both new rows and rows matched by Ref get a fresh ItemPriceKey and Guid on every
-            // write.
-            SetTableValue(row, "ItemPriceKey", NewItemTemporaryKey());
+            // Only new rows get a fresh ItemPriceKey and Guid. Rows matched by Ref keep their
+            // own.
+            if (isNewRow) SetTableValue(row, "ItemPriceKey", NewItemTemporaryKey());
             SetTableValue(row, "ItemCode", itemCode);
             SetTableValue(row, "UOM", ObjectText(childCommand, "uom", "UOM"));
             SetRowValueIfPresent(row, childCommand, "PriceCategory", "priceCategory");
@@ -342,7 +348,7 @@ internal sealed partial class TelroNexSdkClient
             SetRowValueIfPresent(row, childCommand, "BonusPointQty", "bonusPointQty");
             SetRowValueIfPresent(row, childCommand, "BonusPoint", "bonusPoint");
             SetTableValue(row, "LastUpdate", 0);
-            SetTableValue(row, "Guid", Guid.NewGuid());
+            if (isNewRow) SetTableValue(row, "Guid", Guid.NewGuid());
             if (requiresCurrency)
             {
                 string currency = ObjectText(childCommand, "currencyCode", "currency");
