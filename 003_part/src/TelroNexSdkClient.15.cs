@@ -86,10 +86,11 @@ internal sealed partial class TelroNexSdkClient {
         ApplyArapMasterField(entity, command, requestedWrites, "overdueLimit", "OverdueLimit");
         ApplyArapMasterField(entity, command, requestedWrites, "statementType", "StatementType");
         ApplyArapMasterField(entity, command, requestedWrites, "allowExceedCreditLimit", "AllowExceedCreditLimit");
-        // ControlAccount is always set, falling back to defaultControlAccount when the command
-        // lacks controlAccount. An update without controlAccount therefore overwrites the stored
-        // value. It is not added to requestedWrites and is never verified.
-        SetProperty(entity, "ControlAccount", Optional(command, "controlAccount", defaultControlAccount));
+        // ControlAccount is set on every create, falling back to defaultControlAccount when the
+        // command lacks controlAccount, and on update only when the command carries it. An update
+        // without controlAccount keeps the stored value. It is not added to requestedWrites and is
+        // never verified.
+        if (!update || Has(command, "controlAccount")) SetProperty(entity, "ControlAccount", Optional(command, "controlAccount", defaultControlAccount));
         ApplyArapMasterField(entity, command, requestedWrites, "isActive", "IsActive");
         NativeFieldWriteReport nativeWrite = ApplyNativeMasterFields(entity, command);
         IList<ArapMasterChildWrite> childWrites = ApplyArapMasterChildRows(entity, command, accNo);

@@ -101,6 +101,9 @@ public sealed class StandInTests : IDisposable
         Assert.Equal(true, runner.Execute("{\"type\":\"update-debtor\",\"commandId\":\"m-4\",\"accNo\":\"300-C001\",\"companyName\":\"Cahaya Berhad\"}")["ok"]);
         var credit = runner.Execute("{\"type\":\"get-debtor-credit-control\",\"commandId\":\"m-5\",\"debtorCode\":\"300-C001\"}");
         Assert.Equal("Cahaya Berhad", credit["companyName"]);
+        runner.Execute("{\"type\":\"update-debtor\",\"commandId\":\"m-5a\",\"accNo\":\"300-C001\",\"controlAccount\":\"300-1000\"}");
+        runner.Execute("{\"type\":\"update-debtor\",\"commandId\":\"m-5b\",\"accNo\":\"300-C001\",\"phone1\":\"03-7777 0000\"}");
+        Assert.Contains("\"ControlAccount\":\"300-1000\"", JsonWriter.Write(runner.Execute("{\"type\":\"get-debtor-detail\",\"commandId\":\"m-5c\",\"accNo\":\"300-C001\"}")));
         Assert.Equal(3m, runner.Execute("{\"type\":\"read-debtors\",\"commandId\":\"m-6\"}")["rows"]);
         Assert.Contains("debtor was not found: 300-NOPE", (string)runner.Execute("{\"type\":\"update-debtor\",\"commandId\":\"m-7\",\"accNo\":\"300-NOPE\",\"companyName\":\"X\"}", 2)["message"]);
         Assert.Contains("Missing command value: accNo", (string)runner.Execute("{\"type\":\"create-creditor\",\"commandId\":\"m-8\",\"companyName\":\"No Code\"}", 2)["message"]);
