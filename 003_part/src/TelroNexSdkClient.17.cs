@@ -74,7 +74,7 @@ internal sealed partial class TelroNexSdkClient
             // A row from NewRow stays Detached until it is added to the table, which is how a new
             // row is told apart from one FindRowByText returned.
             bool isNew = row.RowState == DataRowState.Detached;
-            SetTableValue(row, "ItemBOMKey", NewItemTemporaryKey());
+            if (isNew) SetTableValue(row, "ItemBOMKey", NewItemTemporaryKey());
             SetTableValue(row, "ItemCode", itemCode);
             SetTableValue(row, "SubItemCode", child);
             SetRowValueIfPresent(row, group, "Qty", "qty");
