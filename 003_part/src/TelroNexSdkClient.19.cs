@@ -159,12 +159,15 @@ internal sealed partial class TelroNexSdkClient
 
     private static bool TryOntologyDate(object value, out DateTime date)
     {
-        // DateTime values are truncated to the day. Parsed strings keep their time and kind, and
-        // RoundtripKind does not convert them to local time.
+        // DateTime values are truncated to the day. Parsed strings keep the clock time as written,
+        // and an offset in the text does not convert them to local time.
         if (value is DateTime) { date = ((DateTime)value).Date; return true; }
         string text = Convert.ToString(value, CultureInfo.InvariantCulture);
         string[] formats = new string[] { "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK", "o" };
-        return DateTime.TryParseExact(text, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.RoundtripKind, out date);
+        DateTimeOffset parsed;
+        bool ok = DateTimeOffset.TryParseExact(text, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out parsed);
+        date = ok ? parsed.DateTime : default(DateTime);
+        return ok;
     }
 
     /// <summary>
