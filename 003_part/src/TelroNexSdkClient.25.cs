@@ -498,8 +498,8 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
         CAST(ISNULL(detail.SubTotal, 0) AS decimal(18, 2)) AS Amount
     FROM " + masterTable + @" master
     INNER JOIN " + detailTable + @" detail ON detail.DocKey = master.DocKey
-    WHERE master.DocDate >= " + SqlLiteral(fromDate.ToString("yyyy-MM-dd")) + @"
-      AND master.DocDate <= " + SqlLiteral(toDate.ToString("yyyy-MM-dd")) + @"
+    WHERE master.DocDate >= " + SqlLiteral(fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) + @"
+      AND master.DocDate <= " + SqlLiteral(toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) + @"
       AND (master.Cancelled IS NULL OR master.Cancelled <> 'T')
       AND RTRIM(detail.ItemCode) = " + SqlLiteral(itemCode.Trim());
     }
