@@ -74,7 +74,7 @@ internal sealed partial class TelroNexSdkClient
         string sourceDocument = OptionalAny(command, new string[] { "fromDocument", "sourceDocument", "sourceDocType" }, "");
         string targetDocument = OptionalAny(command, new string[] { "toDocument", "targetDocument", "document", "targetDocType" }, "");
         // The "flow"/"workflow" name is consulted only when both document sides are blank. If it
-        // matches no flow, lookup falls through to the side-by-side loop below.
+        // matches no flow, the flow is reported as unsupported.
         if (string.IsNullOrWhiteSpace(sourceDocument) && string.IsNullOrWhiteSpace(targetDocument))
         {
             string flowName = OptionalAny(command, new string[] { "flow", "workflow" }, "");
@@ -85,6 +85,7 @@ internal sealed partial class TelroNexSdkClient
                     return namedFlow;
                 }
             }
+            throw new ArgumentException("Unsupported linked document flow: " + flowName);
         }
 
         foreach (LinkedTransferFlowSpec flow in LinkedTransferFlows())
@@ -183,9 +184,13 @@ internal sealed partial class TelroNexSdkClient
         {
             throw new MissingMethodException(document.GetType().FullName, "FullTransfer(string[],TransferFrom,FullTransferOption)");
         }
-        // The FullTransfer result is only reported as "transferred" in the result. Save still runs
-        // below whether it returned true or false.
+        // The FullTransfer result is reported as "transferred" in the result. A false return throws
+        // before Save, so nothing is saved.
         bool transferred = Convert.ToBoolean(Invoke(fullTransfer, document, new object[] { new string[] { Required(command, "fromDocNo") }, transferFrom, transferOption }), CultureInfo.InvariantCulture);
+        if (!transferred)
+        {
+            throw new InvalidOperationException("Source document could not be transferred: " + Required(command, "fromDocNo"));
+        }
         // This runs after FullTransfer so the fallback posting accounts apply to the lines just
         // transferred.
         if (targetSpec.IsPurchase && targetSpec.RequiresExplicitItemAccount)
