@@ -66,6 +66,8 @@ public sealed class StockStandInTests : IDisposable
         Assert.Equal(512m, Balance("00001", "HQ", "PCS"));
         Run("{'type':'update-stock-receive','docNo':'SR-000001','detailMode':'append','lines':[{'itemCode':'00002','qty':'5','unitCost':'0.1'}]}");
         Assert.Equal(2.9m, decimal.Parse((string)Run("{'type':'get-stock-receive','docNo':'SR-000001'}")["total"], CultureInfo.InvariantCulture));
+        Run("{'type':'update-stock-receive','docNo':'SR-000001','detailMode':'delete','lines':[{'lineNo':1},{'lineNo':2}]}");
+        Assert.Equal(0.5m, decimal.Parse((string)Run("{'type':'get-stock-receive','docNo':'SR-000001'}")["total"], CultureInfo.InvariantCulture));
         Assert.Equal(true, Run("{'type':'update-stock-receive','docNo':'SR-000001'}")["editBlocked"]);
         Assert.Equal(true, Run("{'type':'void-stock-receive','docNo':'SR-000001'}")["ok"]);
         Assert.Equal(500m, Balance("00001", "HQ", "PCS"));
