@@ -104,7 +104,7 @@ internal sealed partial class TelroNexSdkClient
         // An empty or absent branches list falls through to here. Only the names listed here
         // trigger the default branch, and branchCode alone is enough. Phone, email, mobile or tax
         // entity values on their own never create a branch.
-        if (!yielded && HasArapCommandAny(command, "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr2", "deliveryAddress2", "deliveryAddr3", "deliveryAddress3", "deliveryAddr4", "deliveryAddress4", "deliveryPostCode", "deliverPostCode", "deliveryContact", "deliverContact", "branchCode"))
+        if (!yielded && HasArapCommandAny(command, "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr1", "deliveryAddr2", "deliverAddr2", "deliveryAddress2", "deliverAddress2", "deliveryAddr3", "deliverAddr3", "deliveryAddress3", "deliverAddress3", "deliveryAddr4", "deliverAddr4", "deliveryAddress4", "deliverAddress4", "deliveryPostCode", "deliverPostCode", "deliveryContact", "deliverContact", "branchCode"))
         {
             // In each lookup, delivery-specific names come before the general ones, so the earlier
             // names win. The branch code defaults to "HQ", and the branch name falls back to the
