@@ -164,6 +164,18 @@ internal sealed partial class TelroNexSdkClient
             countryAlpha2,
             countriesInJson,
             null));
+        if (!created)
+        {
+            return new Dictionary<string, object>
+            {
+                { "ok", false },
+                { "name", "createAccountBook" },
+                { "database", database },
+                { "companyName", companyName },
+                { "server", server },
+                { "message", "TelroNex SDK did not create the account book; access rights, login registration and connector company were not set up." }
+            };
+        }
         // This DBSetting points at the new database. It is built only after creation, because the
         // access-right updater connects to that database.
         object dbSetting = CreateSqlDbSetting(server, sqlUser, sqlPassword, database);
