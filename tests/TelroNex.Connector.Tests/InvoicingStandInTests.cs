@@ -195,6 +195,7 @@ public sealed class InvoicingStandInTests : IDisposable
         var appended = Run("update-sales-order", "'docNo':'SO-000001','detailMode':'append','lines':[{'itemCode':'00003','qty':4,'unitPrice':1.25}]");
         Assert.Equal(34m, Amount(appended, "finalTotal"));
         Assert.Equal("3", appended["detailCount"]);
+        Assert.Equal(20m, Amount(Run("update-sales-order", "'docNo':'SO-000001','detailMode':'delete','lines':[{'lineNo':1},{'lineNo':3}]"), "finalTotal"));
 
         foreach (string document in new[] { "sales-invoice", "purchase-invoice" })
         {
