@@ -220,7 +220,7 @@ internal sealed partial class TelroNexSdkClient
         // AddNew(true) creates the new document. DocDate defaults to today as yyyy-MM-dd, whose
         // dashes are literal in any culture.
         var journal = Invoke(addNew, sdkCommand, true);
-        SetProperty(journal, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(journal, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetProperty(journal, "JournalType", Optional(command, "journalType", GetDefaultJournalEntryJournalType()));
         SetPropertyIfCommandValue(journal, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(journal, "Description", command, "description");

@@ -40,7 +40,7 @@ internal sealed partial class TelroNexSdkClient
 
         // With no docDate, today's date is formatted as yyyy-MM-dd and then parsed like a
         // caller-supplied date.
-        SetProperty(cashBook, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(cashBook, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(cashBook, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(cashBook, "TaxDate", command, "taxDate");
         SetPropertyIfCommandValue(cashBook, "Description", command, "description");

@@ -276,8 +276,8 @@ ORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
 
         var result = TableResult("itemSalesByCustomer", QueryDataTable(sql), -1);
         result["itemCode"] = itemCode;
-        result["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        result["toDate"] = toDate.ToString("yyyy-MM-dd");
+        result["fromDate"] = fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        result["toDate"] = toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         // Both flags false was rejected above, so the final branch means cash sales alone.
         result["sources"] = includeInvoices && includeCashSales ? "sales-invoice,cash-sale" : (includeInvoices ? "sales-invoice" : "cash-sale");
         result["sort"] = "TotalQty desc, TotalAmount desc";

@@ -262,7 +262,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(document, "DebtorCode", Required(command, "debtorCode"));
         // A missing docDate becomes today's date, formatted as yyyy-MM-dd and then parsed like a
         // supplied value.
-        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(document, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(document, "Description", command, "description");
         SetPropertyIfCommandValue(document, "Ref", command, "ref");

@@ -25,7 +25,7 @@ internal sealed partial class TelroNexSdkClient {
         SetProperty(doc, spec.PartyProperty, Required(command, spec.PartyCommandName));
         // docDate is optional. When it is absent, today's date is formatted as yyyy-MM-dd and goes
         // through the same ParseDate as a supplied value.
-        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValueIfExists(doc, "DocNo", command, "docNo");
         SetPropertyIfCommandValueIfExists(doc, "Description", command, "description");
         SetPropertyIfCommandValueIfExists(doc, "Ref", command, "ref");

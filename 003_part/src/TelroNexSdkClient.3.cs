@@ -383,7 +383,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(invoice, "DebtorCode", Required(command, "debtorCode"));
         // When docDate is missing, today's date is formatted and then parsed back, so both paths
         // go through ParseDate.
-        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetProperty(invoice, "JournalType", Optional(command, "journalType", GetDefaultARInvoiceJournalType()));
         SetPropertyIfCommandValue(invoice, "Description", command, "description");
         // Four alias keys write the same RefNo2 field in this order, so a later write replaces an
@@ -594,7 +594,7 @@ internal sealed partial class TelroNexSdkClient
         object note = Invoke(newMethod, dataAccess, null);
 
         SetProperty(note, spec.PartyProperty, Required(command, spec.PartyCommandName));
-        SetProperty(note, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(note, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(note, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(note, "Ref", command, "ref");
         SetPropertyIfCommandValue(note, "Description", command, "description");

@@ -172,12 +172,12 @@ internal sealed partial class TelroNexSdkClient
         Type criteriaType = TelroNexAssemblyLoader.RequireType("TelroNex.Stock.StockMovement.StockMovementCriteria");
         object criteria = CreateCriteria(criteriaType);
 
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
         // The criteria receive the dates as yyyy-MM-dd text, while Inquire below receives them as
         // DateTime values. Both come from the same parsed dates.
-        SetPropertyIfExists(criteria, "FromDate", fromDate.ToString("yyyy-MM-dd"));
-        SetPropertyIfExists(criteria, "ToDate", toDate.ToString("yyyy-MM-dd"));
+        SetPropertyIfExists(criteria, "FromDate", fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        SetPropertyIfExists(criteria, "ToDate", toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         SetPropertyIfExists(criteria, "LocationVisible", true);
         SetPropertyIfExists(criteria, "UOMVisible", true);
         SetPropertyIfExists(criteria, "BatchVisible", false);
@@ -202,8 +202,8 @@ internal sealed partial class TelroNexSdkClient
         return new Dictionary<string, object> {
             { "ok", true },
             { "name", "stockMovement" },
-            { "fromDate", fromDate.ToString("yyyy-MM-dd") },
-            { "toDate", toDate.ToString("yyyy-MM-dd") },
+            { "fromDate", fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) },
+            { "toDate", toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) },
             { "tables", dataSet == null ? 0 : dataSet.Tables.Count },
             { "rows", dataSet == null ? 0 : TotalRows(dataSet) }
         };

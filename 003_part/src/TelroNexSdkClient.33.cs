@@ -124,7 +124,7 @@ internal sealed partial class TelroNexSdkClient
 
         // With no docDate, today's date is formatted and parsed back, so the default goes through
         // the same parser as supplied dates.
-        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(adjustment, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(adjustment, "Description", command, "description");
         SetPropertyIfCommandValue(adjustment, "Note", command, "note");
@@ -153,7 +153,7 @@ internal sealed partial class TelroNexSdkClient
         if (addNew == null) throw new MissingMethodException(commandType.FullName, "AddNew()");
         object doc = addNew.GetParameters().Length == 1 ? Invoke(addNew, docCommand, new object[] { true }) : Invoke(addNew, docCommand);
 
-        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(doc, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(doc, "Description", command, "description");
         SetPropertyIfCommandValue(doc, "Note", command, "note");
@@ -181,7 +181,7 @@ internal sealed partial class TelroNexSdkClient
         if (addNew == null) throw new MissingMethodException(commandType.FullName, "AddNew()");
         object transfer = addNew.GetParameters().Length == 1 ? Invoke(addNew, transferCommand, new object[] { true }) : Invoke(addNew, transferCommand);
 
-        SetProperty(transfer, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(transfer, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         // A transfer needs both locations on the header. There is no fallback to line values.
         SetProperty(transfer, "FromLocation", Required(command, "fromLocation"));
         SetProperty(transfer, "ToLocation", Required(command, "toLocation"));
@@ -212,7 +212,7 @@ internal sealed partial class TelroNexSdkClient
         if (addNew == null) throw new MissingMethodException(commandType.FullName, "AddNew()");
         object conversion = addNew.GetParameters().Length == 1 ? Invoke(addNew, conversionCommand, new object[] { true }) : Invoke(addNew, conversionCommand);
 
-        SetProperty(conversion, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(conversion, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(conversion, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(conversion, "Description", command, "description");
         SetPropertyIfCommandValue(conversion, "Note", command, "note");

@@ -132,7 +132,7 @@ internal sealed partial class TelroNexSdkClient
     {
         // When docDate is absent, today's date is formatted as yyyy-MM-dd and passed through
         // ParseDate, so both paths share one parse.
-        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(document, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(document, "Description", command, "description");
         SetPropertyIfCommandValue(document, "Note", command, "note");

@@ -151,7 +151,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(refund, partyProperty, Required(command, partyCommandName));
         // With no docDate, today's date is formatted as yyyy-MM-dd and then parsed, so both paths
         // go through ParseDate.
-        SetProperty(refund, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(refund, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(refund, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(refund, "Description", command, "description");
         SetPropertyIfCommandValue(refund, "ReferenceInvoiceNo", command, "referenceInvoiceNo");
@@ -228,7 +228,7 @@ internal sealed partial class TelroNexSdkClient
         object contra = Invoke(newContraMethod, dataAccess, null);
         SetProperty(contra, "DebtorCode", Required(command, "debtorCode"));
         SetProperty(contra, "CreditorCode", Required(command, "creditorCode"));
-        SetProperty(contra, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(contra, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         // NetTotal is 1 when "amount" is missing.
         SetProperty(contra, "NetTotal", ParseDecimal(Optional(command, "amount", "1")));
         SetPropertyIfCommandValue(contra, "DocNo", command, "docNo");
@@ -320,7 +320,7 @@ internal sealed partial class TelroNexSdkClient
         object deposit = Invoke(addNewMethod, depositCommand, null);
 
         SetProperty(deposit, isAR ? "DebtorCode" : "CreditorCode", Required(command, isAR ? "debtorCode" : "creditorCode"));
-        SetProperty(deposit, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(deposit, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(deposit, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(deposit, "Description", command, "description");
         SetPropertyIfCommandValue(deposit, "Note", command, "note");
@@ -426,7 +426,7 @@ internal sealed partial class TelroNexSdkClient
 
         object payment = Invoke(newPaymentMethod, dataAccess, null);
         SetProperty(payment, partyProperty, Required(command, partyCommandName));
-        SetProperty(payment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(payment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(payment, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(payment, "Description", command, "description");
         SetPropertyIfCommandValue(payment, "Note", command, "note");

@@ -322,8 +322,8 @@ internal sealed partial class TelroNexSdkClient
         var criteria = Activator.CreateInstance(criteriaType);
         // The default window runs from the same day last month to today. For example, on the 15th
         // it starts from the 15th of the previous month.
-        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         SetProperty(criteria, "FromDate", fromDate);
         SetProperty(criteria, "ToDate", toDate);
         ApplyEInvoiceDocumentCriteria(criteria, Optional(command, "document", Optional(command, "documents", "all")));
@@ -353,8 +353,8 @@ internal sealed partial class TelroNexSdkClient
         }
         if (getHandlers == null) throw new MissingMethodException(controllerType.FullName, "GetConsolidatedEInvoiceHandler()");
 
-        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         var docType = Optional(command, "docType", "");
         var handlerName = Optional(command, "handlerName", "");
         var handlers = Invoke(getHandlers, getHandlers.IsStatic ? null : controller, null) as IEnumerable;

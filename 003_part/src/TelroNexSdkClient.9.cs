@@ -218,8 +218,8 @@ internal sealed partial class TelroNexSdkClient
 
         // The default window runs from one month before today up to today. AddMonths clamps the
         // day, so the 31st moves to the last day of a shorter month.
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         object chequeOption = ParseEnum("TelroNex.GL.ChequeOptions", ChequeOptionName(Optional(command, "chequeOption", "issued")));
         object cancelledOption = ParseEnum("TelroNex.SearchFilter.CancelledDocumentOption", CancelledOptionName(Optional(command, "cancelled", "uncancelled")));
         bool showCashAccount = ParseBool(Optional(command, "showCashAccount", "true"), true);
@@ -236,8 +236,8 @@ internal sealed partial class TelroNexSdkClient
         IDictionary<string, object> result = DataSetResult("glCheques", GetProperty(commandInstance, "DsChequeListing") as DataSet);
         // The dates are echoed after parsing, so the caller sees the normalized form and not the
         // raw input.
-        result["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        result["toDate"] = toDate.ToString("yyyy-MM-dd");
+        result["fromDate"] = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        result["toDate"] = toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         result["chequeOption"] = Convert.ToString(chequeOption);
         result["cancelled"] = Convert.ToString(cancelledOption);
         return result;
@@ -298,8 +298,8 @@ internal sealed partial class TelroNexSdkClient
         if (helperCtor == null) throw new MissingMethodException(helperType.FullName, ".ctor(UserSession)");
         object helper = Invoke(helperCtor, new object[] { session });
 
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         bool showTotal = ParseBool(Optional(command, "showTotal", "true"), true);
         bool showDebtorDetails = ParseBool(Optional(command, "showDebtorDetails", "false"), false);
         bool showCreditorDetails = ParseBool(Optional(command, "showCreditorDetails", "false"), false);
@@ -420,8 +420,8 @@ internal sealed partial class TelroNexSdkClient
             // source that is a DataTable is the last thing tried.
             result = TableResult("glCashBookEntries", designerDataSource as DataTable);
         }
-        result["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        result["toDate"] = toDate.ToString("yyyy-MM-dd");
+        result["fromDate"] = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        result["toDate"] = toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         result["sortBy"] = Convert.ToString(sortBy, CultureInfo.InvariantCulture);
         result["showTotal"] = showTotal;
         result["showDebtorDetails"] = showDebtorDetails;

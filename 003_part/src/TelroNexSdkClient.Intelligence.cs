@@ -466,7 +466,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(invoice, "CreditorCode", Required(command, "creditorCode"));
         SetPropertyIfCommandValueIfExists(invoice, "DocNo", command, "docNo");
         // A missing docDate means today, and the creditor defaults look up with the same default.
-        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValueIfExists(invoice, "DueDate", command, "dueDate");
         SetProperty(invoice, "SupplierInvoiceNo", Required(command, "supplierInvoiceNo"));
         SetProperty(invoice, "JournalType", Optional(command, "journalType", GetDefaultAPInvoiceJournalType()));
@@ -532,7 +532,7 @@ internal sealed partial class TelroNexSdkClient
         // A missing GetCreditorData overload or an unknown creditor skips defaults silently;
         // validation later catches what is still blank.
         if (getCreditorData == null) return;
-        DateTime docDate = ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime docDate = ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         object creditor = Invoke(getCreditorData, access, new object[] { Required(command, "creditorCode"), docDate });
         if (creditor == null) return;
 
