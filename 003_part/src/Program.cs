@@ -18,9 +18,8 @@ internal sealed partial class TelroNexSdkClient
                 continue;
             }
 
-            // A missing rate falls back to the slot number, so "uom3" with no "rate3" is created
-            // with rate 3.
-            decimal rate = ParseDecimal(Optional(command, "rate" + i, i.ToString(CultureInfo.InvariantCulture)));
+            // A missing rate falls back to 1, so "uom3" with no "rate3" is created with rate 1.
+            decimal rate = ParseDecimal(Optional(command, "rate" + i, "1"));
             MethodInfo getUom = item.GetType().GetMethod("GetUomByName", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(string) }, null);
             // A UOM the item already has is left as it is, and its rate is not updated. If
             // GetUomByName is not exposed, every named slot is created.
