@@ -296,8 +296,8 @@ internal sealed partial class TelroNexSdkClient
         if (!string.IsNullOrWhiteSpace(itemCode)) clauses.Add("ItemCode LIKE " + SqlLike(itemCode));
         if (!string.IsNullOrWhiteSpace(itemGroup)) clauses.Add("ItemGroup = " + SqlString(itemGroup));
         if (!string.IsNullOrWhiteSpace(itemType)) clauses.Add("ItemType = " + SqlString(itemType));
-        // IsActive is matched against several true encodings ('T', 'True', 1).
-        if (ParseBool(FirstCommandText(command, "activeOnly"), false)) clauses.Add("(IsActive = 'T' OR IsActive = 'True' OR IsActive = 1)");
+        // IsActive is matched against several true encodings ('T', 'True', '1').
+        if (ParseBool(FirstCommandText(command, "activeOnly"), false)) clauses.Add("(IsActive = 'T' OR IsActive = 'True' OR IsActive = '1')");
         return clauses.Count == 0 ? "" : " WHERE " + string.Join(" AND ", clauses.ToArray());
     }
 
