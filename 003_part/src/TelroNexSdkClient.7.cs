@@ -53,8 +53,8 @@ internal sealed partial class TelroNexSdkClient
         if (target.IsInstanceOfType(value)) return value;
         // Decimal and date text is parsed with the invariant culture, so "1234.50" reads as
         // 1234.50 on every machine.
-        if (target == typeof(decimal)) return ParseDecimal(System.Convert.ToString(value));
-        if (target == typeof(System.DateTime)) return ParseDate(System.Convert.ToString(value));
+        if (target == typeof(decimal)) return ParseDecimal(System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+        if (target == typeof(System.DateTime)) return ParseDate(System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
         // With a string value this accepts only "True" or "False" text, unlike ParseBool, which
         // also takes 1/yes/y.
         if (target == typeof(bool)) return System.Convert.ToBoolean(value, System.Globalization.CultureInfo.InvariantCulture);
