@@ -49,18 +49,19 @@ internal sealed partial class TelroNexSdkClient
     private IDictionary<string, object> ApplyArapPaymentDetailPatch(object document, IDictionary<string, object> command)
     {
         List<IDictionary<string, object>> lines = ArapObjectArray(command, "paymentLines", "payments", "details");
+        bool explicitMode = Has(command, "detailMode");
         string mode = Optional(command, "detailMode", lines == null ? "none" : "replace").Trim().ToLowerInvariant();
         // With no usable lines, the command itself becomes a single payment line if it carries a
-        // payment key. In that case the mode is forced to "replace" whatever detailMode said, so
-        // existing payment lines are cleared.
+        // payment key. Without a detailMode the mode is then "replace", so existing payment lines
+        // are cleared; a given detailMode is kept, and an explicit "none" applies nothing.
         if (mode == "none" || lines == null || lines.Count == 0)
         {
-            if (Has(command, "paymentMethod") || Has(command, "paymentAmount") || Has(command, "paymentAmt") || Has(command, "amount"))
+            if (!(explicitMode && mode == "none") && (Has(command, "paymentMethod") || Has(command, "paymentAmount") || Has(command, "paymentAmt") || Has(command, "amount")))
             {
                 // The copy is case-insensitive, so header keys such as "amount" or "code" also
                 // feed the payment line's amount and method.
                 lines = new List<IDictionary<string, object>> { new Dictionary<string, object>(command, StringComparer.OrdinalIgnoreCase) };
-                mode = "replace";
+                if (!explicitMode) mode = "replace";
             }
             else
             {
@@ -119,8 +120,10 @@ internal sealed partial class TelroNexSdkClient
 
     private void ApplyArapPaymentDetailValues(object detail, IDictionary<string, object> payment)
     {
-        // Without a method on the line, the first available payment method is used.
-        SetPropertyIfExists(detail, "PaymentMethod", LineOptional(payment, GetFirstPaymentMethod(), "paymentMethod", "method", "code"));
+        // Without a method on the line, the detail keeps its current method, or takes the first
+        // available payment method if it has none.
+        string currentMethod = GetPropertyText(detail, "PaymentMethod");
+        SetPropertyIfExists(detail, "PaymentMethod", LineOptional(payment, string.IsNullOrWhiteSpace(currentMethod) ? GetFirstPaymentMethod() : currentMethod, "paymentMethod", "method", "code"));
         SetPropertyIfLineValueIfExists(detail, "PaymentBy", payment, "paymentBy");
         SetPropertyIfLineValueIfExists(detail, "ChequeNo", payment, "chequeNo", "chequeNumber");
         SetPropertyIfLineValueIfExists(detail, "BankCharge", payment, "bankCharge");

@@ -91,6 +91,9 @@ public sealed class ArapStandInTests : IDisposable
         var payment = Run("{'type':'get-ar-payment','docNo':'" + docNo + "'}");
         Assert.Equal("35", payment["paymentAmt"]);
         Assert.Equal("BANK", Item(payment, "lines", 0)["PaymentMethod"]);
+        Run("{'type':'update-ar-payment','docNo':'" + docNo + "','detailMode':'update','amount':'25'}");
+        payment = Run("{'type':'get-ar-payment','docNo':'" + docNo + "'}");
+        Assert.Equal(new object[] { "40", "BANK" }, new object[] { payment["paymentAmt"], Item(payment, "lines", 0)["PaymentMethod"] });
         Assert.Contains("Payment method was not found in TelroNex: NOPE", (string)Run("{'type':'create-ap-payment','creditorCode':'400-A001','paymentMethod':'NOPE'}", 2)["message"]);
     }
 
