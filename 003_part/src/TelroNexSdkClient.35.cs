@@ -540,9 +540,9 @@ internal sealed partial class TelroNexSdkClient {
         Type udfTableType = TelroNexAssemblyLoader.RequireType("TelroNex.UDF.UDFTable");
         Type udfTypeType = TelroNexAssemblyLoader.RequireType("TelroNex.UDF.UDFType");
         object udfTable = Activator.CreateInstance(udfTableType, tableName, dbSetting);
-        // The type is resolved before the field lookup and falls back silently. An unparsable
-        // fieldType becomes the first fallback that UDFType accepts, but the result still echoes
-        // the requested fieldType string.
+        // The type is resolved before the field lookup. An unparsable fieldType fails; only a blank
+        // one or Text falls back to the first fallback that UDFType accepts, and the result still
+        // echoes the requested fieldType string.
         object udfType = ParseUdfType(udfTypeType, fieldType);
         object existing = GetUdfDefinitionObject(udfTable, fieldName);
         bool alreadyExists = existing != null;
@@ -629,7 +629,8 @@ internal sealed partial class TelroNexSdkClient {
 
     /// <summary>
     /// Enum.Parse is case-insensitive and also accepts numeric strings. The requested name is tried
-    /// first, then the fixed fallbacks in order. This throws only when none parses.
+    /// first; only a blank name or Text goes on to the fixed fallbacks in order. This throws when
+    /// none of the names tried parses.
     /// </summary>
     private static object ParseUdfType(Type udfTypeType, string typeName) {
         string[] candidates = new string[]{ typeName, "Text", "String", "Char", "Memo", "Integer", "Decimal", "Date", "Boolean" };
@@ -640,7 +641,8 @@ internal sealed partial class TelroNexSdkClient {
             try {
                 return Enum.Parse(udfTypeType, candidate, true);
             } catch {
-                // Try next value.
+                // Only a blank typeName or the default Text may fall back to the fixed candidates.
+                if (!string.IsNullOrWhiteSpace(typeName) && !string.Equals(typeName, "Text", StringComparison.OrdinalIgnoreCase)) break;
             }
         }
         throw new InvalidOperationException("Unsupported TelroNex UDF type: " + typeName);

@@ -236,6 +236,7 @@ public sealed class StockStandInTests : IDisposable
         Assert.Equal(true, Run("{'type':'create-creditor','accNo':'400-U001','companyName':'Udf Supplier','userDefinedFields':{'Rating':'5'}}")["ok"]);
 
         Assert.Contains("UDF field does not exist: Debtor.Colour", (string)Run("{'type':'update-udf-field','tableName':'Debtor','fieldName':'Colour'}", 2)["message"]);
+        Assert.Contains("Unsupported TelroNex UDF type: Colour", (string)Run("{'type':'create-udf-field','tableName':'Debtor','fieldName':'Shade','fieldType':'Colour'}", 2)["message"]);
         Assert.Contains("UDF table was not found: NoTable", (string)Run("{'type':'create-udf-field','tableName':'NoTable','fieldName':'X'}", 2)["message"]);
         Assert.Contains("letter followed by letters", (string)Run("{'type':'create-udf-field','tableName':'Item','fieldName':'bad name'}", 2)["message"]);
     }
