@@ -454,9 +454,9 @@ internal sealed partial class TelroNexSdkClient
         }
 
         DataRow row = GeneralMaintenanceRow(item, spec);
-        // The code column is set before the optional fields, so any field that maps to the same
-        // column overwrites it.
-        SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+        // A new record's code column is set before the optional fields, so any field that maps to
+        // the same column overwrites it. On update the stored code keeps its case and spacing.
+        if (!update) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
         foreach (GeneralMaintenanceFieldSpec field in spec.Fields)
         {
             object value;

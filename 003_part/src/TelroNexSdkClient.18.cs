@@ -43,7 +43,9 @@ internal sealed partial class TelroNexSdkClient
         }
         try
         {
-            SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+            // Only a new row takes the code as sent. On update the stored key keeps its case and
+            // spacing.
+            if (isNew) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
             // A field is written only when the command carries a non-empty value for it. An
             // omitted or empty value never clears a column.
             foreach (var field in spec.Fields)

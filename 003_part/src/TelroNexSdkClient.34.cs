@@ -231,9 +231,9 @@ internal sealed partial class TelroNexSdkClient
             InvokeNoArgIfExists(entity, spec.LoadDefaultsMethodName);
         }
         DataRow row = StockMaintenanceRow(entity, spec);
-        // The code column is written on updates too. It gets the same code that was used to look
-        // the record up.
-        SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+        // The code column is written only on create. On update the stored code keeps its case and
+        // spacing.
+        if (!update) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
         // Only fields present in the command are written. Absent fields keep their loaded or
         // default values, so a partial update leaves the other columns unchanged.
         foreach (StockMaintenanceFieldSpec field in spec.Fields)
@@ -498,7 +498,7 @@ internal sealed partial class TelroNexSdkClient
             entity = Invoke(newMethod, value, null);
         }
         DataRow row = TaxEntityRow(entity, spec);
-        SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+        if (!update) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
         foreach (GeneralMaintenanceFieldSpec field in spec.Fields)
         {
             object fieldValue;
