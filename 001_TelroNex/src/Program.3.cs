@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -135,7 +136,7 @@ internal sealed partial class TelroNexSdkClient {
 				changed++;
 			}
 		} else if (detailMode == "delete" || detailMode == "remove") {
-			foreach (var line in lines) {
+			foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index"))) {
 				// Delete applies no values. Each line only identifies a detail to remove.
 				DeleteGenericDetail(document, line, "sales/purchase document detail");
 				changed++;

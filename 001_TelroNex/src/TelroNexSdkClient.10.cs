@@ -122,8 +122,8 @@ internal sealed partial class TelroNexSdkClient
         object chequeListing = Invoke(factory, null, new object[] { dbSetting });
         // The default window is one month back through today, for example 2024-03-15 to 2024-04-15
         // when run on 2024-04-15.
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         object chequeOption = ParseEnum("TelroNex.GL.ChequeOptions", ChequeOptionName(Optional(command, "chequeOption", "issued")));
         object cancelledOption = ParseEnum("TelroNex.SearchFilter.CancelledDocumentOption", CancelledOptionName(Optional(command, "cancelled", "uncancelled")));
         bool showCashAccount = ParseBool(Optional(command, "showCashAccount", "true"), true);
@@ -151,8 +151,8 @@ internal sealed partial class TelroNexSdkClient
         IDictionary<string, object> result = DataSetResult("glCheques", GetProperty(chequeListing, "DsChequeListing") as DataSet);
         // The resolved dates and options are echoed back so the caller sees which defaults were
         // applied.
-        result["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        result["toDate"] = toDate.ToString("yyyy-MM-dd");
+        result["fromDate"] = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        result["toDate"] = toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         result["chequeOption"] = Convert.ToString(chequeOption);
         result["cancelled"] = Convert.ToString(cancelledOption);
         return result;
@@ -224,8 +224,8 @@ internal sealed partial class TelroNexSdkClient
 
         object helper = Invoke(helperCtor, new object[] { session });
 
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         bool showTotal = ParseBool(Optional(command, "showTotal", "true"), true);
         bool showDebtorDetails = ParseBool(Optional(command, "showDebtorDetails", "false"), false);
         bool showCreditorDetails = ParseBool(Optional(command, "showCreditorDetails", "false"), false);
@@ -340,8 +340,8 @@ internal sealed partial class TelroNexSdkClient
         IDictionary<string, object> apiResult = result != null
             ? DataSetResult("glCashBookEntries", result)
             : TableResult("glCashBookEntries", dataSource as DataTable);
-        apiResult["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        apiResult["toDate"] = toDate.ToString("yyyy-MM-dd");
+        apiResult["fromDate"] = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        apiResult["toDate"] = toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         apiResult["sortBy"] = Convert.ToString(sortBy, CultureInfo.InvariantCulture);
         apiResult["showTotal"] = showTotal;
         apiResult["showDebtorDetails"] = showDebtorDetails;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -223,7 +224,7 @@ internal sealed partial class TelroNexSdkClient
             if (addNew == null) throw new MissingMethodException(commandType.FullName, "AddNew(bool)");
 
             var journalEntry = Invoke(addNew, sdkCommand, new object[] { true });
-            SetProperty(journalEntry, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+            SetProperty(journalEntry, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
             SetProperty(journalEntry, "JournalType", Optional(command, "journalType", GetDefaultJournalEntryJournalType()));
             SetPropertyIfCommandValue(journalEntry, "DocNo", command, "docNo");
             SetPropertyIfCommandValue(journalEntry, "Description", command, "description");
@@ -522,7 +523,7 @@ internal sealed partial class TelroNexSdkClient
             }
             else if (mode == "delete" || mode == "remove")
             {
-                foreach (var line in lines)
+                foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
                 {
                     DeleteGenericDetail(journal, line, "journal entry detail");
                     changedLines++;

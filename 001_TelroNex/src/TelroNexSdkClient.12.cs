@@ -22,7 +22,7 @@ internal sealed partial class TelroNexSdkClient
         var addNew = loader.GetMethod("AddNew", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { cashBookType.GetType() }, null);
         if (addNew == null) throw new MissingMethodException(loader.FullName, "AddNew(CashBookType)");
         var cashBook = Invoke(addNew, businessCommand, new object[] { cashBookType });
-        SetProperty(cashBook, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(cashBook, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(cashBook, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(cashBook, "TaxDate", command, "taxDate");
         SetPropertyIfCommandValue(cashBook, "Description", command, "description");

@@ -338,7 +338,7 @@ internal sealed partial class TelroNexSdkClient
             SetRowValueIfPresent(priceRow, row, "BonusPointQty", "bonusPointQty");
             SetRowValueIfPresent(priceRow, row, "BonusPoint", "bonusPoint");
             SetTableValue(priceRow, "LastUpdate", 0);
-            SetTableValue(priceRow, "Guid", Guid.NewGuid());
+            if (isNew) SetTableValue(priceRow, "Guid", Guid.NewGuid());
             if (requiresCurrency)
             {
                 var currencyCode = ObjectText(row, "currencyCode", "currency");

@@ -143,11 +143,14 @@ internal sealed partial class TelroNexSdkClient
     private static bool TryOntologyDate(object value, out DateTime date)
     {
         // A DateTime value is cut to midnight. Strings must match one of the ISO-style formats
-        // below.
+        // below, and keep the clock time as written: an offset does not convert them to local time.
         if (value is DateTime) { date = ((DateTime)value).Date; return true; }
         var text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         var formats = new string[] { "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK", "o" };
-        return DateTime.TryParseExact(text, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.RoundtripKind, out date);
+        DateTimeOffset parsed;
+        var ok = DateTimeOffset.TryParseExact(text, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out parsed);
+        date = ok ? parsed.DateTime : default(DateTime);
+        return ok;
     }
 
     private static void AddOntologyCanonicalStatus(IDictionary<string, object> target, IDictionary<string, object> source)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -459,7 +460,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> line in lines)
+            foreach (IDictionary<string, object> line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
             {
                 DeleteGenericDetail(document, line, "AR/AP detail");
                 changed++;

@@ -261,8 +261,8 @@ internal sealed partial class TelroNexSdkClient
         string sql = "\nSELECT TOP " + limit.ToString(CultureInfo.InvariantCulture) + "\n    sales.DebtorCode,\n    ISNULL(MAX(debtor.CompanyName), '') AS CompanyName,\n    sales.ItemCode,\n    ISNULL(MAX(sales.ItemDescription), '') AS ItemDescription,\n    SUM(sales.Qty) AS TotalQty,\n    SUM(sales.Amount) AS TotalAmount,\n    COUNT(DISTINCT sales.DocumentType + ':' + CONVERT(varchar(50), sales.DocKey)) AS DocumentCount,\n    MIN(sales.DocDate) AS FirstDocDate,\n    MAX(sales.DocDate) AS LastDocDate\nFROM (\n" + string.Join("\nUNION ALL\n", selects.ToArray()) + "\n) sales\nLEFT JOIN Debtor debtor ON debtor.AccNo = sales.DebtorCode\nGROUP BY sales.DebtorCode, sales.ItemCode\nORDER BY SUM(sales.Qty) DESC, SUM(sales.Amount) DESC, sales.DebtorCode";
         IDictionary<string, object> result = TableResult("itemSalesByCustomer", QueryDataTable(sql), -1);
         result["itemCode"] = itemCode;
-        result["fromDate"] = fromDate.ToString("yyyy-MM-dd");
-        result["toDate"] = toDate.ToString("yyyy-MM-dd");
+        result["fromDate"] = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        result["toDate"] = toDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // Lists the sources in fixed order. With both on, this gives "sales-invoice,cash-sale".
         result["sources"] = string.Join(",", includeInvoices ? (includeCashSales ? new[] { "sales-invoice", "cash-sale" } : new[] { "sales-invoice" }) : new[] { "cash-sale" });
         result["sort"] = "TotalQty desc, TotalAmount desc";

@@ -426,7 +426,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(invoice, "DebtorCode", Required(command, "debtorCode"));
         // The default is today's local date formatted as yyyy-MM-dd, so it passes through the same
         // ParseDate path as a caller-supplied date.
-        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(invoice, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(invoice, "Description", command, "description");
         SetPropertyIfCommandValue(invoice, "Ref", command, "ref");

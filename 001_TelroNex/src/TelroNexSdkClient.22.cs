@@ -25,7 +25,7 @@ internal sealed partial class TelroNexSdkClient {
         object document = addNew.GetParameters().Length == 1 ? Invoke(addNew, connSession, true) : Invoke(addNew, connSession);
 
         SetProperty(document, spec.PartyProperty, Required(command, spec.PartyCommandName));
-        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValueIfExists(document, "DocNo", command, "docNo");
         SetPropertyIfCommandValueIfExists(document, "Description", command, "description");
         SetPropertyIfCommandValueIfExists(document, "Ref", command, "ref");

@@ -41,12 +41,13 @@ internal sealed partial class TelroNexSdkClient {
         var fromDocument = OptionalAny(command, new[] { "fromDocument", "sourceDocument", "sourceDocType" }, "");
         var toDocument = OptionalAny(command, new[] { "toDocument", "targetDocument", "document", "targetDocType" }, "");
         // The flow name is consulted only when both document names are empty. If it matches
-        // nothing, the loop below matches every entry and returns the first one in the table.
+        // nothing, the flow is reported as unsupported.
         if (string.IsNullOrWhiteSpace(fromDocument) && string.IsNullOrWhiteSpace(toDocument)) {
             var flow = OptionalAny(command, new[] { "flow", "workflow" }, "");
             foreach (var candidate in LinkedTransferFlows()) {
                 if (string.Equals(NormalizeDocumentName(candidate.Name), NormalizeDocumentName(flow), StringComparison.OrdinalIgnoreCase)) return candidate;
             }
+            throw new ArgumentException("Unsupported linked document flow: " + flow);
         }
         foreach (var candidate in LinkedTransferFlows()) {
             // An empty side acts as a wildcard and the first entry in table order wins. For
@@ -140,6 +141,7 @@ internal sealed partial class TelroNexSdkClient {
             transferFrom,
             transferOption
         }), CultureInfo.InvariantCulture);
+        if (!transferred) throw new InvalidOperationException("Source document could not be transferred: " + Required(command, "fromDocNo"));
 
         // The fallback posting account is applied after the transfer has filled the lines and
         // before totals are recalculated and the document is saved.

@@ -175,12 +175,12 @@ internal sealed partial class TelroNexSdkClient
         var criteria = CreateCriteria(criteriaType);
         // A missing fromDate or toDate falls back to today. With neither given, the range is a
         // single day, for example 2024-05-01 to 2024-05-01.
-        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.ToString("yyyy-MM-dd")));
-        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        var fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
+        var toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
         // The criteria get the dates as yyyy-MM-dd strings, while Inquire below gets the DateTime
         // values. Both are built from the same parsed dates.
-        SetPropertyIfExists(criteria, "FromDate", fromDate.ToString("yyyy-MM-dd"));
-        SetPropertyIfExists(criteria, "ToDate", toDate.ToString("yyyy-MM-dd"));
+        SetPropertyIfExists(criteria, "FromDate", fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        SetPropertyIfExists(criteria, "ToDate", toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         SetPropertyIfExists(criteria, "LocationVisible", true);
         SetPropertyIfExists(criteria, "UOMVisible", true);
         SetPropertyIfExists(criteria, "BatchVisible", false);
@@ -210,8 +210,8 @@ internal sealed partial class TelroNexSdkClient
         {
             { "ok", true },
             { "name", "stockMovement" },
-            { "fromDate", fromDate.ToString("yyyy-MM-dd") },
-            { "toDate", toDate.ToString("yyyy-MM-dd") },
+            { "fromDate", fromDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) },
+            { "toDate", toDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) },
             { "tables", dataSet == null ? 0 : dataSet.Tables.Count },
             { "rows", dataSet == null ? 0 : TotalRows(dataSet) }
         };

@@ -147,7 +147,7 @@ internal sealed partial class TelroNexSdkClient
 
         // The docDate default is today, formatted as yyyy-MM-dd so the same parser handles both
         // supplied and default dates.
-        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(adjustment, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(adjustment, "Description", command, "description");
         SetPropertyIfCommandValue(adjustment, "Note", command, "note");
@@ -181,7 +181,7 @@ internal sealed partial class TelroNexSdkClient
             ? Invoke(addNewMethod, commandObject, new object[] { true })
             : Invoke(addNewMethod, commandObject);
 
-        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(adjustment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(adjustment, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(adjustment, "Description", command, "description");
         SetPropertyIfCommandValue(adjustment, "Note", command, "note");
@@ -218,7 +218,7 @@ internal sealed partial class TelroNexSdkClient
             ? Invoke(addNewMethod, commandObject, new object[] { true })
             : Invoke(addNewMethod, commandObject);
 
-        SetProperty(transfer, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(transfer, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetProperty(transfer, "FromLocation", Required(command, "fromLocation"));
         SetProperty(transfer, "ToLocation", Required(command, "toLocation"));
         SetPropertyIfCommandValue(transfer, "DocNo", command, "docNo");
@@ -256,7 +256,7 @@ internal sealed partial class TelroNexSdkClient
             ? Invoke(addNewMethod, commandObject, new object[] { true })
             : Invoke(addNewMethod, commandObject);
 
-        SetProperty(conversion, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(conversion, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(conversion, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(conversion, "Description", command, "description");
         SetPropertyIfCommandValue(conversion, "Note", command, "note");

@@ -136,7 +136,7 @@ internal sealed partial class TelroNexSdkClient
     /// </summary>
     private void SetCommonStockHeader(object document, IDictionary<string, object> command)
     {
-        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(document, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(document, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(document, "Description", command, "description");
         SetPropertyIfCommandValue(document, "Note", command, "note");
@@ -253,7 +253,7 @@ internal sealed partial class TelroNexSdkClient
         }
 
         var row = StockMaintenanceRow(entity, spec);
-        SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+        if (!update) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
         foreach (var field in spec.Fields)
         {
             object value;
@@ -521,7 +521,7 @@ internal sealed partial class TelroNexSdkClient
         }
 
         var row = TaxEntityRow(entity, spec);
-        SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
+        if (!update) SetGeneralMaintenanceColumn(row, spec.CodeColumnName, code);
         foreach (var field in spec.Fields)
         {
             object value;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -97,7 +98,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> payment in lines)
+            foreach (IDictionary<string, object> payment in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
             {
                 DeleteGenericDetail(document, payment, "AR/AP payment detail");
                 applied++;
@@ -436,7 +437,7 @@ internal sealed partial class TelroNexSdkClient
         SetProperty(invoice, "CreditorCode", Required(command, "creditorCode"));
         SetPropertyIfCommandValueIfExists(invoice, "DocNo", command, "docNo");
         // DocDate defaults to today. The creditor defaults compute the same default on their own.
-        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValueIfExists(invoice, "DueDate", command, "dueDate");
         SetProperty(invoice, "SupplierInvoiceNo", Required(command, "supplierInvoiceNo"));
         SetProperty(invoice, "JournalType", Optional(command, "journalType", GetDefaultAPInvoiceJournalType()));
@@ -506,7 +507,7 @@ internal sealed partial class TelroNexSdkClient
         MethodInfo getCreditorData = access.GetType().GetMethod("GetCreditorData", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(string), typeof(DateTime) }, null);
         // Without GetCreditorData or creditor data, defaults are skipped silently.
         if (getCreditorData == null) return;
-        DateTime docDate = ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime docDate = ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         object creditorData = Invoke(getCreditorData, access, new object[] { Required(command, "creditorCode"), docDate });
         if (creditorData == null) return;
         SetArapPropertyFromSourceIfBlank(invoice, creditorData, "CurrencyCode");

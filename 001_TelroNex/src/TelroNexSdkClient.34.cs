@@ -141,9 +141,10 @@ internal sealed partial class TelroNexSdkClient
         // Any one of these keys is enough to build the fallback branch. That includes "branchCode"
         // on its own, with no address.
         if (!hasBranches && HasArapCommandAny(command,
-            "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr1", "deliverAddr2",
-            "deliveryAddress2", "deliveryAddr3", "deliveryAddress3", "deliveryAddr4",
-            "deliveryAddress4", "deliveryPostCode", "deliverPostCode", "deliveryContact",
+            "deliveryAddress1", "deliverAddress1", "deliveryAddr1", "deliverAddr1", "deliveryAddr2",
+            "deliverAddr2", "deliveryAddress2", "deliverAddress2", "deliveryAddr3", "deliverAddr3",
+            "deliveryAddress3", "deliverAddress3", "deliveryAddr4", "deliverAddr4", "deliveryAddress4",
+            "deliverAddress4", "deliveryPostCode", "deliverPostCode", "deliveryContact",
             "deliverContact", "branchCode"))
         {
             // In this single fallback record, the branch code defaults to "HQ" and the branch name

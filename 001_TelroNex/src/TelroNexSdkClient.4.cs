@@ -382,7 +382,7 @@ internal sealed partial class TelroNexSdkClient
 
         object invoice = Invoke(newMethod, dataAccess);
         SetProperty(invoice, "DebtorCode", Required(command, "debtorCode"));
-        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(invoice, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         // The default journal type is looked up even when journalType is sent, because the
         // argument is evaluated first.
         SetProperty(invoice, "JournalType", Optional(command, "journalType", GetDefaultARInvoiceJournalType()));
@@ -615,7 +615,7 @@ internal sealed partial class TelroNexSdkClient
 
         object note = Invoke(newMethod, dataAccess);
         SetProperty(note, spec.PartyProperty, Required(command, spec.PartyCommandName));
-        SetProperty(note, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(note, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(note, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(note, "Ref", command, "ref");
         SetPropertyIfCommandValue(note, "Description", command, "description");

@@ -140,7 +140,7 @@ internal sealed partial class TelroNexSdkClient {
         SetProperty(refund, masterCodeProperty, Required(command, masterCodeParam));
         // A missing date becomes today's date, formatted as yyyy-MM-dd and parsed back through
         // ParseDate.
-        SetProperty(refund, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(refund, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(refund, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(refund, "Description", command, "description");
         SetPropertyIfCommandValue(refund, "ReferenceInvoiceNo", command, "referenceInvoiceNo");
@@ -200,7 +200,7 @@ internal sealed partial class TelroNexSdkClient {
         object contra = Invoke(newContra, access);
         SetProperty(contra, "DebtorCode", Required(command, "debtorCode"));
         SetProperty(contra, "CreditorCode", Required(command, "creditorCode"));
-        SetProperty(contra, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(contra, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetProperty(contra, "NetTotal", ParseDecimal(Optional(command, "amount", "1")));
         SetPropertyIfCommandValue(contra, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(contra, "Ref", command, "ref");
@@ -279,7 +279,7 @@ internal sealed partial class TelroNexSdkClient {
 
         object doc = Invoke(addNew, telroNexCommand);
         SetProperty(doc, isAR ? "DebtorCode" : "CreditorCode", Required(command, isAR ? "debtorCode" : "creditorCode"));
-        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(doc, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(doc, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(doc, "Description", command, "description");
         SetPropertyIfCommandValue(doc, "Note", command, "note");
@@ -364,7 +364,7 @@ internal sealed partial class TelroNexSdkClient {
         if (newPaymentMethodInfo == null) throw new MissingMethodException(access.GetType().FullName, newPaymentMethod + "()");
         object payment = Invoke(newPaymentMethodInfo, access);
         SetProperty(payment, masterCodeProperty, Required(command, masterCodeParam));
-        SetProperty(payment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd"))));
+        SetProperty(payment, "DocDate", ParseDate(Optional(command, "docDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
         SetPropertyIfCommandValue(payment, "DocNo", command, "docNo");
         SetPropertyIfCommandValue(payment, "Description", command, "description");
         SetPropertyIfCommandValue(payment, "Note", command, "note");

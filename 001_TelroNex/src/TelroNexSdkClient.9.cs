@@ -304,8 +304,8 @@ internal sealed partial class TelroNexSdkClient
         Type criteriaType = TelroNexAssemblyLoader.RequireType("TelroNex.EInvoice.EInvoiceSubmissionStatus.EInvoiceSubmissionStatusCriteria");
         object criteria = Activator.CreateInstance(criteriaType);
         // With no dates given, the range runs from one month before today up to today.
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         SetProperty(criteria, "FromDate", fromDate);
         SetProperty(criteria, "ToDate", toDate);
         // "document" takes precedence over "documents", and both default to "all". The echo below
@@ -339,8 +339,8 @@ internal sealed partial class TelroNexSdkClient
         }
         if (handlersMethod == null) throw new MissingMethodException(controllerType.FullName, "GetConsolidatedEInvoiceHandler()");
 
-        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd")));
-        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd")));
+        DateTime fromDate = ParseDate(Optional(command, "fromDate", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime toDate = ParseDate(Optional(command, "toDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         string wantedDocType = Optional(command, "docType", "");
         string wantedHandler = Optional(command, "handlerName", "");
         // A static method is invoked with a null target, and an instance method on the controller

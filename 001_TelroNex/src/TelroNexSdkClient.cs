@@ -106,9 +106,21 @@ internal sealed partial class TelroNexSdkClient
         }
 
         // The SDK call receives the SQL password but no SQL user, and null for the trailing
-        // DBSetting argument. Its boolean result is only reported; the access-right and login-list
-        // steps below run whether it is true or false.
+        // DBSetting argument. When it returns false, the access-right, login-list and connector
+        // steps below are skipped.
         bool ok = Convert.ToBoolean(Invoke(create, null, new object[] { server, sqlPassword, database, databaseFolder, companyName, fiscalStart, actualStart, localCurrencyCode, countryAlpha2, countriesInJson, null }));
+        if (!ok)
+        {
+            return new Dictionary<string, object>
+            {
+                { "ok", false },
+                { "name", "createAccountBook" },
+                { "database", database },
+                { "companyName", companyName },
+                { "server", server },
+                { "message", "TelroNex SDK did not create the account book; access rights, login registration and connector company were not set up." }
+            };
+        }
         // The access-right step needs a DBSetting that points at the new database, so one is built
         // here from the same server and credentials.
         object aclDbSetting = CreateSqlDbSetting(server, sqlUser, sqlPassword, database);

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -48,7 +49,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> line in lines)
+            foreach (IDictionary<string, object> line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
             {
                 DeleteGenericDetail(cashBook, line, "cash book detail");
                 applied++;

@@ -658,9 +658,9 @@ namespace Prinolix.TelroNexConnector
             }
 
             var dataRow = GeneralMaintenanceRow(result, spec);
-            // The code column is written on updates as well, with the same code used for the
-            // lookup.
-            SetGeneralMaintenanceColumn(dataRow, spec.CodeColumnName, code);
+            // The code column is written only on create. On update the stored code keeps its case
+            // and spacing.
+            if (!update) SetGeneralMaintenanceColumn(dataRow, spec.CodeColumnName, code);
             foreach (var field in spec.Fields)
             {
                 object value;
