@@ -18,7 +18,7 @@ internal sealed partial class TelroNexSdkClient
       object access = CreateDataAccess(dataAccessType);
       string accNo = Required(command, "accNo");
       WarmupArapMasterData(access);
-      object obj;
+      object entity;
 
       if (update)
       {
@@ -27,140 +27,140 @@ internal sealed partial class TelroNexSdkClient
         System.Reflection.MethodInfo getMethod = access.GetType().GetMethod(
           getMethodName,
           System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
-          (System.Reflection.Binder) null,
+          null,
           new System.Type[1]{ typeof (string)},
-          (System.Reflection.ParameterModifier[]) null);
-        if ((object) getMethod == null)
+          null);
+        if (getMethod == null)
           throw new System.MissingMethodException(access.GetType().FullName, getMethodName + "(string)");
-        obj = Invoke((System.Reflection.MethodBase) getMethod, access, new object[1]{ (object) accNo });
+        entity = Invoke(getMethod, access, new object[1]{ accNo });
         // A null from the getter is treated as "record does not exist", so an update never falls
         // through to creating a new record.
-        if (obj == null)
+        if (entity == null)
           throw new System.InvalidOperationException(name + " was not found: " + accNo);
       }
       else
       {
-        System.Reflection.MethodInfo newMethod = access.GetType().GetMethod(newMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, (System.Reflection.Binder) null, System.Type.EmptyTypes, (System.Reflection.ParameterModifier[]) null);
-        if ((object) newMethod == null)
+        System.Reflection.MethodInfo newMethod = access.GetType().GetMethod(newMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+        if (newMethod == null)
           throw new System.MissingMethodException(access.GetType().FullName, newMethodName + "()");
-        obj = Invoke((System.Reflection.MethodBase) newMethod, access, (object[]) null);
+        entity = Invoke(newMethod, access, null);
         // AccNo is set straight after creation, before any other field. On update it is left as
         // loaded.
-        SetProperty(obj, "AccNo", (object) accNo);
+        SetProperty(entity, "AccNo", accNo);
       }
       System.Collections.Generic.List<TelroNexSdkClient.ArapMasterWrite> requestedWrites = new System.Collections.Generic.List<TelroNexSdkClient.ArapMasterWrite>();
-      ApplyArapMasterField(obj, command, requestedWrites, "companyName", "CompanyName");
-      ApplyArapMasterField(obj, command, requestedWrites, "desc2", "Desc2");
-      ApplyArapMasterField(obj, command, requestedWrites, "address1", "Address1");
-      ApplyArapMasterField(obj, command, requestedWrites, "address2", "Address2");
-      ApplyArapMasterField(obj, command, requestedWrites, "address3", "Address3");
-      ApplyArapMasterField(obj, command, requestedWrites, "address4", "Address4");
-      ApplyArapMasterField(obj, command, requestedWrites, "postCode", "PostCode", "PostalCode", "ZipCode");
+      ApplyArapMasterField(entity, command, requestedWrites, "companyName", "CompanyName");
+      ApplyArapMasterField(entity, command, requestedWrites, "desc2", "Desc2");
+      ApplyArapMasterField(entity, command, requestedWrites, "address1", "Address1");
+      ApplyArapMasterField(entity, command, requestedWrites, "address2", "Address2");
+      ApplyArapMasterField(entity, command, requestedWrites, "address3", "Address3");
+      ApplyArapMasterField(entity, command, requestedWrites, "address4", "Address4");
+      ApplyArapMasterField(entity, command, requestedWrites, "postCode", "PostCode", "PostalCode", "ZipCode");
       // Both spellings map to the same property. If a command carries both, the later value is the
       // one saved, and the earlier write is reported as not persisted unless the two values match.
-      ApplyArapMasterField(obj, command, requestedWrites, "postcode", "PostCode", "PostalCode", "ZipCode");
-      ApplyArapMasterField(obj, command, requestedWrites, "phone1", "Phone1");
-      ApplyArapMasterField(obj, command, requestedWrites, "phone2", "Phone2");
-      ApplyArapMasterField(obj, command, requestedWrites, "fax1", "Fax1", "Fax");
-      ApplyArapMasterField(obj, command, requestedWrites, "emailAddress", "EmailAddress");
-      ApplyArapMasterField(obj, command, requestedWrites, "currencyCode", "CurrencyCode");
-      ApplyArapMasterField(obj, command, requestedWrites, "taxCode", "TaxCode");
-      ApplyArapMasterField(obj, command, requestedWrites, "taxEntityID", "TaxEntityID");
-      ApplyArapMasterField(obj, command, requestedWrites, "taxEntityId", "TaxEntityID");
-      ApplyArapMasterField(obj, command, requestedWrites, "attention", "Attention", "Contact", "ContactPerson");
-      ApplyArapMasterField(obj, command, requestedWrites, "contactPerson", "Attention", "Contact", "ContactPerson");
-      ApplyArapMasterField(obj, command, requestedWrites, "website", "Website", "WebSite", "WebURL", "URL", "HomePage");
-      ApplyArapMasterField(obj, command, requestedWrites, "webUrl", "Website", "WebSite", "WebURL", "URL", "HomePage");
-      ApplyArapMasterField(obj, command, requestedWrites, "registrationNo", "RegistrationNo", "RegisterNo", "RegNo", "CompanyRegNo", "BusinessRegNo", "BRN", "ROCNo", "IdentityNo");
-      ApplyArapMasterField(obj, command, requestedWrites, "registerNo", "RegistrationNo", "RegisterNo", "RegNo", "CompanyRegNo", "BusinessRegNo", "BRN", "ROCNo", "IdentityNo");
-      ApplyArapMasterField(obj, command, requestedWrites, "taxRegisterNo", "TaxRegisterNo", "TaxRegNo", "GSTRegisterNo", "SSTRegisterNo");
-      ApplyArapMasterField(obj, command, requestedWrites, "businessNature", "BusinessNature", "NatureOfBusiness");
-      ApplyArapMasterField(obj, command, requestedWrites, "remark1", "Remark1");
-      ApplyArapMasterField(obj, command, requestedWrites, "remark2", "Remark2");
+      ApplyArapMasterField(entity, command, requestedWrites, "postcode", "PostCode", "PostalCode", "ZipCode");
+      ApplyArapMasterField(entity, command, requestedWrites, "phone1", "Phone1");
+      ApplyArapMasterField(entity, command, requestedWrites, "phone2", "Phone2");
+      ApplyArapMasterField(entity, command, requestedWrites, "fax1", "Fax1", "Fax");
+      ApplyArapMasterField(entity, command, requestedWrites, "emailAddress", "EmailAddress");
+      ApplyArapMasterField(entity, command, requestedWrites, "currencyCode", "CurrencyCode");
+      ApplyArapMasterField(entity, command, requestedWrites, "taxCode", "TaxCode");
+      ApplyArapMasterField(entity, command, requestedWrites, "taxEntityID", "TaxEntityID");
+      ApplyArapMasterField(entity, command, requestedWrites, "taxEntityId", "TaxEntityID");
+      ApplyArapMasterField(entity, command, requestedWrites, "attention", "Attention", "Contact", "ContactPerson");
+      ApplyArapMasterField(entity, command, requestedWrites, "contactPerson", "Attention", "Contact", "ContactPerson");
+      ApplyArapMasterField(entity, command, requestedWrites, "website", "Website", "WebSite", "WebURL", "URL", "HomePage");
+      ApplyArapMasterField(entity, command, requestedWrites, "webUrl", "Website", "WebSite", "WebURL", "URL", "HomePage");
+      ApplyArapMasterField(entity, command, requestedWrites, "registrationNo", "RegistrationNo", "RegisterNo", "RegNo", "CompanyRegNo", "BusinessRegNo", "BRN", "ROCNo", "IdentityNo");
+      ApplyArapMasterField(entity, command, requestedWrites, "registerNo", "RegistrationNo", "RegisterNo", "RegNo", "CompanyRegNo", "BusinessRegNo", "BRN", "ROCNo", "IdentityNo");
+      ApplyArapMasterField(entity, command, requestedWrites, "taxRegisterNo", "TaxRegisterNo", "TaxRegNo", "GSTRegisterNo", "SSTRegisterNo");
+      ApplyArapMasterField(entity, command, requestedWrites, "businessNature", "BusinessNature", "NatureOfBusiness");
+      ApplyArapMasterField(entity, command, requestedWrites, "remark1", "Remark1");
+      ApplyArapMasterField(entity, command, requestedWrites, "remark2", "Remark2");
       // The command key follows the name, e.g. "debtorType" when name is "debtor".
-      ApplyArapMasterField(obj, command, requestedWrites, name + "Type", name == "debtor" ? "DebtorType" : "CreditorType");
-      ApplyArapMasterField(obj, command, requestedWrites, "area", "Area");
-      ApplyArapMasterField(obj, command, requestedWrites, name == "debtor" ? "salesAgent" : "purchaseAgent", name == "debtor" ? "SalesAgent" : "PurchaseAgent");
-      ApplyArapMasterField(obj, command, requestedWrites, "displayTerm", "DisplayTerm");
-      ApplyArapMasterField(obj, command, requestedWrites, "priceCategory", "PriceCategory");
-      ApplyArapMasterField(obj, command, requestedWrites, "creditLimit", "CreditLimit");
-      ApplyArapMasterField(obj, command, requestedWrites, "overdueLimit", "OverdueLimit");
-      ApplyArapMasterField(obj, command, requestedWrites, "statementType", "StatementType");
-      ApplyArapMasterField(obj, command, requestedWrites, "allowExceedCreditLimit", "AllowExceedCreditLimit");
+      ApplyArapMasterField(entity, command, requestedWrites, name + "Type", name == "debtor" ? "DebtorType" : "CreditorType");
+      ApplyArapMasterField(entity, command, requestedWrites, "area", "Area");
+      ApplyArapMasterField(entity, command, requestedWrites, name == "debtor" ? "salesAgent" : "purchaseAgent", name == "debtor" ? "SalesAgent" : "PurchaseAgent");
+      ApplyArapMasterField(entity, command, requestedWrites, "displayTerm", "DisplayTerm");
+      ApplyArapMasterField(entity, command, requestedWrites, "priceCategory", "PriceCategory");
+      ApplyArapMasterField(entity, command, requestedWrites, "creditLimit", "CreditLimit");
+      ApplyArapMasterField(entity, command, requestedWrites, "overdueLimit", "OverdueLimit");
+      ApplyArapMasterField(entity, command, requestedWrites, "statementType", "StatementType");
+      ApplyArapMasterField(entity, command, requestedWrites, "allowExceedCreditLimit", "AllowExceedCreditLimit");
       // ControlAccount is set on every create, and on update only when the command carries it, but
       // never added to requestedWrites, so read-back verification never checks it.
       if (!update || Has(command, "controlAccount"))
-        SetProperty(obj, "ControlAccount", (object) Optional(command, "controlAccount", defaultControlAccount));
-      ApplyArapMasterField(obj, command, requestedWrites, "isActive", "IsActive");
-      NativeFieldWriteReport nativeFieldWriteReport = ApplyNativeMasterFields(obj, command);
-      System.Collections.Generic.IList<TelroNexSdkClient.ArapMasterChildWrite> requestedChildRows = ApplyArapMasterChildRows(obj, command, accNo);
+        SetProperty(entity, "ControlAccount", Optional(command, "controlAccount", defaultControlAccount));
+      ApplyArapMasterField(entity, command, requestedWrites, "isActive", "IsActive");
+      NativeFieldWriteReport nativeFieldWriteReport = ApplyNativeMasterFields(entity, command);
+      System.Collections.Generic.IList<TelroNexSdkClient.ArapMasterChildWrite> requestedChildRows = ApplyArapMasterChildRows(entity, command, accNo);
       // The child rows are copied into a List owned by this method, whatever collection
       // ApplyArapMasterChildRows returned, before the list is passed on.
       requestedChildRows = (System.Collections.Generic.IList<TelroNexSdkClient.ArapMasterChildWrite>) new System.Collections.Generic.List<TelroNexSdkClient.ArapMasterChildWrite>((System.Collections.Generic.IEnumerable<TelroNexSdkClient.ArapMasterChildWrite>) requestedChildRows);
-      ApplyUdfWrites(obj, command, requestedChildRows, "userDefinedFields");
+      ApplyUdfWrites(entity, command, requestedChildRows, "userDefinedFields");
       // The save overload is matched on the entity's runtime type plus a string, which receives
       // the configured user.
-      System.Reflection.MethodInfo method = access.GetType().GetMethod(saveMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, (System.Reflection.Binder) null, new System.Type[2]{ obj.GetType(), typeof (string)}, (System.Reflection.ParameterModifier[]) null);
-      if ((object) method == null)
-        throw new System.MissingMethodException(access.GetType().FullName, saveMethodName + "(" + obj.GetType().Name + ",string)");
-      Invoke((System.Reflection.MethodBase) method, access, (object[]) new object[2]{ obj, (object) this.config.User});
+      System.Reflection.MethodInfo saveMethod = access.GetType().GetMethod(saveMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, new System.Type[2]{ entity.GetType(), typeof (string)}, null);
+      if (saveMethod == null)
+        throw new System.MissingMethodException(access.GetType().FullName, saveMethodName + "(" + entity.GetType().Name + ",string)");
+      Invoke(saveMethod, access, new object[2]{ entity, this.config.User});
       // If the getter is missing or returns null, verification runs against the in-memory object
       // just saved. Every mapped field then matches trivially.
-      object obj1 = ReloadArapMaster(access, getMethodName, accNo) ?? obj;
-      System.Collections.Generic.IDictionary<string, object> verification = VerifyArapMasterWrites(obj1, requestedWrites, command);
-      System.Collections.Generic.IDictionary<string, object> dictionary = VerifyArapMasterChildRows(obj1, requestedChildRows);
-      verification["childRows"] = (object) dictionary;
+      object verified = ReloadArapMaster(access, getMethodName, accNo) ?? entity;
+      System.Collections.Generic.IDictionary<string, object> verification = VerifyArapMasterWrites(verified, requestedWrites, command);
+      System.Collections.Generic.IDictionary<string, object> childRowVerification = VerifyArapMasterChildRows(verified, requestedChildRows);
+      verification["childRows"] = childRowVerification;
       // "saved" is always true here because a failed save would already have thrown. "ok" reflects
       // only the field and child-row read-back.
-      bool flag = (bool) verification["ok"] && (bool) dictionary["ok"];
+      bool writeOk = (bool) verification["ok"] && (bool) childRowVerification["ok"];
       System.Collections.Generic.Dictionary<string, object> result = new System.Collections.Generic.Dictionary<string, object>()
       {
         {
           "ok",
-          (object) flag
+          writeOk
         },
         {
           "name",
-          (object) name
+          name
         },
         {
           "saved",
-          (object) true
+          true
         },
         {
           "updated",
-          (object) update
+          update
         },
         {
           "message",
-          (object) (flag ? "Saved and requested mapped fields verified." : "Saved, but one or more requested fields were not mapped or did not persist in TelroNex read-back.")
+          writeOk ? "Saved and requested mapped fields verified." : "Saved, but one or more requested fields were not mapped or did not persist in TelroNex read-back."
         },
         {
           "accNo",
-          (object) GetPropertyText(obj1, "AccNo")
+          GetPropertyText(verified, "AccNo")
         },
         {
           "companyName",
-          (object) GetPropertyText(obj1, "CompanyName")
+          GetPropertyText(verified, "CompanyName")
         },
         {
           "controlAccount",
-          (object) GetPropertyText(obj1, "ControlAccount")
+          GetPropertyText(verified, "ControlAccount")
         },
         {
           "taxEntityID",
-          (object) GetPropertyText(obj1, "TaxEntityID")
+          GetPropertyText(verified, "TaxEntityID")
         },
         {
           "isActive",
-          (object) GetPropertyText(obj1, "IsActive")
+          GetPropertyText(verified, "IsActive")
         },
         {
           "writeVerification",
-          (object) verification
+          verification
         }
       };
-      AddNativeFieldWriteResult((System.Collections.Generic.IDictionary<string, object>) result, nativeFieldWriteReport, obj1);
+      AddNativeFieldWriteResult((System.Collections.Generic.IDictionary<string, object>) result, nativeFieldWriteReport, verified);
       return (System.Collections.Generic.IDictionary<string, object>) result;
     }
 
@@ -169,21 +169,21 @@ internal sealed partial class TelroNexSdkClient
     /// </summary>
     private static void WarmupArapMasterData(object access)
     {
-      System.Reflection.MethodInfo method = access.GetType().GetMethod("GetAccNoAndCompanyNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, (System.Reflection.Binder) null, System.Type.EmptyTypes, (System.Reflection.ParameterModifier[]) null);
-      if ((object) method == null)
+      System.Reflection.MethodInfo warmup = access.GetType().GetMethod("GetAccNoAndCompanyNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, System.Type.EmptyTypes, null);
+      if (warmup == null)
         return;
-      Invoke((System.Reflection.MethodBase) method, access, (object[]) null);
+      Invoke(warmup, access, null);
     }
 
     private static object ReloadArapMaster(object access, string getMethodName, string accNo)
     {
-      System.Reflection.MethodInfo method = access.GetType().GetMethod(getMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, (System.Reflection.Binder) null, new System.Type[1]
+      System.Reflection.MethodInfo getMethod = access.GetType().GetMethod(getMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, new System.Type[1]
       {
         typeof (string)
-      }, (System.Reflection.ParameterModifier[]) null);
-      return (object) method == null ? (object) null : Invoke((System.Reflection.MethodBase) method, access, (object[]) new object[1]
+      }, null);
+      return getMethod == null ? null : Invoke(getMethod, access, new object[1]
       {
-        (object) accNo
+        accNo
       });
     }
 
@@ -197,8 +197,8 @@ internal sealed partial class TelroNexSdkClient
     {
       if (!Has(command, commandName))
         return;
-      string str = Optional(command, commandName, "");
-      if (string.IsNullOrEmpty(str))
+      string expectedValue = Optional(command, commandName, "");
+      if (string.IsNullOrEmpty(expectedValue))
         return;
       string propertyName = "";
       foreach (string name in propertyNames)
@@ -206,12 +206,12 @@ internal sealed partial class TelroNexSdkClient
         System.Reflection.PropertyInfo property = entity.GetType().GetProperty(name, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
         if (!((System.Reflection.MemberInfo) property == (System.Reflection.MemberInfo) null) && property.CanWrite)
         {
-          property.SetValue(entity, ConvertForProperty(property.PropertyType, (object) str), (object[]) null);
+          property.SetValue(entity, ConvertForProperty(property.PropertyType, expectedValue), null);
           propertyName = property.Name;
           break;
         }
       }
-      requestedWrites.Add(new TelroNexSdkClient.ArapMasterWrite(commandName, str, propertyName, propertyNames));
+      requestedWrites.Add(new TelroNexSdkClient.ArapMasterWrite(commandName, expectedValue, propertyName, propertyNames));
     }
 
     /// <summary>
@@ -227,34 +227,34 @@ internal sealed partial class TelroNexSdkClient
       {
         if (string.IsNullOrEmpty(requestedWrite.PropertyName))
         {
-          notMapped.Add((object) requestedWrite.ToResult(""));
+          notMapped.Add(requestedWrite.ToResult(""));
         }
         else
         {
           string propertyText = GetPropertyText(entity, requestedWrite.PropertyName);
           if (ArapMasterValueMatches(requestedWrite.ExpectedValue, propertyText))
-            verified.Add((object) requestedWrite.ToResult(propertyText));
+            verified.Add(requestedWrite.ToResult(propertyText));
           else
-            notPersisted.Add((object) requestedWrite.ToResult(propertyText));
+            notPersisted.Add(requestedWrite.ToResult(propertyText));
         }
       }
       return (System.Collections.Generic.IDictionary<string, object>) new System.Collections.Generic.Dictionary<string, object>()
       {
         {
           "ok",
-          (object) (notMapped.Count == 0 && notPersisted.Count == 0)
+          notMapped.Count == 0 && notPersisted.Count == 0
         },
         {
           "verified",
-          (object) verified
+          verified
         },
         {
           "notMapped",
-          (object) notMapped
+          notMapped
         },
         {
           "notPersisted",
-          (object) notPersisted
+          notPersisted
         }
       };
     }
