@@ -312,7 +312,7 @@ internal sealed partial class TelroNexSdkClient {
       foreach (var line in lines) { var d = EditGenericDetail(document, line, "AR/AP detail"); ApplyArapDetailValues(d, line, defaultAccountCode, requiresClassification); count++; }
     } else if (mode == "delete" || mode == "remove") {
       // Delete counts one for each line sent. No detail values are applied.
-      foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index"))) { DeleteGenericDetail(document, line, "AR/AP detail"); count++; }
+      foreach (var line in InDeleteOrder(lines)) { DeleteGenericDetail(document, line, "AR/AP detail"); count++; }
     } else {
       throw new InvalidOperationException("Unsupported AR/AP detailMode: " + mode);
     }

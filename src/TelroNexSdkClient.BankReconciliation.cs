@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -47,7 +46,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
+            foreach (IDictionary<string, object> line in InDeleteOrder(lines))
             {
                 DeleteGenericDetail(cashBook, line, "cash book detail");
                 count++;

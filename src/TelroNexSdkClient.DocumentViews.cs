@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient {
@@ -355,6 +356,14 @@ internal sealed partial class TelroNexSdkClient {
         var editMethod = document.GetType().GetMethod("EditDetail", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(int) }, null);
         if (editMethod == null) throw new MissingMethodException(document.GetType().FullName, "EditDetail(int) for " + detailName);
         return Invoke(editMethod, document, new object[] { lineNo - 1 });
+    }
+
+    /// <summary>
+    /// Orders lines for DeleteGenericDetail from the highest line number down, so deleting one line
+    /// does not shift the lines still to come. A line without a number counts as 0.
+    /// </summary>
+    private static IEnumerable<IDictionary<string, object>> InDeleteOrder(IEnumerable<IDictionary<string, object>> lines) {
+        return lines.OrderByDescending(line => LineDecimal(line, "lineNo", "line", "rowNo", "index"));
     }
 
     private void DeleteGenericDetail(object document, IDictionary<string, object> line, string detailName) {

@@ -144,7 +144,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
+            foreach (IDictionary<string, object> line in InDeleteOrder(lines))
             {
                 DeleteGenericDetail(document, line, "sales/purchase document detail");
                 applied += 1;

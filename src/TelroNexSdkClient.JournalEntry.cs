@@ -512,7 +512,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
+            foreach (var line in InDeleteOrder(lines))
             {
                 DeleteGenericDetail(journal, line, "journal entry detail");
                 applied++;

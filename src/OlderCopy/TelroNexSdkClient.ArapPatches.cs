@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO.Compression;
-using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -98,7 +97,7 @@ internal sealed partial class TelroNexSdkClient
         }
         else if (mode == "delete" || mode == "remove")
         {
-            foreach (IDictionary<string, object> payment in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
+            foreach (IDictionary<string, object> payment in InDeleteOrder(lines))
             {
                 DeleteGenericDetail(document, payment, "AR/AP payment detail");
                 applied++;

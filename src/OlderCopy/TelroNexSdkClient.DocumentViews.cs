@@ -418,6 +418,15 @@ internal sealed partial class TelroNexSdkClient
         return Invoke(editByLine, document, new object[] { lineNo - 1 });
     }
 
+    /// <summary>
+    /// Orders lines for DeleteGenericDetail from the highest line number down, so deleting one line
+    /// does not shift the lines still to come. A line without a number counts as 0.
+    /// </summary>
+    private static IEnumerable<IDictionary<string, object>> InDeleteOrder(IEnumerable<IDictionary<string, object>> lines)
+    {
+        return lines.OrderByDescending(line => LineDecimal(line, "lineNo", "line", "rowNo", "index"));
+    }
+
     private void DeleteGenericDetail(object document, IDictionary<string, object> line, string detailName)
     {
         string dtlKeyText = LineOptional(line, "", "dtlKey", "DtlKey", "detailKey");

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -136,7 +135,7 @@ internal sealed partial class TelroNexSdkClient {
 				changed++;
 			}
 		} else if (detailMode == "delete" || detailMode == "remove") {
-			foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index"))) {
+			foreach (var line in InDeleteOrder(lines)) {
 				// Delete applies no values. Each line only identifies a detail to remove.
 				DeleteGenericDetail(document, line, "sales/purchase document detail");
 				changed++;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 
 internal sealed partial class TelroNexSdkClient
@@ -523,7 +522,7 @@ internal sealed partial class TelroNexSdkClient
             }
             else if (mode == "delete" || mode == "remove")
             {
-                foreach (var line in lines.OrderByDescending(l => LineDecimal(l, "lineNo", "line", "rowNo", "index")))
+                foreach (var line in InDeleteOrder(lines))
                 {
                     DeleteGenericDetail(journal, line, "journal entry detail");
                     changedLines++;
