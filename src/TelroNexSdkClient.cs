@@ -105,10 +105,15 @@ internal sealed partial class TelroNexSdkClient
         string sqlUser = Optional(payload, "sqlUser", config.SqlUser).Trim();
         string sqlPassword = Optional(payload, "sqlPassword", "");
         // An empty or absent sqlPassword falls back to the stored config password, so an empty
-        // password cannot be passed explicitly. The password is not trimmed, unlike server and
-        // user.
+        // password cannot be passed explicitly. The stored password goes only to the config's own
+        // server: another server needs its sqlPassword sent. The password is not trimmed, unlike
+        // server and user.
         if (string.IsNullOrEmpty(sqlPassword))
         {
+            if (!server.Equals(config.Server.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("create-account-book requires sqlPassword for a server other than the one in the current connector company config.");
+            }
             sqlPassword = config.UnprotectSqlPassword();
         }
 

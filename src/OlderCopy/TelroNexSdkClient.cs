@@ -68,10 +68,15 @@ internal sealed partial class TelroNexSdkClient
 
         string sqlUser = Optional(payload, "sqlUser", config.SqlUser).Trim();
         // An empty or absent sqlPassword falls back to the password stored in the connector
-        // config. An explicit empty password therefore can't be passed.
+        // config, for the config's own server only. An explicit empty password therefore can't
+        // be passed.
         string sqlPassword = Optional(payload, "sqlPassword", "");
         if (string.IsNullOrEmpty(sqlPassword))
         {
+            if (!server.Equals(config.Server.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("create-account-book requires sqlPassword for a server other than the one in the current connector company config.");
+            }
             sqlPassword = config.UnprotectSqlPassword();
         }
         string databaseFolder = Optional(payload, "databaseFolder", "");

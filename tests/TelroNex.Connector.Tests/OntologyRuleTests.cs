@@ -273,7 +273,9 @@ public sealed class OntologyRuleTests : IDisposable
         Assert.All(statusById.Where(f => f.Value == "new"), f => Assert.Contains(advice, r => (string)r.Attributes["findingId"] == f.Key));
         Assert.Equal("high", advice.Single(r => r.RecommendationId == OntologyForecastEngine.StableId("recommendation", Company, "metric_change:sales.net_revenue|company")).Priority);
 
-        // Re-running the same run and period replaces the same records.
+        // Re-running the same run and period replaces the same records, and reads back an entity
+        // stored without a source record.
+        store.UpsertEntity(new OntologyEntityRecord { EntityId = "entity-hq", CompanyId = Company, EntityType = "locations", CanonicalCode = "HQ", VerificationStatus = "verified", Confidence = 1, FirstSeenUtc = AsOf, LastSeenUtc = AsOf });
         IDictionary<string, object> counts = store.Status();
         materializer.Materialize(start, end, end, (string)refresh["refreshRunId"]);
         Assert.Equal(counts["metricValueCount"], store.Status()["metricValueCount"]);

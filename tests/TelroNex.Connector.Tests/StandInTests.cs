@@ -176,6 +176,10 @@ public sealed class StandInTests : IDisposable
         Assert.Equal(true, replay["idempotentReplay"]);
         Assert.Equal(first["rows"], replay["rows"]);
 
+        // The stored SQL password goes only to the config's own server.
+        Assert.Equal(0, runner.RunConsole("configure", "--company", "acme", "--server", "local", "--database", "ACME", "--user", "ADMIN", "--password", "admin", "--sql-user", "sa", "--sql-password", "stored"));
+        Assert.Contains("requires sqlPassword", (string)runner.Execute("{\"type\":\"create-account-book\",\"commandId\":\"r-5a\",\"confirm\":true,\"server\":\"elsewhere\",\"databaseName\":\"NEW_BOOK\",\"companyName\":\"New Book\"}", 2)["message"]);
+
         Assert.Equal(0, runner.RunConsole("policy", "--company", "acme", "--allow", "read-debtors"));
         Assert.Contains("not allowed", (string)runner.Execute("{\"type\":\"read-creditors\",\"commandId\":\"r-6\"}", 2)["message"]);
         Assert.Equal(0, runner.RunConsole("set-company-state", "--company", "acme", "--active", "false"));
